@@ -1,0 +1,7 @@
+using UnityEngine;
+
+[CreateAssetMenu(fileName = "NewSkinTemplate", menuName = "SO/Skins/Editor/SkinTemplate", order = 51)]
+public class SkinTemplateSO : ScriptableObject
+{
+    
+}

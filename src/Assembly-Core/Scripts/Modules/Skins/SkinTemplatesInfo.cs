@@ -1,0 +1,7 @@
+using UnityEngine;
+
+[CreateAssetMenu(fileName = "NewSkinTemplatesInfo", menuName = "SO/Skins/Editor/SkinTemplatesInfo", order = 51)]
+public class SkinTemplatesInfo : ScriptableObject
+{
+
+}

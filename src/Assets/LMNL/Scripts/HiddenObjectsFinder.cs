@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class HiddenObjectsFinder : MonoBehaviour
+{
+    [SerializeField] private bool _find;
+}

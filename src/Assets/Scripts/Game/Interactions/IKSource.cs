@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class IKSource : MonoBehaviour
+{
+    public GameObject leftSource;
+    public GameObject rightSource;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+using UnityEngine.Events;
+public abstract class Reward : MonoBehaviour
+{
+    public UnityEvent OnPickUp;
+}

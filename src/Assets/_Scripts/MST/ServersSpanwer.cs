@@ -1,0 +1,6 @@
+using MasterServerToolkit.MasterServer;
+using UnityEngine;
+
+public class ServersSpawner : MonoBehaviour
+{
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class LayerAttribute : PropertyAttribute
+{
+    public LayerAttribute()
+    {
+
+    }
+}

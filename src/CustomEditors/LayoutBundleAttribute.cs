@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class LayoutBundleAttribute : PropertyAttribute
+{
+    public LayoutBundleAttribute()
+    {
+
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class PackGradeSelectorAttribute : PropertyAttribute
+{
+    public PackGradeSelectorAttribute()
+    {
+
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class SceneAttribute : PropertyAttribute
+{
+    public SceneAttribute()
+    {
+
+    }
+}

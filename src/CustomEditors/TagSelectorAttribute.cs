@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class TagSelectorAttribute : PropertyAttribute
+{
+    public bool UseDefaultTagFieldDrawer = false;
+
+    public TagSelectorAttribute()
+    {
+
+    }
+}

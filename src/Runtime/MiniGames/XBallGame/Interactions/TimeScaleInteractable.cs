@@ -1,0 +1,7 @@
+using Pool.Ball;
+using UnityEngine;
+
+public class TimeScaleInteractable : MonoBehaviour
+{   
+   
+}

@@ -1,0 +1,244 @@
+using Unity.Collections;
+using Unity.Netcode;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using UnityEngine;
+
+public class PlayerSkin : NetworkBehaviour, ISkinnable
+{
+    [SerializeField]
+    private List<Renderer> _renderers = new List<Renderer>();
+    [SerializeField]
+    private ItemCategory _category;
+    [SerializeField]
+    private PersonViews _view;
+    [SerializeField]
+    private SkinItem _startSkin;
+    [SerializeField]
+    private SkinItem _testSkin;
+
+    public NetworkVariable<FixedString32Bytes> NetworkSkin = new NetworkVariable<FixedString32Bytes>(default, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
+
+    private const string _logStart = "[PlayerSkin]";
+
+    // Skin data
+    private SkinItem _curSkin;
+    // Skin gameobject
+    private GameObject _curSkinInstance;
+
+    private bool _presetSkin;
+    private PresetStand _stand;
+
+    protected PersonViews View => _view;
+    protected List<Renderer> Renderers => _renderers;
+
+    public ItemCategory Category => _category;
+    public SkinItem CurrentSkin => _curSkin;
+
+    private string LogPlayer => $"{_logStart} [Player {OwnerClientId}]";
+
+    private void Awake()
+    {
+        _curSkin = _startSkin;
+    }
+
+    public void Init(bool presetSkin, PresetStand stand)
+    {
+        _presetSkin = presetSkin;
+        _stand = stand;
+
+        if (_stand != null)
+            _stand.Register(this);
+    }
+
+    private void Start()
+    {
+        if (Utils.IsOffline && !_presetSkin)
+        {
+            Skins.Instance.PickedSkinChanged += OnPickedSkinChanged;
+            OnSpawn();
+        }
+    }
+
+    public override void OnNetworkSpawn()
+    {
+        base.OnNetworkSpawn();
+
+        if (Utils.IsServer)
+            return;
+
+        OnSpawn();
+    }
+
+    public override void OnDestroy()
+    {
+        if (Skins.Instance != null)
+            Skins.Instance.PickedSkinChanged -= OnPickedSkinChanged;
+
+        if (_curSkinInstance != null)
+            AssetLoader.Unload(_curSkinInstance);
+
+        base.OnDestroy();
+    }
+
+    private void OnSpawn()
+    {
+        if (Skins.Instance == null)
+        {
+            Logger.LogError($"{LogPlayer} Skins.Instance is null!", this);
+            return;
+        }
+
+        Logger.Log($"{LogPlayer} IsLocalPlayer: {IsLocalPlayer}");
+
+        // Owner authoritative
+        if (IsLocalPlayer || Utils.IsOffline)
+        {
+            // Get pod balls skin that player has previously picked
+            if (Skins.Instance.TryGetPickedSkin(_category, out SkinItem skin))
+            {
+                if (Utils.IsOnline)
+                {
+                    NetworkSkin.Value = skin.AssetID;
+                    Logger.Log($"{LogPlayer} NetworkSkin changed to picked skin {NetworkSkin.Value}");
+                }
+
+                Apply(skin);
+            }
+        }
+        else
+        {
+            NetworkSkin.OnValueChanged += OnNetworkSkinChanged;
+
+            bool skinIsNull = string.IsNullOrEmpty(NetworkSkin.Value.ToString());
+
+            Logger.Log($"{LogPlayer} Subbed to NetworkSkin OnValueChanged");
+            Logger.Log($"{LogPlayer} NetworkSkin IsNullOrEmpty: {skinIsNull}");
+
+            if (!skinIsNull)
+            {
+                Logger.Log($"{LogPlayer} Trying to get skin named {NetworkSkin.Value}");
+
+                if (Skins.Instance.AllSkins.TryGetSkinByID(NetworkSkin.Value.ToString(), out SkinItem skin))
+                {
+                    Apply(skin);
+                }
+            }
+        }
+    }
+
+    private void OnNetworkSkinChanged(FixedString32Bytes prevValue, FixedString32Bytes curValue)
+    {
+        Logger.Log($"{LogPlayer} OnNetworkSkinChanged, curValue: {curValue}");
+        NetworkSkin.OnValueChanged -= OnNetworkSkinChanged;
+
+        if (Skins.Instance.AllSkins.TryGetSkinByID(curValue.ToString(), out SkinItem skin))
+        {
+            Apply(skin);
+        }
+    }
+
+    /// <summary>
+    /// Changes character's visuals
+    /// </summary>
+	public async void Apply(SkinItem skin)
+    {
+        if (_renderers.Count == 0)
+        {
+            Logger.Log($"{LogPlayer} {name} Renderers list is empty. Disabling!");
+            enabled = false;
+            return;
+        }
+
+        if (_renderers[0] == null)
+        {
+            Logger.Log($"{LogPlayer} {name} First renderer is null. Disabling!");
+            enabled = false;
+            return;
+        }
+
+        if (_curSkin == skin)
+        {
+            return;
+        }
+
+        Logger.Log($"{LogPlayer} Applying skin {skin.AssetID} to {gameObject.name}");
+
+        SkinInfo skinInfo = await PrepareToApply(skin);
+
+        if (skinInfo == null)
+        {
+            OnApplyError($"Couldn't load SkinInfo from {skin.name} via Addressables!");
+            return;
+        }
+
+        ProcessApply(skin, skinInfo, OnApplyError, OnApplySuccess);
+    }
+
+    protected virtual async Task<SkinInfo> PrepareToApply(SkinItem skin)
+    {
+        return await AssetLoader.LoadWithType<SkinInfo>(skin.AssetID);
+    }
+
+    protected virtual void ProcessApply(SkinItem skin, SkinInfo skinInfo, Action<string> onError, Action<SkinItem, GameObject> onSuccess)
+    {
+        // Actual skin info applying logic
+
+        List<RendererInfo> infoRenderers = skinInfo.GetInfoForView(_view);
+
+        if (infoRenderers.Count != _renderers.Count)
+        {
+            onError?.Invoke($"Renderers counts are different! Count: {_renderers.Count}; infoRenderers count: {infoRenderers.Count}");
+            return;
+        }
+
+        for (int i = 0; i < infoRenderers.Count; i++)
+        {
+            if (_renderers[i] == null)
+                continue;
+
+            if (_renderers[i] is SkinnedMeshRenderer skinnedRenderer)
+            {
+                skinnedRenderer.sharedMesh = infoRenderers[i].Mesh;
+                skinnedRenderer.materials = infoRenderers[i].Materials;
+            }
+            else if (_renderers[i] is MeshRenderer meshRenderer)
+            {
+                meshRenderer.GetComponent<MeshFilter>().sharedMesh = infoRenderers[i].Mesh;
+                meshRenderer.materials = infoRenderers[i].Materials;
+            }
+        }
+
+        onSuccess?.Invoke(skin, skinInfo.gameObject);
+    }
+
+    private void OnApplyError(string msg)
+    {
+        Logger.LogError($"{LogPlayer} {msg}", this);
+    }
+
+    private void OnApplySuccess(SkinItem skin, GameObject instance)
+    {
+        if (_curSkinInstance != null)
+            AssetLoader.Unload(_curSkinInstance);
+
+        _curSkin = skin;
+        _curSkinInstance = instance;
+
+        Logger.Log($"{LogPlayer} Setting parent of {instance.name} to {this.name}!");
+        _curSkinInstance.transform.SetParent(this.transform);
+        _curSkinInstance.SetActive(false);
+
+        if (Utils.IsOffline && !_presetSkin)
+            Skins.Instance.SavePickedSkin(_curSkin, false);
+
+        Logger.Log($"{LogPlayer} Skin {_curSkin.name} was successfully applied!");
+    }
+
+    private void OnPickedSkinChanged(SkinItem skin)
+    {
+        if (skin.Category == _category)
+            Apply(skin);
+    }
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+using UnityEngine.Serialization;
+
+public class Point : MonoBehaviour
+{
+
+}

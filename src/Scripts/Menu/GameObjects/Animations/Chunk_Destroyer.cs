@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class Chunk_Destroyer : MonoBehaviour
+{
+    private void OnTriggerEnter(Collider other)
+    {
+        Object.Destroy(other.gameObject);
+    }
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+using Logger = CyleniaCore.Utilities.Logger;
+
+public class GameModeMIVOBEX : GameMode
+{
+ 
+}

@@ -1,0 +1,63 @@
+using NaughtyAttributes;
+using UnityEngine;
+using Logger = CyleniaCore.Utilities.Logger;
+
+public class GameModeKOTH : GameMode
+{
+    [SerializeField, Space] private float _reviveDelay;
+    
+    [SerializeField, Expandable] private CapturePointInfo _capturePointInfo;
+
+    public CapturePointInfo CapturePointInfo => _capturePointInfo;
+
+    protected override void SubscribeForTeamEvents()
+    {
+        TeamA.TeamPlayerKilled += OnPlayerKilled;
+        TeamB.TeamPlayerKilled += OnPlayerKilled;
+
+        TeamA.TeamPlayerReviveAndTPHappened += OnReviveAndTPHappened;
+        TeamB.TeamPlayerReviveAndTPHappened += OnReviveAndTPHappened;
+        base.SubscribeForTeamEvents();
+    }
+
+    protected override void OnDestroy()
+    {
+        TeamA.TeamPlayerKilled -= OnPlayerKilled;
+        TeamB.TeamPlayerKilled -= OnPlayerKilled;
+        
+        TeamA.TeamPlayerReviveAndTPHappened -= OnReviveAndTPHappened;
+        TeamB.TeamPlayerReviveAndTPHappened -= OnReviveAndTPHappened;
+        
+        base.OnDestroy();
+    }
+    
+    private void OnPlayerKilled(NetworkPlayer player)
+    {
+        StartCoroutine(ReviveRoutine(player));
+    }
+
+    private System.Collections.IEnumerator ReviveRoutine(NetworkPlayer player)
+    {
+        Logger.Log("[GameMode] in ReviveRoutine");
+        yield return Utils.WaitForSeconds(_reviveDelay);
+        
+        var team = player.TeamName == TeamName.Red ? TeamA : TeamB;
+        team.ReviveLocalAndTP(player.Data.Player, TPType.Start);
+    }
+
+    private void OnReviveAndTPHappened(NetworkPlayer player, TPType tpType)
+    {
+        if (tpType != TPType.Start) return;
+        
+        player.ReviveNonLocal(player.OwnerClientId);
+        player.SpawnPods();
+        player.BecomeImmortal();
+    }
+
+    protected override void UpdatePlayerModeInfo(Player player)
+    {
+        PlayerModeInfo.ReviveDelay = _reviveDelay;
+
+        base.UpdatePlayerModeInfo(player);
+    }
+}

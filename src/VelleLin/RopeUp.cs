@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class RopeUp : MonoBehaviour
+{
+    private Rigidbody rb;
+
+    public void DragUp()
+    {
+        Debug.Log("up");
+    }
+}
