@@ -161,9 +161,9 @@ public class VoiceChatSettings : MonoBehaviour
 	private async Task SetInputDevice(string deviceName)
 	{
 		_settingDevice = true;
-		if (VoiceChat.Instance.TryFindInputDevice(deviceName, captureMonoOnly: true, out var device))
+		if (VoiceChat.Instance.TryFindInputDevice(deviceName, exactName: true, out var device))
 		{
-			await VoiceChat.Instance.SetAudioDevices(inputDevice: device);
+			await VoiceChat.Instance.SetAudioDevices(targetInput: device);
 			_passedTime = 0;
 		}
 		_settingDevice = false;
@@ -171,9 +171,9 @@ public class VoiceChatSettings : MonoBehaviour
 
 	private async Task SetOutputDevice(string deviceName)
 	{
-		if (VoiceChat.Instance.TryFindOutputDevice(deviceName, captureMonoOnly: true, out var device))
+		if (VoiceChat.Instance.TryFindOutputDevice(deviceName, exactName: true, out var device))
 		{
-			await VoiceChat.Instance.SetAudioDevices(outputDevice: device);
+			await VoiceChat.Instance.SetAudioDevices(targetOutput: device);
 			_passedTime = 0;
 		}
 	}

@@ -1,4 +1,3 @@
-using LiasLib;
 using UnityEngine;
 
 public class FPSLimiter : MonoBehaviour

@@ -61,7 +61,7 @@ public class FriendsBoard : Whiteboard
     {
         if (Tabs[CurTabId] is FriendsTab tab)
         {
-            if (tab.Type == FriendsTabType.Friends)
+            if (tab.Type == FriendsTab.TabType.Added)
             {
                 tab.UpdatePresence();
             }

@@ -1,5 +1,4 @@
 using System.Collections;
-using LiasToolsCore;
 using MasterServerToolkit.MasterServer;
 using NaughtyAttributes;
 using Unity.Netcode;
@@ -335,7 +334,7 @@ public abstract class GameMode : MonoBehaviour
         if (_teamA == null || _teamB == null)
             return;
         
-        var winner = _teamA.WinningPoints > _teamB.WinningPoints ? TeamName.TeamA : TeamName.TeamB;
+        var winner = _teamA.WinningPoints > _teamB.WinningPoints ? TeamName.Red : TeamName.Blue;
         GameWinnerSet?.Invoke(winner);
     }
     
@@ -372,7 +371,7 @@ public abstract class GameMode : MonoBehaviour
     {
         for (int i = 0; i < PlayersRegistry.Count; i++)
         {
-            Player player = PlayersRegistry.Players[i];
+            Player player = (Player)PlayersRegistry.Players[i];
             if (player != null)
             {
                 UpdatePlayerModeInfo(player);

@@ -1,6 +1,4 @@
-using LiasUtils;
 using Newtonsoft.Json;
-using LiasUtils.NetcodePlus;
 using System;
 using System.IO;
 using Unity.Collections;

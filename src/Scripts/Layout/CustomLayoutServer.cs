@@ -1,4 +1,3 @@
-using LiasUtils;
 using Newtonsoft.Json;
 using System;
 using System.IO;

@@ -1,5 +1,3 @@
-using LiasUtils;
-using LiasUtils.NetcodePlus;
 using Unity.Netcode;
 using UnityEngine;
 

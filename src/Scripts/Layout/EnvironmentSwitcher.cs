@@ -1,4 +1,3 @@
-using LiasUtils;
 using TMPro;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using LiasUtils;
 using System.Collections;
 using UnityEngine;
 

@@ -1,5 +1,3 @@
-using LiasUtils;
-using LiasUtils.NetcodePlus;
 using NaughtyAttributes;
 using Newtonsoft.Json;
 using System;

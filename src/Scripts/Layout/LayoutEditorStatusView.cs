@@ -1,4 +1,3 @@
-using LiasUtils;
 using System;
 using TMPro;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Logger = CyleniaCore.Utilities.Logger;
 
 public class GameModeXBall : GameModeRanked
 {

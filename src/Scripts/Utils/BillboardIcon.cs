@@ -56,7 +56,7 @@ public class BillboardIcon : MonoBehaviour
 
         if (hideOnDistance)
         {
-            hideDistance = PlayerUtils.LocalPlayerType == PlayerUtils.PlayerType.VR ? hideDistance : spectatorHideDistance;
+            hideDistance = PlayerUtils.LocalPlayerType == PlayerPrefabType.Player ? hideDistance : spectatorHideDistance;
             if (Vector3.Distance(transform.position, _mainCamera.transform.position) > hideDistance)
             {
                 if (_iconObject.activeInHierarchy)

@@ -3,8 +3,6 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Events;
-using Utilities;
-using Logger = Debug.Logger;
 
 public class EquipmentSkin : NetworkBehaviour, ISkinnable
 {

@@ -2,8 +2,6 @@ using System.Threading.Tasks;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Events;
-using Utilities;
-using Logger = Debug.Logger;
 
 public class EquipmentSkinOffline : MonoBehaviour, ISkinnable
 {

@@ -16,7 +16,7 @@ public class Pack : UnlockableItem
     {
         base.Unlock();
 
-        Debug.Logger.LogWarning($"[Pack] {Sku}:{name} Unlocked!");
+        Logger.LogWarning($"[Pack] {Sku}:{name} Unlocked!");
     }
 
     [ShowIf("Show", false), Unity.XR.CoreUtils.ReadOnly] public List<SkinItem> Skins = new List<SkinItem>();

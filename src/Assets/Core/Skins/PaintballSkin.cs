@@ -2,8 +2,6 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Events;
-using Utilities;
-using Logger = Debug.Logger;
 
 public class PaintballSkin : NetworkBehaviour
 {

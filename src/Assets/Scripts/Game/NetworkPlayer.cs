@@ -1,6 +1,4 @@
 using DG.Tweening;
-using LiasUtils;
-using LiasUtils.UnityUtils;
 using NaughtyAttributes;
 using RootMotion.FinalIK;
 using System;

@@ -246,7 +246,7 @@ public class DedicatedServer : MonoBehaviour
 
     private void OnClientConnected(ulong clientId, PlayerPrefabType playerType, int totalClients, int totalPlayers)
     {
-        if (playerType == PlayerPrefabType.Regular)
+        if (playerType == PlayerPrefabType.Player)
         {
             if (_joinQueue.Count > 0)
             {
@@ -266,7 +266,7 @@ public class DedicatedServer : MonoBehaviour
 
     private void OnClientDisconnected(ulong clientId, PlayerPrefabType playerType, int totalClients, int totalPlayers)
     {
-        if (playerType == PlayerPrefabType.Regular)
+        if (playerType == PlayerPrefabType.Player)
         {
             SendUpdateMessage(RoomOptions.Name, totalPlayers);
         }

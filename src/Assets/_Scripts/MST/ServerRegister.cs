@@ -2,7 +2,6 @@ using System.Collections;
 using MasterServerToolkit.MasterServer;
 using MasterServerToolkit.Utils;
 using UnityEngine;
-using Logger = MasterServerToolkit.Logging.Logger;
 
 public class ServerRegister : MonoBehaviour
 {

@@ -7,7 +7,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Application = UnityEngine.Application;
-using Logger = MasterServerToolkit.Logging.Logger;
 using Thread = System.Threading.Thread;
 
 public class ServerSupervizor : MonoBehaviour

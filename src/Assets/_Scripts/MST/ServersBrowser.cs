@@ -5,7 +5,6 @@ using MasterServerToolkit.MasterServer;
 using MasterServerToolkit.Utils;
 using UnityEngine;
 using UnityEngine.UI;
-using Logger = MasterServerToolkit.Logging.Logger;
 
 public class ServersBrowser : MonoBehaviour
 {
@@ -79,10 +78,10 @@ public class ServersBrowser : MonoBehaviour
             }
         }
 
-        RoomInfo parameters = new RoomInfo(name:$"Room {UnityEngine.Random.Range(0,10000)}", modes:modes);
+        RoomInfo parameters = new RoomInfo(name:$"Room {UnityEngine.Random.Range(0,10000)}", modesInfo:modes);
         Logger.Log($"{_logStart} {parameters.ModeFilter()}");
         
-        ClientMasterInteractor.FindGame(parameters, requestJoin:false);
+        ClientMasterInteractor.FindGame(parameters, onlyJoin:false);
     }
 
     public void Refresh()

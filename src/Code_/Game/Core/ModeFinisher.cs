@@ -135,7 +135,7 @@ public class ModeFinisher : MonoBehaviour
 
         Logger.Log($"{_logStart} Opening Room");
         _game.DedicatedServer.OpenRoom(false);
-        _game.DedicatedServer.UpdateInTransitionState(false);
+        _game.DedicatedServer.UpdateInTransitionState(false, true);
         _reloading = false;
         Logger.Log($"======================= {_logStart} RELOAD FINISHED!");
         ReloadFinished?.Invoke();

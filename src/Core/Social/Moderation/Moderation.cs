@@ -2,10 +2,8 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Globalization;
 using UnityEngine;
-using Xsolla.Chat;
 using Xsolla.Core;
 using Xsolla.Demo;
-using Xsolla.Orders;
 using Xsolla.UserAccount;
 
 public class Moderation : MonoBehaviour

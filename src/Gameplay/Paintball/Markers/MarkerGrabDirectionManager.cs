@@ -1,4 +1,3 @@
-using LiasToolsCore;
 using NaughtyAttributes;
 using UnityEngine;
 using UnityEngine.XR.Interaction.Toolkit;

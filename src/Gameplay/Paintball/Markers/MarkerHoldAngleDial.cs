@@ -17,7 +17,7 @@ public class MarkerHoldAngleDial : MonoBehaviour
 
     private void Awake()
     {
-        if (DataSerializer.TryLoadValue<float>(GeneralSettings.MarkerHoldAngle, out var val))
+        if (DataSerializer.TryLoadValue(GeneralSettings.MarkerHoldAngle, out float val))
         {
             transform.localRotation = Quaternion.Euler(val, 0f, 0f);
         }

@@ -199,7 +199,7 @@ public class PlayerParty : MonoBehaviour
 
         if (scene.name == _bootScene && Initialized && Connected)
         {
-            SingletonBehaviour<ClientToMasterConnector>.Instance.Disconnect();
+            ClientToMasterConnector.Instance.Disconnect();
             return;
         }
 

@@ -103,14 +103,8 @@ public class Preparation : State
 
     private void PrepareTeamsForNewRound()
     {
-        GameMode.TeamA.PrepareForNewRound(
-            changeFreezeState: true, 
-            animateMovement: true
-        );
-        GameMode.TeamB.PrepareForNewRound(
-            changeFreezeState: true, 
-            animateMovement: true
-        );
+        GameMode.TeamA.PrepareForNewRound();
+        GameMode.TeamB.PrepareForNewRound();
     }
 
     /// <summary>

@@ -35,13 +35,13 @@ public class ConnectionFocusHandler : MonoBehaviour
 
         if (hasFocus)
         {
-            SingletonBehaviour<ClientToMasterConnector>.Instance.Reconnect();
+            ClientToMasterConnector.Instance.Reconnect();
         }
         else
         {
-            if(!SingletonBehaviour<ClientToMasterConnector>.Instance.Connection.IsConnected)
+            if(!ClientToMasterConnector.Instance.Connection.IsConnected)
             {
-                SingletonBehaviour<ClientToMasterConnector>.Instance.StopConnectionProcess();
+                ClientToMasterConnector.Instance.StopConnectionProcess();
             }
             if(ClientMasterInteractor.Instance.SearchInProgress)
             {
@@ -58,7 +58,7 @@ public class ConnectionFocusHandler : MonoBehaviour
                 // do not disconnect during the network starting process
                 return;
             }
-            SingletonBehaviour<ClientToMasterConnector>.Instance.Disconnect();
+            ClientToMasterConnector.Instance.Disconnect();
         }
     }
 }

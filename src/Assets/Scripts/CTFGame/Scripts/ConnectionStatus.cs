@@ -12,7 +12,7 @@ public class ConnectionStatus : MonoBehaviour
 
     private void Start()
     {
-        if (SingletonBehaviour<ClientToMasterConnector>.Instance == null)
+        if (ClientToMasterConnector.Instance == null)
         {
             return;
         }
@@ -20,10 +20,10 @@ public class ConnectionStatus : MonoBehaviour
         {
             _statusViews[i].Init();
         }
-        SingletonBehaviour<ClientToMasterConnector>.Instance.OnConnectionOpenEvent.AddListener(OnConnectionOpened);
-        SingletonBehaviour<ClientToMasterConnector>.Instance.OnConnectionCloseEvent.AddListener(OnConnectionClosed);
-        SingletonBehaviour<ClientToMasterConnector>.Instance.OnConnectionFailedEvent.AddListener(OnConnectionClosed);
-        if(SingletonBehaviour<ClientToMasterConnector>.Instance.Connection.IsConnected)
+        ClientToMasterConnector.Instance.OnConnectionOpenEvent.AddListener(OnConnectionOpened);
+        ClientToMasterConnector.Instance.OnConnectionCloseEvent.AddListener(OnConnectionClosed);
+        ClientToMasterConnector.Instance.OnConnectionFailedEvent.AddListener(OnConnectionClosed);
+        if(ClientToMasterConnector.Instance.Connection.IsConnected)
         {
             OnConnectionOpened();
         }
@@ -35,17 +35,17 @@ public class ConnectionStatus : MonoBehaviour
 
     private void OnDestroy()
     {
-        if (SingletonBehaviour<ClientToMasterConnector>.Instance != null)
+        if (ClientToMasterConnector.Instance != null)
         {
-            SingletonBehaviour<ClientToMasterConnector>.Instance.OnConnectionOpenEvent.RemoveListener(OnConnectionOpened);
-            SingletonBehaviour<ClientToMasterConnector>.Instance.OnConnectionCloseEvent.RemoveListener(OnConnectionClosed);
-            SingletonBehaviour<ClientToMasterConnector>.Instance.OnConnectionFailedEvent.RemoveListener(OnConnectionClosed);
+            ClientToMasterConnector.Instance.OnConnectionOpenEvent.RemoveListener(OnConnectionOpened);
+            ClientToMasterConnector.Instance.OnConnectionCloseEvent.RemoveListener(OnConnectionClosed);
+            ClientToMasterConnector.Instance.OnConnectionFailedEvent.RemoveListener(OnConnectionClosed);
         }
     }
 
     private void OnConnectionOpened()
     {
-        if (SingletonBehaviour<ClientToMasterConnector>.Instance.Connection.IsConnected)
+        if (ClientToMasterConnector.Instance.Connection.IsConnected)
         {
             Logger.Log($"{_logStart} Mst Connection Opened!");
             for (int i = 0; i < _statusViews.Count; i++)
@@ -61,7 +61,7 @@ public class ConnectionStatus : MonoBehaviour
 
     private void OnConnectionClosed()
     {
-        if(!SingletonBehaviour<ClientToMasterConnector>.Instance.Connection.IsConnected)
+        if(!ClientToMasterConnector.Instance.Connection.IsConnected)
         {
             Logger.Log($"{_logStart} Mst Connection Closed!");
             for (int i = 0; i < _statusViews.Count; i++)

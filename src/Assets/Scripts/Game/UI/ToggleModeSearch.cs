@@ -1,4 +1,3 @@
-using Kit;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LiasTools;
 using Newtonsoft.Json;
 using MasterServerToolkit.Utils;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using LiasTools;
 using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;

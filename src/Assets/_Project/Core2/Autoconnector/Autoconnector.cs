@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using LiasTools;
 using MasterServerToolkit.MasterServer;
 using MasterServerToolkit.Utils;
 using UnityEngine;
@@ -32,7 +31,7 @@ public class Autoconnector : MonoBehaviour
         {
             if (_connector == null)
             {
-                _connector = SingletonBehaviour<ClientToMasterConnector>.Instance;
+                _connector = ClientToMasterConnector.Instance;
             }
             return _connector;
         }

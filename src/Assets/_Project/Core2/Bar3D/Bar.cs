@@ -1,5 +1,4 @@
 using System;
-using LiasTools;
 using NaughtyAttributes;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System;
-using LiasTools;
 using NaughtyAttributes;
 using UnityEngine;
 
@@ -21,7 +20,7 @@ public class Bar3D : Bar
     protected override void SetupStartValues()
     {
         _container.UpdateVisuals(_visuals);
-        _container.Init(_follow, ShowPoint, HidePoint, sync: true);
+        _container.Init(_follow, ShowPoint, HidePoint, hidden: true);
     }
 
     protected override void OnValueChanged(float value)

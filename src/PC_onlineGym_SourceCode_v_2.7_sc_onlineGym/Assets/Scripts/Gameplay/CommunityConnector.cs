@@ -6,7 +6,7 @@ using MasterServerToolkit.MasterServer;
 public class CommunityConnector : MonoBehaviour
 {
     [SerializeField] private TMP_InputField _inputField;
-    private ClientToMasterConnector Connector => SingletonBehaviour<ClientToMasterConnector>.Instance;
+    private ClientToMasterConnector Connector => ClientToMasterConnector.Instance;
 
     private void OnEnable()
     {

@@ -1,4 +1,3 @@
-using Pool.Ball;
 using UnityEngine;
 
 public class TimeScaleInteractable : MonoBehaviour

@@ -93,7 +93,7 @@ public class GameModeInfo : ScriptableObject
             if (_pointsToWin == value)
                 return;
             _pointsToWin = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info {nameof(PointsToWin)} changed to {_pointsToWin}!");
+            Logger.Log($"{_logStart} Mode {_mode} info {nameof(PointsToWin)} changed to {_pointsToWin}!");
             PointsToWinChanged?.Invoke(_pointsToWin);
         }
     }
@@ -108,7 +108,7 @@ public class GameModeInfo : ScriptableObject
             if (_requiredPlayers == value)
                 return;
             _requiredPlayers = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info Max players changed to {_requiredPlayers}!");
+            Logger.Log($"{_logStart} Mode {_mode} info Max players changed to {_requiredPlayers}!");
             RequiredPlayersChanged?.Invoke(_requiredPlayers);
         }
     }
@@ -123,7 +123,7 @@ public class GameModeInfo : ScriptableObject
             if (_inRoomWaitingTime == value)
                 return;
             _inRoomWaitingTime = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info Waiting time changed to {_inRoomWaitingTime}!");
+            Logger.Log($"{_logStart} Mode {_mode} info Waiting time changed to {_inRoomWaitingTime}!");
             WaitingTimeChanged?.Invoke(_inRoomWaitingTime);
         }
     }
@@ -136,7 +136,7 @@ public class GameModeInfo : ScriptableObject
             if (_timeForFirstPreparation == value)
                 return;
             _timeForFirstPreparation = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info Warmup time changed to {_timeForFirstPreparation}!");
+            Logger.Log($"{_logStart} Mode {_mode} info Warmup time changed to {_timeForFirstPreparation}!");
         }
     }
     public float TimeForPreparation => _timeForPreparation;
@@ -151,7 +151,7 @@ public class GameModeInfo : ScriptableObject
             if (_timeForRound == value) return;
 
             _timeForRound = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info {nameof(_timeForRound)} changed to {_timeForRound}!");
+            Logger.Log($"{_logStart} Mode {_mode} info {nameof(_timeForRound)} changed to {_timeForRound}!");
         }
     }
 
@@ -163,7 +163,7 @@ public class GameModeInfo : ScriptableObject
             if (_timeForRoundEnd == value) return;
 
             _timeForRoundEnd = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info {nameof(_timeForRoundEnd)} changed to {_timeForRoundEnd}!");
+            Logger.Log($"{_logStart} Mode {_mode} info {nameof(_timeForRoundEnd)} changed to {_timeForRoundEnd}!");
         }
     }
     
@@ -175,7 +175,7 @@ public class GameModeInfo : ScriptableObject
             if (_hitCount == value)
                 return;
             _hitCount = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info Hit count changed to {_hitCount}!");
+            Logger.Log($"{_logStart} Mode {_mode} info Hit count changed to {_hitCount}!");
             HitCountChanged?.Invoke(_hitCount);
         }
     }
@@ -186,7 +186,7 @@ public class GameModeInfo : ScriptableObject
         {
             if(_friendlyFire == value) return;
             _friendlyFire = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info {nameof(_friendlyFire)} changed to {_friendlyFire}!");
+            Logger.Log($"{_logStart} Mode {_mode} info {nameof(_friendlyFire)} changed to {_friendlyFire}!");
         }
     }
 
@@ -197,7 +197,7 @@ public class GameModeInfo : ScriptableObject
         {
             if(_rampingEnabled == value) return;
             _rampingEnabled = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info {nameof(_rampingEnabled)} changed to {_rampingEnabled}!");
+            Logger.Log($"{_logStart} Mode {_mode} info {nameof(_rampingEnabled)} changed to {_rampingEnabled}!");
         }
     }
 
@@ -208,7 +208,7 @@ public class GameModeInfo : ScriptableObject
         {
             if(_fireRate == value) return;
             _fireRate = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info {nameof(_fireRate)} changed to {_fireRate}!");
+            Logger.Log($"{_logStart} Mode {_mode} info {nameof(_fireRate)} changed to {_fireRate}!");
         }
     }
 
@@ -219,7 +219,7 @@ public class GameModeInfo : ScriptableObject
         {
             if (_infiniteAmmo == value) return;
             _infiniteAmmo = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info {nameof(_infiniteAmmo)} changed to {_infiniteAmmo}!");
+            Logger.Log($"{_logStart} Mode {_mode} info {nameof(_infiniteAmmo)} changed to {_infiniteAmmo}!");
         }
     }
 
@@ -230,7 +230,7 @@ public class GameModeInfo : ScriptableObject
         {
             if(_infiniteStamina == value) return;
             _infiniteStamina = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info {nameof(_infiniteStamina)} changed to {_infiniteStamina}!");
+            Logger.Log($"{_logStart} Mode {_mode} info {nameof(_infiniteStamina)} changed to {_infiniteStamina}!");
         }
     }
 
@@ -241,7 +241,7 @@ public class GameModeInfo : ScriptableObject
         {
             if (_infiniteHealth == value) return;
             _infiniteHealth = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info {nameof(_infiniteHealth)} changed to {_infiniteHealth}!");
+            Logger.Log($"{_logStart} Mode {_mode} info {nameof(_infiniteHealth)} changed to {_infiniteHealth}!");
         }
     }
     
@@ -252,7 +252,7 @@ public class GameModeInfo : ScriptableObject
         {
             if(_endlessRounds == value) return;
             _endlessRounds = value;
-            CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info {nameof(_endlessRounds)} changed to {_endlessRounds}!");
+            Logger.Log($"{_logStart} Mode {_mode} info {nameof(_endlessRounds)} changed to {_endlessRounds}!");
         }
     }
 
@@ -276,7 +276,7 @@ public class GameModeInfo : ScriptableObject
         InfiniteStamina = _defaultInfiniteStamina;
         InfiniteHealth = _defaultInfiniteHealth;
         EndlessRounds = _defaultEndlessRounds;
-        CyleniaCore.Utilities.Logger.Log($"{_logStart} Mode {_mode} info values are reset!");
+        Logger.Log($"{_logStart} Mode {_mode} info values are reset!");
     }
 
     public void UpdateMidGameJoinState(bool state)

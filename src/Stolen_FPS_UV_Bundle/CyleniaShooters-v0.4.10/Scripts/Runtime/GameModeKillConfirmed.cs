@@ -1,6 +1,5 @@
 using System.Collections;
 using UnityEngine;
-using Logger = CyleniaCore.Utilities.Logger;
 
 public class GameModeKillConfirmed : GameMode
 {
@@ -48,7 +47,7 @@ public class GameModeKillConfirmed : GameMode
     {
         if (tpType != TPType.Start) return;
         
-        player.ReviveNonLocal(player.OwnerClientId);
+        player.ReviveNonLocal(player.OwnerClientId, true, false);
         player.SpawnPods();
         player.ChangePlugState(false);
         player.BecomeImmortal();

@@ -1,6 +1,5 @@
 using NaughtyAttributes;
 using UnityEngine;
-using Logger = CyleniaCore.Utilities.Logger;
 
 public class GameModeKOTH : GameMode
 {
@@ -49,7 +48,7 @@ public class GameModeKOTH : GameMode
     {
         if (tpType != TPType.Start) return;
         
-        player.ReviveNonLocal(player.OwnerClientId);
+        player.ReviveNonLocal(player.OwnerClientId, true, false);
         player.SpawnPods();
         player.BecomeImmortal();
     }

@@ -1,6 +1,5 @@
 using MasterServerToolkit.MasterServer;
 using UnityEngine;
-using Logger = CyleniaCore.Utilities.Logger;
 
 [CreateAssetMenu(fileName = "NewState", menuName = "SO/Game Mode/States/InRound", order = 51)]
 public class InRound : State

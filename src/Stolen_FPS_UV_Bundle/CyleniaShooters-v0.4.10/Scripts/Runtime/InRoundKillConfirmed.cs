@@ -1,5 +1,4 @@
 using UnityEngine;
-using Logger = CyleniaCore.Utilities.Logger;
 
 [CreateAssetMenu(fileName = "NewState", menuName = "SO/Game Mode/States/InRoundKillConfirmed", order = 51)]
 public class InRoundKillConfirmed : InRound

@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Profiling;
 using UnityEngine.SocialPlatforms;
-using Logger = LiasTools.Logger;
 using Object = UnityEngine.Object;
 
 public class Team : IDisposable
@@ -384,7 +383,7 @@ public class Team : IDisposable
         }
     }
 
-    public void PrepareForNewRound(bool shouldRevive, bool enableInput = false)
+    public void PrepareForNewRound(bool shouldRevive = false, bool enableInput = false)
     {
         StartArea.ResetBanksValues();
 

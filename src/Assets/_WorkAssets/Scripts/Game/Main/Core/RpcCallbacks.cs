@@ -46,4 +46,17 @@ public class RpcCallbacks : NetworkBehaviour
 			Logger.Log($"{_logStart} Callback Player {callbackInfo.ClientId}:{callbackInfo.Type} added! WaitTime: {callbackInfo.Time}");
 		}
 	}
+
+	[ServerRpc(RequireOwnership = false)]
+	public void CallbackServerRpc(ulong clientId, RpcCallbackType type)
+	{
+		CallbackInfo callbackInfo = _waiting.FirstOrDefault((CallbackInfo info) => info.Type == type && info.ClientId == clientId);
+		if (callbackInfo == null)
+		{
+			Logger.LogError($"{_logStart} No callback Player {clientId}:{type} is waited for!");
+			return;
+		}
+		_waiting.Remove(callbackInfo);
+		callbackInfo.OnSuccess?.Invoke();
+	}
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MasterServerToolkit.Games;
 using MasterServerToolkit.MasterServer;
 using MasterServerToolkit.Networking;
 using TMPro;

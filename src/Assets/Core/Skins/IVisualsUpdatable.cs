@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public interface IVisualsUpdatable
+{
+    GameObject Visuals { get; }
+    void UpdateVisualsInfo(VisualsInfo info);
+}

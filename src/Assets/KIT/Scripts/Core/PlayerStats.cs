@@ -1,0 +1,8 @@
+public enum PlayerStats
+{
+    Kills,
+    Deaths,
+    Objectives,
+    Score,
+    Matches
+}

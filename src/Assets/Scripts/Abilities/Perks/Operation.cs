@@ -1,0 +1,5 @@
+public enum Operation
+{
+    Addition,
+    Multiplication
+}

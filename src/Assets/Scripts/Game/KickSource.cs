@@ -1,0 +1,8 @@
+public enum KickSource
+{
+    Ping,
+    Moderator,
+    LoadingTimeout,
+    Cheating,
+    TeamKills
+}

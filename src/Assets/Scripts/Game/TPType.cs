@@ -1,0 +1,5 @@
+public enum TPType
+{
+    Start,
+    Rest
+}

@@ -1,0 +1,4 @@
+public interface IInitable
+{
+    void Init();
+}

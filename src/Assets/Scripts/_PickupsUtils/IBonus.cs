@@ -1,0 +1,4 @@
+public interface IBonus
+{
+    void Init(ulong ownerId);
+}

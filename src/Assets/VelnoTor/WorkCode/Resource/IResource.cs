@@ -1,0 +1,5 @@
+public interface IResource
+{
+    ResourceType Type { get; }
+    int Amount { get; set; }
+}

@@ -1,0 +1,9 @@
+public enum UWRErrorType
+{
+    Unknown,
+    NetworkError,
+    TooManyRequests,
+    InvalidToken,
+    TokenExpired,
+    ParseFailed
+}

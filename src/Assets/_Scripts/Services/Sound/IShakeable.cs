@@ -1,0 +1,5 @@
+public interface IShakeable
+{
+    int Capacity { get; }
+    int CurrentAmount { get; }
+}

@@ -1,0 +1,4 @@
+public enum ClientPacketType : ushort
+{
+    InviteJoinRequest = (ushort)OperationCodes.JoinRoomRequest
+}

@@ -1,0 +1,5 @@
+public enum PlayerPrefabType
+{
+    Player,
+    Spectator
+}

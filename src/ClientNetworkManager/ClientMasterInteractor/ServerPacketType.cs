@@ -1,0 +1,4 @@
+public enum ServerPacketType : ushort
+{
+    RoomRegistered = (ushort)OperationCodes.RoomRegistered
+}

@@ -1,0 +1,6 @@
+public enum VoiceChannelType
+{
+    Echo,
+    Group,
+    Positional
+}

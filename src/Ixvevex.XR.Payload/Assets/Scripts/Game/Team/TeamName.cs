@@ -1,0 +1,6 @@
+public enum TeamName
+{
+    None,
+    Red,
+    Blue
+}

@@ -1,0 +1,10 @@
+using Unity.Netcode;
+
+public partial class PlayerTag
+{
+    [ClientRpc]
+    private void InitClientRpc(TeamName teamName)
+    {
+        InitClient(teamName);
+    }
+}

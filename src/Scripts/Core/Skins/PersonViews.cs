@@ -1,0 +1,6 @@
+public enum PersonViews
+{
+    First,
+    Third,
+    FPV = First
+}

@@ -1,0 +1,5 @@
+public interface IActivatable
+{
+    void Activate();
+    void Deactivate();
+}

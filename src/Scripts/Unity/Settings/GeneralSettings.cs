@@ -1,0 +1,22 @@
+public enum GeneralSettings
+{
+    Nickname,
+    Tag,
+    PlayerHeight,
+    RegionName,
+    FavoriteLayout,
+    VCInputDevice,
+    MasterLvl,
+    LeftHandDominant,
+    UseHeadDirection,
+    UseAmbiInput,
+    AltSprint,
+    GrabMode,
+    AttachAngle,
+    MarkerHoldAngle,
+    PodPack,
+    FPS,
+    FFR,
+    Fidelity,
+    Sharpen
+}

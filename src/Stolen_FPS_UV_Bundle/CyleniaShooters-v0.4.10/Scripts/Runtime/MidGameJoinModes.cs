@@ -1,0 +1,5 @@
+public enum MidGameJoinModes
+{
+    Immediate,
+    NextRound
+}

@@ -1,0 +1,170 @@
+// Stand-in for Unity Gaming Services leaderboards (Unity.Services.Leaderboards): in-memory tables sorted by score, best score kept.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Unity.Services.Authentication;
+using Unity.Services.Leaderboards.Exceptions;
+using Unity.Services.Leaderboards.Models;
+
+namespace Unity.Services.Leaderboards.Models
+{
+    public class LeaderboardEntry
+    {
+        public string PlayerId { get; set; }
+        public string PlayerName { get; set; }
+        public int Rank { get; set; }
+        public double Score { get; set; }
+        public DateTime UpdatedTime { get; set; }
+        public string Metadata { get; set; }
+    }
+
+    public class LeaderboardScoresPage
+    {
+        public int Offset { get; set; }
+        public int Limit { get; set; }
+        public int Total { get; set; }
+        public List<LeaderboardEntry> Results { get; set; } = new List<LeaderboardEntry>();
+    }
+
+    public class LeaderboardVersion
+    {
+        public string Id { get; set; }
+        public DateTime Start { get; set; }
+        public DateTime End { get; set; }
+    }
+
+    public class LeaderboardVersions
+    {
+        public string LeaderboardId { get; set; }
+        public DateTime NextReset { get; set; }
+        public int TotalArchivedVersions { get; set; }
+        public List<LeaderboardVersion> Results { get; set; } = new List<LeaderboardVersion>();
+    }
+}
+
+namespace Unity.Services.Leaderboards.Exceptions
+{
+    public enum LeaderboardsExceptionReason
+    {
+        UnknownError,
+        InvalidHttpRequest,
+        TooManyRequests,
+        RateLimited,
+        Unauthorized
+    }
+
+    public class LeaderboardsException : Exception
+    {
+        public LeaderboardsExceptionReason Reason { get; }
+
+        public LeaderboardsException(LeaderboardsExceptionReason reason, string message) : base(message)
+        {
+            Reason = reason;
+        }
+    }
+
+    public class LeaderboardsValidationException : LeaderboardsException
+    {
+        public List<string> Details { get; } = new List<string>();
+
+        public LeaderboardsValidationException(string message) : base(LeaderboardsExceptionReason.InvalidHttpRequest, message)
+        {
+            Details.Add(message);
+        }
+    }
+}
+
+namespace Unity.Services.Leaderboards
+{
+    public class AddPlayerScoreOptions
+    {
+        public object Metadata { get; set; }
+    }
+
+    public class GetScoresOptions
+    {
+        public int? Offset { get; set; }
+        public int? Limit { get; set; }
+    }
+
+    public class GetVersionsOptions
+    {
+        public int? Limit { get; set; }
+    }
+
+    public class LeaderboardsService
+    {
+        private readonly Dictionary<string, List<LeaderboardEntry>> _boards = new Dictionary<string, List<LeaderboardEntry>>();
+
+        public static LeaderboardsService Instance { get; internal set; } = new LeaderboardsService();
+
+        public Task<LeaderboardEntry> AddPlayerScoreAsync(string leaderboardId, double score, AddPlayerScoreOptions options = null)
+        {
+            var auth = AuthenticationService.Instance;
+            if (!auth.IsSignedIn)
+            {
+                return Task.FromException<LeaderboardEntry>(new LeaderboardsException(LeaderboardsExceptionReason.Unauthorized, "Not signed in"));
+            }
+
+            if (string.IsNullOrEmpty(leaderboardId))
+            {
+                return Task.FromException<LeaderboardEntry>(new LeaderboardsValidationException("Leaderboard id is required"));
+            }
+
+            var board = Board(leaderboardId);
+            var entry = board.FirstOrDefault(e => e.PlayerId == auth.PlayerId);
+            if (entry == null)
+            {
+                entry = new LeaderboardEntry { PlayerId = auth.PlayerId, PlayerName = $"Player#{auth.PlayerId.Substring(auth.PlayerId.LastIndexOf('-') + 1)}", Score = double.MinValue };
+                board.Add(entry);
+            }
+
+            if (score > entry.Score)
+            {
+                entry.Score = score;
+                entry.UpdatedTime = DateTime.UtcNow;
+                entry.Metadata = options?.Metadata == null ? null : JsonConvert.SerializeObject(options.Metadata);
+                var sorted = board.OrderByDescending(e => e.Score).ToList();
+                board.Clear();
+                board.AddRange(sorted);
+                for (int i = 0; i < board.Count; i++)
+                {
+                    board[i].Rank = i;
+                }
+            }
+
+            return Task.FromResult(Copy(entry));
+        }
+
+        public Task<LeaderboardScoresPage> GetScoresAsync(string leaderboardId, GetScoresOptions options = null)
+        {
+            var board = Board(leaderboardId);
+            int offset = options?.Offset ?? 0, limit = options?.Limit ?? 10;
+            return Task.FromResult(new LeaderboardScoresPage
+            {
+                Offset = offset, Limit = limit, Total = board.Count, Results = board.Skip(offset).Take(limit).Select(Copy).ToList()
+            });
+        }
+
+        // No reset schedule and no archived versions in this stand-in.
+        public Task<LeaderboardVersions> GetVersionsAsync(string leaderboardId, GetVersionsOptions options = null) =>
+            Task.FromResult(new LeaderboardVersions { LeaderboardId = leaderboardId });
+
+        private List<LeaderboardEntry> Board(string id)
+        {
+            if (!_boards.TryGetValue(id, out var board))
+            {
+                _boards[id] = board = new List<LeaderboardEntry>();
+            }
+
+            return board;
+        }
+
+        private static LeaderboardEntry Copy(LeaderboardEntry e) => new LeaderboardEntry
+        {
+            PlayerId = e.PlayerId, PlayerName = e.PlayerName, Rank = e.Rank, Score = e.Score, UpdatedTime = e.UpdatedTime, Metadata = e.Metadata
+        };
+    }
+}

@@ -1,0 +1,289 @@
+// Stand-in for the Xsolla SDK core (Xsolla.Core) and the Xsolla servers: tokens, errors, web helpers, one in-memory account store.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xsolla.UserAccount;
+
+namespace Xsolla.Core
+{
+    public enum ErrorType
+    {
+        UnknownError,
+        InvalidToken,
+        InvalidData,
+        UserNotFound
+    }
+
+    public class Error
+    {
+        public ErrorType ErrorType;
+        public string errorMessage;
+
+        public Error(ErrorType errorType = ErrorType.UnknownError, string message = null)
+        {
+            ErrorType = errorType;
+            errorMessage = message;
+        }
+
+        public override string ToString() => $"Error: {ErrorType}. {errorMessage}";
+    }
+
+    public class UserBanInfo
+    {
+        public string reason;
+    }
+
+    public class UserInfo
+    {
+        public string id;
+        public string username;
+        public string nickname;
+        public string email;
+        public bool? is_anonymous;
+        public string last_login;
+        public UserBanInfo ban;
+    }
+
+    public enum VirtualItemType
+    {
+        consumable,
+        nonConsumable
+    }
+
+    // One Xsolla user as the servers keep it.
+    public class XsollaAccount
+    {
+        public string Id;
+        public string Username;
+        public string Password;
+        public string Nickname;
+        public string Email;
+        public DateTime LastLogin;
+        public UserBanInfo Ban;
+        public readonly Dictionary<string, UserAttribute> Attributes = new Dictionary<string, UserAttribute>();
+        public readonly HashSet<string> Friends = new HashSet<string>();
+        public readonly HashSet<string> Outgoing = new HashSet<string>();
+        public readonly HashSet<string> Incoming = new HashSet<string>();
+        public readonly Dictionary<string, int> Items = new Dictionary<string, int>();
+        public readonly Dictionary<string, int> Balances = new Dictionary<string, int>();
+
+        public UserInfo ToUserInfo() => new UserInfo
+        {
+            id = Id, username = Username, nickname = Nickname, email = Email, is_anonymous = false,
+            last_login = LastLogin.ToString("o"), ban = Ban
+        };
+    }
+
+    // The Xsolla servers: accounts by id and username, issued tokens. Server-side calls (publisher API) go straight here.
+    public static class XsollaBackend
+    {
+        private static readonly Dictionary<string, XsollaAccount> _accounts = new Dictionary<string, XsollaAccount>();
+        private static readonly Dictionary<string, string> _accessTokens = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> _refreshTokens = new Dictionary<string, string>();
+        private static int _nextId;
+
+        public static void Reset()
+        {
+            _accounts.Clear();
+            _accessTokens.Clear();
+            _refreshTokens.Clear();
+            _nextId = 0;
+            XsollaToken.Set(null, null);
+        }
+
+        public static XsollaAccount Find(string userId) =>
+            userId != null && _accounts.TryGetValue(userId, out var account) ? account : null;
+
+        public static XsollaAccount FindByUsername(string username) => _accounts.Values.FirstOrDefault(a => a.Username == username);
+
+        public static XsollaAccount Register(string username, string password, string email = null)
+        {
+            _nextId++;
+            var account = new XsollaAccount
+            {
+                Id = $"00000000-0000-0000-0000-{_nextId:D12}", Username = username, Password = password, Nickname = username, Email = email
+            };
+            _accounts[account.Id] = account;
+            return account;
+        }
+
+        public static bool IsOnline(string userId) => _accessTokens.ContainsValue(userId);
+
+        public static bool TryGetAttribute(string userId, string key, out string value)
+        {
+            value = null;
+            var account = Find(userId);
+            if (account == null || !account.Attributes.TryGetValue(key, out var attribute))
+            {
+                return false;
+            }
+
+            value = attribute.value;
+            return true;
+        }
+
+        public static bool SetAttribute(string userId, string key, string value, bool isPublic = false)
+        {
+            var account = Find(userId);
+            if (account == null)
+            {
+                return false;
+            }
+
+            account.Attributes[key] = new UserAttribute { key = key, value = value, permission = isPublic ? "public" : "private" };
+            return true;
+        }
+
+        public static bool RemoveAttribute(string userId, string key) => Find(userId)?.Attributes.Remove(key) ?? false;
+
+        // Server grant of virtual currency (a reward); a purchase never reaches this.
+        public static bool AddBalance(string userId, string sku, int amount)
+        {
+            var account = Find(userId);
+            if (account == null)
+            {
+                return false;
+            }
+
+            account.Balances.TryGetValue(sku, out int current);
+            account.Balances[sku] = current + amount;
+            return true;
+        }
+
+        // Stand-in only: lets a test put an item into a user's inventory.
+        public static bool AddItem(string userId, string sku, int quantity = 1)
+        {
+            var account = Find(userId);
+            if (account == null)
+            {
+                return false;
+            }
+
+            account.Items.TryGetValue(sku, out int current);
+            account.Items[sku] = current + quantity;
+            return true;
+        }
+
+        internal static void IssueTokens(XsollaAccount account)
+        {
+            Revoke(XsollaToken.AccessToken, XsollaToken.RefreshToken);
+            _nextId++;
+            string access = $"access-{_nextId}", refresh = $"refresh-{_nextId}";
+            _accessTokens[access] = account.Id;
+            _refreshTokens[refresh] = account.Id;
+            XsollaToken.Set(access, refresh);
+        }
+
+        internal static void Revoke(string access, string refresh)
+        {
+            if (access != null) _accessTokens.Remove(access);
+            if (refresh != null) _refreshTokens.Remove(refresh);
+        }
+
+        internal static XsollaAccount ByRefreshToken(string refresh) =>
+            refresh != null && _refreshTokens.TryGetValue(refresh, out var id) ? Find(id) : null;
+
+        // The account of the signed-in client, or onError with InvalidToken.
+        internal static bool TryCurrent(Action<Error> onError, out XsollaAccount account)
+        {
+            string token = XsollaToken.AccessToken;
+            account = token != null && _accessTokens.TryGetValue(token, out var id) ? Find(id) : null;
+            if (account == null)
+            {
+                onError?.Invoke(new Error(ErrorType.InvalidToken, "Invalid token"));
+            }
+
+            return account != null;
+        }
+    }
+
+    public static class XsollaToken
+    {
+        public static event Action TokenChanged;
+
+        public static string AccessToken { get; private set; }
+        public static string RefreshToken { get; private set; }
+        public static bool Exists => !string.IsNullOrEmpty(AccessToken);
+
+        public static void DeleteSavedInstance()
+        {
+            XsollaBackend.Revoke(AccessToken, RefreshToken);
+            Set(null, null);
+        }
+
+        internal static void Set(string accessToken, string refreshToken)
+        {
+            AccessToken = accessToken;
+            RefreshToken = refreshToken;
+            TokenChanged?.Invoke();
+        }
+    }
+
+    public static class TokenAutoRefresher
+    {
+        public static void Check(Error error, Action<Error> onError, Action onSuccess)
+        {
+            if (error.ErrorType != ErrorType.InvalidToken)
+            {
+                onError?.Invoke(error);
+                return;
+            }
+
+            Auth.XsollaAuth.RefreshToken(onSuccess, onError);
+        }
+    }
+
+    public static class ParseUtils
+    {
+        public static T FromJson<T>(string json)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<T>(json);
+            }
+            catch (JsonException)
+            {
+                return default;
+            }
+        }
+    }
+
+    public class WebRequestHeader
+    {
+        public string Name;
+        public string Value;
+
+        public WebRequestHeader(string name, string value)
+        {
+            Name = name;
+            Value = value;
+        }
+
+        public static WebRequestHeader AuthHeader(string token) => new WebRequestHeader("Authorization", $"Bearer {token}");
+        public static WebRequestHeader BasicAuthHeader(string credentials) => new WebRequestHeader("Authorization", $"Basic {credentials}");
+        public static WebRequestHeader JsonContentTypeHeader() => new WebRequestHeader("Content-Type", "application/json");
+    }
+
+    // The Xsolla/UGS web APIs are not reachable from this build: every request ends at once as a connection error.
+    public class WebRequestHelper : MonoBehaviour
+    {
+        private static WebRequestHelper _instance;
+
+        public static WebRequestHelper Instance =>
+            _instance != null ? _instance : _instance = new GameObject(nameof(WebRequestHelper)).AddComponent<WebRequestHelper>();
+
+        public void PostUnityRequestNoAnalytics(string url, object jsonObject, List<WebRequestHeader> headers, Action<UnityWebRequest> onComplete) =>
+            onComplete?.Invoke(Offline(url, "POST"));
+
+        public void GetUnityRequestNoAnalytics(string url, List<WebRequestHeader> headers, Action<UnityWebRequest> onComplete) =>
+            onComplete?.Invoke(Offline(url, "GET"));
+
+        public void DeleteUnityRequestNoAnalytics(string url, List<WebRequestHeader> headers, Action<UnityWebRequest> onComplete) =>
+            onComplete?.Invoke(Offline(url, "DELETE"));
+
+        private static UnityWebRequest Offline(string url, string method) => UnityWebRequest.Unreachable(url, method);
+    }
+}
