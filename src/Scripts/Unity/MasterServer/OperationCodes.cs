@@ -1,14 +1,15 @@
-// The game's own master-server messages, beside MST's own op codes and the game's other codes:
+using MasterServerToolkit.MasterServer;
+
+// The game's own master-server messages, apart from MST's codes and the game's other ones:
 // 105/106 version check, 117 event message, 120-134 party (OpCodes), 137 reward (MessageCode), 31014 allocation.
-// JoinRoomRequest is also what the master forwards to the room, which listens on MstOpCodes.JoinRoomRequest.
+// The master forwards JoinRoomRequest to the room, which listens on MstOpCodes.JoinRoomRequest;
+// rooms ask for a join code with MstMessageType.GenerateJoinCode.
 public enum OperationCodes : ushort
 {
     GetOnlinePlayers = 101,
-    UpdateServerOnlinePlayers = 102,
+    UpdateServerOnlinePlayers = MstOpCodes.UpdateRoom,
     GetRoomsCount = 103,
     GetMasterTime = 104,
-    JoinRoomRequest = 107,
-    GenerateJoinCode = 108,
     InitPeerID = 109,
     SpamTest = 110,
     RoomRegistered = 111,
@@ -16,5 +17,7 @@ public enum OperationCodes : ushort
     FriendRequest = 113,
     InitMultiplayRoom = 114,
     UpdatePresence = 115,
-    HealthCheckup = 135
+    HealthCheckup = 135,
+    JoinRoomRequest = MstOpCodes.JoinRoomRequest,
+    GenerateJoinCode = MstMessageType.GenerateJoinCode
 }
