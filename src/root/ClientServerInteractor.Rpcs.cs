@@ -8,7 +8,7 @@ public partial class ClientServerInteractor
     {
         var template = playerType == PlayerPrefabType.Spectator ? _spectatorTemplate : _playerTemplate;
         var playerObject = Instantiate(template).GetComponent<NetworkObject>();
-        playerObject.SpawnAsPlayerObject(clientId, true);
+        playerObject.SpawnAsPlayerObject(clientId);
 
         _connectedClients++;
         if (playerType != PlayerPrefabType.Spectator)

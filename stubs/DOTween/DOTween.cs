@@ -53,7 +53,7 @@ namespace DG.Tweening
         internal Action _begin;
         internal Action<float> _apply;
 
-        public void Kill(bool complete = false)
+        internal void KillTween(bool complete)
         {
             if (_killed)
             {
@@ -190,6 +190,12 @@ namespace DG.Tweening
 
         public static Tweener DOScale(this Transform target, float endValue, float duration) =>
             target.DOScale(new Vector3(endValue, endValue, endValue), duration);
+    }
+
+    // DOTween's TweenExtensions: killing a null tween is a no-op, as in DOTween.
+    public static class TweenExtensions
+    {
+        public static void Kill(this Tween tween, bool complete = false) => tween?.KillTween(complete);
     }
 
     public static class TweenSettingsExtensions

@@ -21,6 +21,7 @@ namespace Unity.Netcode
         public static NetworkManager Singleton => _singleton ? _singleton : _servers.FirstOrDefault(s => s);
 
         public NetworkConfig NetworkConfig = new NetworkConfig();
+        public bool DontDestroy = true;
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
         public event Action OnServerStarted;
@@ -33,23 +34,45 @@ namespace Unity.Netcode
         private NetworkSceneManager _sceneManager;
         private NetworkManager _server, _hostClient;
         private bool _isServer, _isClient;
+        private Action _leaveRemote;
         private ulong _nextClientId = 1;
         internal ulong _nextObjectId = 1;
 
         public ulong ServerClientId => 0;
-        public ulong LocalClientId => 0;
-        public bool IsServer => Server != null;
-        public bool IsClient => _isClient;
+        public ulong LocalClientId => _actingClientId ?? 0;
+        private ulong? _actingClientId;
+
+        // Host-facing: runs an action as the given client's own process would (that client's player is the local player there).
+        public void ActAsClient(ulong clientId, Action action)
+        {
+            var was = _actingClientId;
+            _actingClientId = clientId;
+            try { action(); }
+            finally { _actingClientId = was; }
+        }
+
+        private bool _clientProcess;
+
+        // Host-facing: runs an action in that client's own process: the client is local there and nothing is the server.
+        public void ActAsClientProcess(ulong clientId, Action action)
+        {
+            var was = _clientProcess;
+            _clientProcess = true;
+            try { ActAsClient(clientId, action); }
+            finally { _clientProcess = was; }
+        }
+        public bool IsServer => Server != null && !_clientProcess;
+        public bool IsClient => _isClient || _clientProcess;
         public bool IsHost => IsServer && _isClient;
         public bool IsListening => _isServer || _isClient;
-        public bool IsConnectedClient => _isClient && Server != null;
+        public bool IsConnectedClient => _isClient && (Server != null || _leaveRemote != null);
         public bool ShutdownInProgress { get; private set; }
         public string DisconnectReason { get; private set; } = string.Empty;
         internal NetworkManager Server => _isServer ? this : _server && _server._isServer ? _server : null;
         public Dictionary<ulong, NetworkClient> ConnectedClients => Server?._clients ?? _clients;
         public IReadOnlyList<NetworkClient> ConnectedClientsList => ConnectedClients.Values.ToList();
         public IReadOnlyList<ulong> ConnectedClientsIds => ConnectedClients.Keys.ToList();
-        public NetworkClient LocalClient => _isClient && ConnectedClients.TryGetValue(LocalClientId, out var c) ? c : null;
+        public NetworkClient LocalClient => IsClient && ConnectedClients.TryGetValue(LocalClientId, out var c) ? c : null;
         public NetworkSceneManager SceneManager => _sceneManager ??= new NetworkSceneManager(this);
         public NetworkSpawnManager SpawnManager => Server != null && Server != this ? Server.SpawnManager : _spawnManager ??= new NetworkSpawnManager(this);
         public NetworkTime ServerTime => new NetworkTime(NetworkConfig.TickRate, Time.time);
@@ -58,7 +81,11 @@ namespace Unity.Netcode
 
         private void Awake() => _singleton = this;
 
-        private void OnEnable() => _singleton = this;
+        private void OnEnable()
+        {
+            _singleton = this;
+            if (DontDestroy && transform.parent == null) DontDestroyOnLoad(gameObject);
+        }
 
         private void OnDestroy()
         {
@@ -78,6 +105,7 @@ namespace Unity.Netcode
             _isServer = true;
             DisconnectReason = string.Empty;
             if (Transport) Transport._manager = this;
+            if (Transport is Transports.UTP.UnityTransport ut) Shared[ut.ConnectionData.Port] = JoinFromElsewhere;
             OnServerStarted?.Invoke();
             if (host)
             {
@@ -104,6 +132,21 @@ namespace Unity.Netcode
                 _server._isClient = false;
                 _server._hostClient = null;
                 _server = null;
+            }
+            if (port != 0 && !_servers.Any(s => s && s.Transport is Transports.UTP.UnityTransport st && st.ConnectionData.Port == port) && Shared.TryGetValue(port, out var join))
+            {
+                join(() => NextFrame(() =>
+                {
+                    _leaveRemote = null;
+                    Stop();
+                    OnClientDisconnectCallback?.Invoke(LocalClientId);
+                }), leave => NextFrame(() =>
+                {
+                    Debug.Log($"[NetworkManager] Connected as a client to the server on port {port}");
+                    _leaveRemote = leave;
+                    OnClientConnectedCallback?.Invoke(LocalClientId);
+                }));
+                return true;
             }
             Action fail = null;
             fail = () =>
@@ -165,6 +208,7 @@ namespace Unity.Netcode
                     else o.Despawn();
                 }
             _clients.Remove(clientId);
+            if (_remoteDrops.Remove(clientId, out var drop)) drop();
             if (clientId != ServerClientId) return;
             _isClient = false;
             if (_hostClient)
@@ -199,8 +243,52 @@ namespace Unity.Netcode
             ShutdownInProgress = false;
         }
 
+        // Servers of the other builds (AssemblyLoadContexts) of one host process, by port; only framework types cross.
+        // A client there joins as a remote client: join(onDropped, onJoined(leave)), answered on the server's next frame.
+        private static Dictionary<int, Action<Action, Action<Action>>> Shared
+        {
+            get
+            {
+                lock (AppDomain.CurrentDomain)
+                {
+                    if (!(AppDomain.CurrentDomain.GetData("ngo.servers") is Dictionary<int, Action<Action, Action<Action>>> d))
+                        AppDomain.CurrentDomain.SetData("ngo.servers", d = new Dictionary<int, Action<Action, Action<Action>>>());
+                    return d;
+                }
+            }
+        }
+
+        private readonly Dictionary<ulong, Action> _remoteDrops = new Dictionary<ulong, Action>();
+
+        private static void NextFrame(Action action)
+        {
+            Action once = null;
+            once = () =>
+            {
+                EngineHost.OnFrame -= once;
+                action();
+            };
+            EngineHost.OnFrame += once;
+        }
+
+        private void JoinFromElsewhere(Action dropped, Action<Action> joined) => NextFrame(() =>
+        {
+            if (!_isServer) return;
+            var id = ConnectRemote(null);
+            Debug.Log($"[NetworkManager] Client {id} connected from another build");
+            _remoteDrops[id] = dropped;
+            joined(() => NextFrame(() => DisconnectClient(id)));
+        });
+
         private void Stop()
         {
+            if (_isServer && Transport is Transports.UTP.UnityTransport ut && Shared.TryGetValue(ut.ConnectionData.Port, out var j) && j == (Action<Action, Action<Action>>)JoinFromElsewhere) Shared.Remove(ut.ConnectionData.Port);
+            if (_leaveRemote != null)
+            {
+                var leave = _leaveRemote;
+                _leaveRemote = null;
+                leave();
+            }
             _isServer = _isClient = false;
             _server = null;
         }

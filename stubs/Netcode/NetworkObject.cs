@@ -23,13 +23,14 @@ namespace Unity.Netcode
 
         internal NetworkBehaviour[] Behaviours => GetComponentsInChildren<NetworkBehaviour>(true).Where(b => b.NetworkObject == this).ToArray();
 
-        public void Spawn(bool destroyWithScene = false) => SpawnInternal(0, false);
+        public void Spawn(bool destroyWithScene = false) => SpawnInternal(0, false, destroyWithScene);
 
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, false);
+        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, false, destroyWithScene);
 
-        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, true);
+        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, true, destroyWithScene);
 
-        private void SpawnInternal(ulong owner, bool player)
+        // A dynamically spawned root object that is not destroyed with its scene persists scene changes (kept in DontDestroyOnLoad).
+        private void SpawnInternal(ulong owner, bool player, bool destroyWithScene)
         {
             var manager = NetworkManager.Singleton?.Server;
             if (manager == null) throw new NotServerException("Only the server can spawn NetworkObjects.");
@@ -38,6 +39,7 @@ namespace Unity.Netcode
             _id = manager._nextObjectId++;
             _owner = owner;
             _isSpawned = true;
+            if (!destroyWithScene && transform.parent == null) DontDestroyOnLoad(gameObject);
             manager.SpawnManager.SpawnedObjects[_id] = this;
             if (player && manager.ConnectedClients.TryGetValue(owner, out var client))
             {

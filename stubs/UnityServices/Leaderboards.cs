@@ -98,7 +98,13 @@ namespace Unity.Services.Leaderboards
     {
         private readonly Dictionary<string, List<LeaderboardEntry>> _boards = new Dictionary<string, List<LeaderboardEntry>>();
 
+        private readonly Dictionary<string, DateTime> _resets = new Dictionary<string, DateTime>();
+        private int _rateLimited;
+
         public static LeaderboardsService Instance { get; internal set; } = new LeaderboardsService();
+
+        // Host: the next `requests` score submissions are refused as rate limited (HTTP 429), as the service does under load.
+        public void RateLimit(int requests) => _rateLimited = requests;
 
         public Task<LeaderboardEntry> AddPlayerScoreAsync(string leaderboardId, double score, AddPlayerScoreOptions options = null)
         {
@@ -106,6 +112,12 @@ namespace Unity.Services.Leaderboards
             if (!auth.IsSignedIn)
             {
                 return Task.FromException<LeaderboardEntry>(new LeaderboardsException(LeaderboardsExceptionReason.Unauthorized, "Not signed in"));
+            }
+
+            if (_rateLimited > 0)
+            {
+                _rateLimited--;
+                return Task.FromException<LeaderboardEntry>(new LeaderboardsException(LeaderboardsExceptionReason.RateLimited, "Too many requests"));
             }
 
             if (string.IsNullOrEmpty(leaderboardId))
@@ -148,9 +160,12 @@ namespace Unity.Services.Leaderboards
             });
         }
 
-        // No reset schedule and no archived versions in this stand-in.
+        // Host: the leaderboard's next scheduled reset (none unless set).
+        public void ScheduleReset(string leaderboardId, DateTime nextReset) => _resets[leaderboardId] = nextReset;
+
+        // The next reset as scheduled; no archived versions in this stand-in.
         public Task<LeaderboardVersions> GetVersionsAsync(string leaderboardId, GetVersionsOptions options = null) =>
-            Task.FromResult(new LeaderboardVersions { LeaderboardId = leaderboardId });
+            Task.FromResult(new LeaderboardVersions { LeaderboardId = leaderboardId, NextReset = _resets.TryGetValue(leaderboardId, out var next) ? next : default });
 
         private List<LeaderboardEntry> Board(string id)
         {

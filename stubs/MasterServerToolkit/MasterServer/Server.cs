@@ -47,6 +47,7 @@ namespace MasterServerToolkit.MasterServer
             }
             serverPort = port;
             IsRunning = true;
+            Debug.Log($"[{GetType().Name}] Listening on port {port}");
             foreach (var module in GetComponentsInChildren<BaseServerModule>(true).Except(_modules).ToArray())
             {
                 _modules.Add(module);
@@ -79,6 +80,15 @@ namespace MasterServerToolkit.MasterServer
 
         internal int NextPeerId() => ++_nextPeerId;
 
+        // A client in another build of the host process connects: its peer here talks to it over links.
+        internal (int, Action<int, ushort, byte[], int, int>) AcceptRemote(Action<int, ushort, byte[], int, int> link)
+        {
+            var remote = new Peer(NextPeerId()) { Remote = link };
+            remote.Open();
+            MstLoop.Post(() => Accept(remote));
+            return (remote.Id, remote.Inbound);
+        }
+
         internal void Accept(Peer peer)
         {
             peer.FindHandler = opCode => _handlers.TryGetValue(opCode, out var handler) ? handler : null;
@@ -88,6 +98,7 @@ namespace MasterServerToolkit.MasterServer
                 OnPeerDisconnectedEvent?.Invoke(p);
             };
             _peers[peer.Id] = peer;
+            Debug.Log($"[{GetType().Name}] Peer {peer.Id} connected; peers: {_peers.Count}");
             OnPeerConnectedEvent?.Invoke(peer);
         }
     }

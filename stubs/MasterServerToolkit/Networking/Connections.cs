@@ -33,6 +33,8 @@ namespace MasterServerToolkit.Networking
         private string _nickname;
         internal Peer Twin;
         internal Func<ushort, IPacketHandler> FindHandler;
+        // To the other end in another build (process) of this host: kind 0 message, 1 response, 2 close; the other end's Inbound.
+        internal Action<int, ushort, byte[], int, int> Remote;
 
         public Peer(int id) { Id = id; }
 
@@ -85,6 +87,11 @@ namespace MasterServerToolkit.Networking
                 return;
             }
             var data = (byte[])message.Data.Clone();
+            if (Remote != null)
+            {
+                Remote(0, message.OpCode, data, ackId ?? -1, (int)message.Status);
+                return;
+            }
             var twin = Twin;
             MstLoop.Post(() => twin.Receive(message.OpCode, data, ackId, message.Status));
         }
@@ -114,6 +121,11 @@ namespace MasterServerToolkit.Networking
         {
             if (!IsConnected) return;
             var copy = (byte[])(data ?? new byte[0]).Clone();
+            if (Remote != null)
+            {
+                Remote(1, opCode, copy, ackId, (int)status);
+                return;
+            }
             var twin = Twin;
             MstLoop.Post(() => twin.Answer(ackId, opCode, copy, status));
         }
@@ -128,9 +140,30 @@ namespace MasterServerToolkit.Networking
             callback(status, new IncomingMessage(opCode, 0, data, DeliveryMethod.Reliable, this) { Status = status });
         }
 
+        internal void Open() => IsConnected = true;
+
+        // What the other end's Remote delivers here, handled on this build's next frame.
+        internal void Inbound(int kind, ushort opCode, byte[] data, int ackId, int status) => MstLoop.Post(() =>
+        {
+            if (kind == 0) Receive(opCode, data, ackId < 0 ? (int?)null : ackId, (ResponseStatus)status);
+            else if (kind == 1) Answer(ackId, opCode, data, (ResponseStatus)status);
+            else if (IsConnected)
+            {
+                IsConnected = false;
+                Closed();
+            }
+        });
+
         public void Disconnect(string reason)
         {
             if (!IsConnected) return;
+            if (Remote != null)
+            {
+                IsConnected = false;
+                Closed();
+                Remote(2, 0, null, 0, 0);
+                return;
+            }
             IsConnected = Twin.IsConnected = false;
             Closed();
             Twin.Closed();
@@ -202,17 +235,28 @@ namespace MasterServerToolkit.Networking
             {
                 if (attempt != _attempt || !IsConnecting) return;
                 var server = MstLoop.Listening(port);
-                if (server == null)
+                var accept = server == null ? MstLoop.ListeningElsewhere(port) : null;
+                if (server == null && accept == null)
                 {
                     SetStatus(ConnectionStatus.Disconnected);
                     return;
                 }
-                var local = new Peer(server.NextPeerId()) { FindHandler = Find };
-                var remote = new Peer(local.Id);
-                Networking.Peer.Link(local, remote);
+                Peer local = null;
+                if (server == null)
+                {
+                    var (id, link) = accept((k, o, d, a, s) => local.Inbound(k, o, d, a, s));
+                    local = new Peer(id) { FindHandler = Find, Remote = link };
+                    local.Open();
+                }
+                else local = new Peer(server.NextPeerId()) { FindHandler = Find };
                 local.OnPeerDisconnectedEvent += OnPeerClosed;
                 _peer = local;
-                server.Accept(remote);
+                if (server != null)
+                {
+                    var remote = new Peer(local.Id);
+                    Networking.Peer.Link(local, remote);
+                    server.Accept(remote);
+                }
                 SetStatus(ConnectionStatus.Connected);
                 OnConnectionOpenEvent?.Invoke();
             });
@@ -258,6 +302,19 @@ namespace MasterServerToolkit.Networking
         private static readonly List<Action> _queue = new List<Action>();
         private static readonly List<(float at, Action action)> _timers = new List<(float, Action)>();
         private static readonly Dictionary<int, ServerBehaviour> _ports = new Dictionary<int, ServerBehaviour>();
+        // Ports listened on by the other builds (AssemblyLoadContexts) of one host process; only framework types cross.
+        private static Dictionary<int, Func<Action<int, ushort, byte[], int, int>, (int, Action<int, ushort, byte[], int, int>)>> Shared
+        {
+            get
+            {
+                lock (AppDomain.CurrentDomain)
+                {
+                    if (!(AppDomain.CurrentDomain.GetData("mst.ports") is Dictionary<int, Func<Action<int, ushort, byte[], int, int>, (int, Action<int, ushort, byte[], int, int>)>> d))
+                        AppDomain.CurrentDomain.SetData("mst.ports", d = new Dictionary<int, Func<Action<int, ushort, byte[], int, int>, (int, Action<int, ushort, byte[], int, int>)>>());
+                    return d;
+                }
+            }
+        }
 
         static MstLoop()
         {
@@ -274,6 +331,7 @@ namespace MasterServerToolkit.Networking
                 _queue.Clear();
                 _timers.Clear();
             }
+            foreach (var port in _ports.Keys) Shared.Remove(port);
             _ports.Clear();
             Mst.Reset();
             EngineHost.OnFrame += Pump;
@@ -290,10 +348,21 @@ namespace MasterServerToolkit.Networking
         }
 
         public static ServerBehaviour Listening(int port) => _ports.TryGetValue(port, out var server) && server != null ? server : null;
-        public static bool Listen(int port, ServerBehaviour server) => _ports.TryAdd(port, server);
+        public static bool Listen(int port, ServerBehaviour server)
+        {
+            if (Shared.ContainsKey(port) && !_ports.ContainsKey(port) || !_ports.TryAdd(port, server)) return false;
+            Shared[port] = server.AcceptRemote;
+            return true;
+        }
+        public static Func<Action<int, ushort, byte[], int, int>, (int, Action<int, ushort, byte[], int, int>)> ListeningElsewhere(int port) =>
+            Shared.TryGetValue(port, out var accept) ? accept : null;
         public static void Unlisten(int port, ServerBehaviour server)
         {
-            if (_ports.TryGetValue(port, out var s) && (s == server || s == null)) _ports.Remove(port);
+            if (_ports.TryGetValue(port, out var s) && (s == server || s == null))
+            {
+                _ports.Remove(port);
+                Shared.Remove(port);
+            }
         }
 
         private static void Pump()

@@ -53,6 +53,9 @@ namespace UnityEngine
 
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
+            if (clip == null) return;
+            _playing = true;
+            _endTime = clip.length > 0f && pitch != 0f ? Math.Max(_endTime, Time.timeAsDouble + clip.length / Math.Abs(pitch)) : 0;
         }
     }
 }

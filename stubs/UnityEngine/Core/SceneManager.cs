@@ -86,8 +86,17 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(_registry.FindIndex(r => r.Name == sceneName), sceneName, mode);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneBuildIndex < _registry.Count ? sceneBuildIndex : -1, "Scene" + sceneBuildIndex, mode);
 
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => EngineHost.Queue(() => LoadScene(sceneName, mode));
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => EngineHost.Queue(() => LoadScene(sceneBuildIndex, mode));
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => EngineHost.Queue(() => Async(() => LoadScene(sceneName, mode)));
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => EngineHost.Queue(() => Async(() => LoadScene(sceneBuildIndex, mode)));
+
+        private static bool _async;
+
+        private static void Async(Action load)
+        {
+            _async = true;
+            try { load(); }
+            finally { _async = false; }
+        }
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
         public static AsyncOperation UnloadSceneAsync(Scene scene) => scene.isLoaded ? EngineHost.Queue(() => Unload(scene._handle)) : null;
 
@@ -108,6 +117,12 @@ namespace UnityEngine.SceneManagement
             if (mode == LoadSceneMode.Single)
                 foreach (var h in _loaded.ToArray()) Unload(h);
             var handle = NewScene(name, index);
+            // As in Unity, a scene loaded with LoadScene reports isLoaded only from the next frame.
+            if (!_async)
+            {
+                _all[handle].Loaded = false;
+                EngineHost.Queue(() => _all[handle].Loaded = _loaded.Contains(handle));
+            }
             if (mode == LoadSceneMode.Single) _active = handle;
             var outer = _building;
             _building = handle;

@@ -178,6 +178,10 @@ namespace UnityEngine
     {
     }
 
+    public class ParticleSystemRenderer : Renderer
+    {
+    }
+
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh;

@@ -22,6 +22,34 @@ namespace UnityEngine.Events
         protected Delegate[] Calls => _calls.ToArray();
 
         public void RemoveAllListeners() => _calls.Clear();
+
+        // Listeners set in the editor: kept by Instantiate, which points them at the copy.
+        [Serializable]
+        public class PersistentCall
+        {
+            public Object Target;
+            public string MethodName;
+        }
+
+        private List<PersistentCall> _persistentCalls = new List<PersistentCall>();
+
+        // Host-facing: a listener as the editor sets it (target object and public method name).
+        public void AddPersistentListener(Object target, string methodName) =>
+            _persistentCalls.Add(new PersistentCall { Target = target, MethodName = methodName });
+
+        protected void InvokePersistent(params object[] args)
+        {
+            foreach (var call in _persistentCalls.ToArray())
+            {
+                if (call.Target == null) continue;
+                foreach (var method in call.Target.GetType().GetMethods())
+                    if (method.Name == call.MethodName && method.GetParameters().Length == args.Length)
+                    {
+                        method.Invoke(call.Target, args);
+                        break;
+                    }
+            }
+        }
     }
 
     [Serializable]
@@ -36,6 +64,7 @@ namespace UnityEngine.Events
             {
                 c();
             }
+            InvokePersistent();
         }
     }
 
@@ -51,6 +80,7 @@ namespace UnityEngine.Events
             {
                 c(arg0);
             }
+            InvokePersistent(arg0);
         }
     }
 }

@@ -2057,7 +2057,7 @@ public partial class NetworkPlayer : NetworkBehaviour
 
         if(needShifting)
         {
-            for(int i = 2; i <= Data.RatingInfo.RecentMatchesToSave; i++)
+            for(int i = Data.RatingInfo.RecentMatchesToSave; i >= 2; i--)
             {
                 lastMatchInfo = PlayerPrefs.GetString("Last Match Info " + (i - 1));
                 PlayerPrefs.SetString("Last Match Info " + i, lastMatchInfo);

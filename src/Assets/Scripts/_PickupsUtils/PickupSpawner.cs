@@ -46,7 +46,7 @@ public class PickupSpawner
 
         for (int i = 0; i < _pickups.Count; i++)
         {
-            if (_pickups[i].Chance <= rand)
+            if (rand <= _pickups[i].Chance)
                 return _pickups[i];
         }
 

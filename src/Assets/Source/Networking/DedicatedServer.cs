@@ -625,7 +625,7 @@ public class DedicatedServer : MonoBehaviour
         if (Guid.TryParse(player.XsollaID, out var parsedId))
         {
             Logger.Log($"{_logStart} Player {player.OwnerClientId} was kicked by mod. Saving his xsolla id: {parsedId}");
-            _kickedIds.Add(parsedId, 1);
+            _kickedIds[parsedId] = 1;
         }
     }
 }

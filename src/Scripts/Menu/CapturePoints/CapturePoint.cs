@@ -27,8 +27,8 @@ public class CapturePoint : MonoBehaviour, IActivatable
     public event UnityAction<TeamName> PointCaptured;
     public event UnityAction<TeamName, float> TeamHoldTimeChanged;
 
-    public float BlueProgress => IsRedBottom ? _progressIndicator.ProgressBottom : _progressIndicator.ProgressTop;
-    public float RedProgress => IsRedBottom ? _progressIndicator.ProgressTop : _progressIndicator.ProgressBottom;
+    public float BlueProgress => IsRedBottom ? _progressIndicator.ProgressTop : _progressIndicator.ProgressBottom;
+    public float RedProgress => IsRedBottom ? _progressIndicator.ProgressBottom : _progressIndicator.ProgressTop;
     public string TeamCaptured => _teamCaptured.ToString();
     public float RedHoldTime
     {

@@ -3,7 +3,7 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 
 // One bar, filled from the bottom by one team and from the top by the other, in percents (0..100).
-// A team first drains the other team's fill, then fills its own part; reaching 100 raises Filled.
+// A team's fill pushes the other team's fill back (together they fill at most the whole bar); reaching 100 raises Filled.
 public class ProgressIndicator : MonoBehaviour
 {
     public enum State
@@ -89,14 +89,8 @@ public class ProgressIndicator : MonoBehaviour
 
     private static void Increase(ref float own, ref float other, float delta)
     {
-        if (other > 0)
-        {
-            float drained = Mathf.Min(other, delta);
-            other -= drained;
-            delta -= drained;
-        }
-
         own = Mathf.Min(100, own + delta);
+        other = Mathf.Min(other, 100 - own);
     }
 
     private void UpdateView()

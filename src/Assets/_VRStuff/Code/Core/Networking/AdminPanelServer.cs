@@ -70,6 +70,8 @@ public class AdminPanelServer : NetworkBehaviour
         _roomController = controller;
         _modeInfo = info;
 
+        InitNetworkVariables();
+
         _interactor.ConnectedPlayersChanged += OnConnectedPlayersChanged;
 
         if (_roomController.Options.IsPublic) return;
