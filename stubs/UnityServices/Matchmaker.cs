@@ -80,6 +80,9 @@ namespace Unity.Services.Matchmaker
 
         public static MatchmakerService Instance { get; internal set; } = new MatchmakerService();
 
+        // Host: the queue (pool) the last ticket was created in.
+        public string LastQueueName { get; private set; }
+
         // Host: the game server (on this machine) that tickets are assigned to. Without one a ticket times out.
         public void SetAllocation(string ip, int port)
         {
@@ -95,6 +98,7 @@ namespace Unity.Services.Matchmaker
             }
 
             string id = $"ticket-{++_nextTicket}";
+            LastQueueName = options?.QueueName;
             _tickets[id] = players;
             return Task.FromResult(new CreateTicketResponse(id));
         }

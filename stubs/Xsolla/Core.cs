@@ -63,6 +63,7 @@ namespace Xsolla.Core
         public string Email;
         public DateTime LastLogin;
         public UserBanInfo Ban;
+        public bool Anonymous;
         public readonly Dictionary<string, UserAttribute> Attributes = new Dictionary<string, UserAttribute>();
         public readonly HashSet<string> Friends = new HashSet<string>();
         public readonly HashSet<string> Outgoing = new HashSet<string>();
@@ -72,7 +73,7 @@ namespace Xsolla.Core
 
         public UserInfo ToUserInfo() => new UserInfo
         {
-            id = Id, username = Username, nickname = Nickname, email = Email, is_anonymous = false,
+            id = Id, username = Username, nickname = Nickname, email = Email, is_anonymous = Anonymous,
             last_login = LastLogin.ToString("o"), ban = Ban
         };
     }
@@ -165,6 +166,13 @@ namespace Xsolla.Core
             account.Items.TryGetValue(sku, out int current);
             account.Items[sku] = current + quantity;
             return true;
+        }
+
+        // Host: the signed-in client's access token expires (the refresh token stays valid unless `refreshToo`).
+        public static void ExpireToken(bool refreshToo = false)
+        {
+            _accessTokens.Remove(XsollaToken.AccessToken ?? "");
+            if (refreshToo) _refreshTokens.Remove(XsollaToken.RefreshToken ?? "");
         }
 
         internal static void IssueTokens(XsollaAccount account)
@@ -268,6 +276,7 @@ namespace Xsolla.Core
     }
 
     // The Xsolla/UGS web APIs are not reachable from this build: every request ends at once as a connection error.
+    // Only a server on this machine (loopback address) is really asked, through UnityWebRequest.
     public class WebRequestHelper : MonoBehaviour
     {
         private static WebRequestHelper _instance;
@@ -276,14 +285,26 @@ namespace Xsolla.Core
             _instance != null ? _instance : _instance = new GameObject(nameof(WebRequestHelper)).AddComponent<WebRequestHelper>();
 
         public void PostUnityRequestNoAnalytics(string url, object jsonObject, List<WebRequestHeader> headers, Action<UnityWebRequest> onComplete) =>
-            onComplete?.Invoke(Offline(url, "POST"));
+            onComplete?.Invoke(Offline(url, "POST", headers, jsonObject));
 
         public void GetUnityRequestNoAnalytics(string url, List<WebRequestHeader> headers, Action<UnityWebRequest> onComplete) =>
-            onComplete?.Invoke(Offline(url, "GET"));
+            onComplete?.Invoke(Offline(url, "GET", headers));
 
         public void DeleteUnityRequestNoAnalytics(string url, List<WebRequestHeader> headers, Action<UnityWebRequest> onComplete) =>
-            onComplete?.Invoke(Offline(url, "DELETE"));
+            onComplete?.Invoke(Offline(url, "DELETE", headers));
 
-        private static UnityWebRequest Offline(string url, string method) => UnityWebRequest.Unreachable(url, method);
+        private static UnityWebRequest Offline(string url, string method, List<WebRequestHeader> headers = null, object json = null)
+        {
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || !uri.IsLoopback)
+            {
+                return UnityWebRequest.Unreachable(url, method);
+            }
+
+            var body = json == null ? null : new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(json))) { contentType = "application/json" };
+            var request = new UnityWebRequest(url, method, new DownloadHandlerBuffer(), body);
+            headers?.ForEach(h => request.SetRequestHeader(h.Name, h.Value));
+            request.SendWebRequest();
+            return request;
+        }
     }
 }

@@ -107,7 +107,7 @@ public class ServerSupervizor : MonoBehaviour
         props.Add(Mst.Args.Names.RoomPort, roomPort);
 
         if (!_privateToggle.isOn)
-            props.Add(Mst.Args.Names.RoomName, _namePrefixInput.text + string.Format(" Server {0}", NextServerId));
+            props.Add(Mst.Args.Names.RoomName, "\"" + _namePrefixInput.text + string.Format(" Server {0}", NextServerId) + "\"");
         else
             props.Add(Mst.Args.Names.RoomName, _privateCodeInput.text);
 
@@ -120,7 +120,7 @@ public class ServerSupervizor : MonoBehaviour
         props.Add(Mst.Args.Names.RoomMode, modeInfo.Mode.ToString());
 
         // Adding timestamps to the logging for better debugging details
-        string logFile = Path.Combine(Application.dataPath, _buildFolderLinux,"Logs" ,$"'{DateTime.UtcNow:dddd MMMM dd HH:mm:ss yyyy}'");
+        string logFile = Path.Combine(Application.dataPath, _buildFolderLinux,"Logs" ,$"\"{DateTime.UtcNow:dddd MMMM dd HH:mm:ss yyyy}\"");
         props.Add("-logFile", logFile);
 
         return props;

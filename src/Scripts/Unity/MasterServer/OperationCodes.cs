@@ -3,6 +3,7 @@ using MasterServerToolkit.MasterServer;
 // The game's own master-server messages, apart from MST's codes and the game's other ones:
 // 105/106 version check, 117 event message, 120-134 party (OpCodes), 137 reward (MessageCode), 31014 allocation.
 // The master forwards JoinRoomRequest to the room, which listens on MstOpCodes.JoinRoomRequest;
+// a Multiplay room gets its options (CheckOptionsMessage) on MstOpCodes.RemoteCreateRoomForClient;
 // rooms ask for a join code with MstMessageType.GenerateJoinCode.
 public enum OperationCodes : ushort
 {
@@ -13,7 +14,7 @@ public enum OperationCodes : ushort
     InitPeerID = 109,
     SpamTest = 110,
     RoomRegistered = 111,
-    CheckOptionsMessage = 112,
+    CheckOptionsMessage = MstOpCodes.RemoteCreateRoomForClient,
     FriendRequest = 113,
     InitMultiplayRoom = 114,
     UpdatePresence = 115,
