@@ -44,7 +44,7 @@ public static class Host
                 }
                 Current = "host";
             }
-        Console.WriteLine(done ? "The player's quick play reached the game server; stopping."
+        Console.WriteLine(done ? "The player's quick play spawned its player on the game server; stopping."
             : _builds.Count == 0 ? "Every build has quit; stopping." : $"Ran {seconds} s of frames; stopping.");
         Console.Out.Flush();
         return 0;
@@ -69,8 +69,9 @@ public static class Host
 
         protected override Assembly Load(AssemblyName name)
         {
+            // The runtime and the patching library (Harmony: its generated code binds to the host's copy) are the host's.
             var path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
-            return File.Exists(path) && !name.Name.StartsWith("System") ? LoadFromAssemblyPath(path) : null;
+            return File.Exists(path) && !name.Name.StartsWith("System") && name.Name != "0Harmony" ? LoadFromAssemblyPath(path) : null;
         }
     }
 

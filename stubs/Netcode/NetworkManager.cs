@@ -34,12 +34,14 @@ namespace Unity.Netcode
         private NetworkSceneManager _sceneManager;
         private NetworkManager _server, _hostClient;
         private bool _isServer, _isClient;
-        private Action _leaveRemote;
+        private bool _joinedRemote;
+        private Action<object[]> _toServer;
+        private ulong _remoteId;
         private ulong _nextClientId = 1;
         internal ulong _nextObjectId = 1;
 
         public ulong ServerClientId => 0;
-        public ulong LocalClientId => _actingClientId ?? 0;
+        public ulong LocalClientId => _actingClientId ?? _remoteId;
         private ulong? _actingClientId;
 
         // Host-facing: runs an action as the given client's own process would (that client's player is the local player there).
@@ -65,7 +67,8 @@ namespace Unity.Netcode
         public bool IsClient => _isClient || _clientProcess;
         public bool IsHost => IsServer && _isClient;
         public bool IsListening => _isServer || _isClient;
-        public bool IsConnectedClient => _isClient && (Server != null || _leaveRemote != null);
+        public bool IsConnectedClient => _isClient && (Server != null || _joinedRemote);
+        internal bool IsRemoteClient => _joinedRemote && !_clientProcess;
         public bool ShutdownInProgress { get; private set; }
         public string DisconnectReason { get; private set; } = string.Empty;
         internal NetworkManager Server => _isServer ? this : _server && _server._isServer ? _server : null;
@@ -135,16 +138,11 @@ namespace Unity.Netcode
             }
             if (port != 0 && !_servers.Any(s => s && s.Transport is Transports.UTP.UnityTransport st && st.ConnectionData.Port == port) && Shared.TryGetValue(port, out var join))
             {
-                join(() => NextFrame(() =>
+                Action<object[]> link = null;
+                link = _toServer = join(m => NextFrame(() =>
                 {
-                    _leaveRemote = null;
-                    Stop();
-                    OnClientDisconnectCallback?.Invoke(LocalClientId);
-                }), leave => NextFrame(() =>
-                {
-                    Debug.Log($"[NetworkManager] Connected as a client to the server on port {port}");
-                    _leaveRemote = leave;
-                    OnClientConnectedCallback?.Invoke(LocalClientId);
+                    if (_toServer != link && (_toServer != null || (string)m[0] != "dropped")) return;
+                    FromServer(port, m);
                 }));
                 return true;
             }
@@ -157,6 +155,13 @@ namespace Unity.Netcode
                 OnClientDisconnectCallback?.Invoke(LocalClientId);
             };
             EngineHost.OnFrame += fail;
+            return true;
+        }
+
+        // Network prefabs this build can instantiate when the server spawns an object (NGO: NetworkConfig.Prefabs).
+        public bool AddNetworkPrefab(GameObject prefab)
+        {
+            NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = prefab });
             return true;
         }
 
@@ -208,7 +213,7 @@ namespace Unity.Netcode
                     else o.Despawn();
                 }
             _clients.Remove(clientId);
-            if (_remoteDrops.Remove(clientId, out var drop)) drop();
+            if (_remotes.Remove(clientId, out var remote)) remote(new object[] { "dropped" });
             if (clientId != ServerClientId) return;
             _isClient = false;
             if (_hostClient)
@@ -244,21 +249,30 @@ namespace Unity.Netcode
         }
 
         // Servers of the other builds (AssemblyLoadContexts) of one host process, by port; only framework types cross.
-        // A client there joins as a remote client: join(onDropped, onJoined(leave)), answered on the server's next frame.
-        private static Dictionary<int, Action<Action, Action<Action>>> Shared
+        // A client there joins as a remote client: toServer = join(toClient); messages (object[] of framework values) are
+        // handled on the receiver's next frame. Server to client: joined(id, spawned objects), spawn, despawn, dropped;
+        // client to server: rpc(object id, behaviour index, method, arguments), leave.
+        private static Dictionary<int, Func<Action<object[]>, Action<object[]>>> Shared
         {
             get
             {
                 lock (AppDomain.CurrentDomain)
                 {
-                    if (!(AppDomain.CurrentDomain.GetData("ngo.servers") is Dictionary<int, Action<Action, Action<Action>>> d))
-                        AppDomain.CurrentDomain.SetData("ngo.servers", d = new Dictionary<int, Action<Action, Action<Action>>>());
+                    if (!(AppDomain.CurrentDomain.GetData("ngo.servers") is Dictionary<int, Func<Action<object[]>, Action<object[]>>> d))
+                        AppDomain.CurrentDomain.SetData("ngo.servers", d = new Dictionary<int, Func<Action<object[]>, Action<object[]>>>());
                     return d;
                 }
             }
         }
 
-        private readonly Dictionary<ulong, Action> _remoteDrops = new Dictionary<ulong, Action>();
+        private readonly Dictionary<ulong, Action<object[]>> _remotes = new Dictionary<ulong, Action<object[]>>();
+
+        internal void SendToRemotes(object[] message)
+        {
+            foreach (var remote in _remotes.Values.ToList()) remote(message);
+        }
+
+        internal void SendToServer(object[] message) => _toServer?.Invoke(message);
 
         private static void NextFrame(Action action)
         {
@@ -271,23 +285,74 @@ namespace Unity.Netcode
             EngineHost.OnFrame += once;
         }
 
-        private void JoinFromElsewhere(Action dropped, Action<Action> joined) => NextFrame(() =>
+        private Action<object[]> JoinFromElsewhere(Action<object[]> toClient)
         {
-            if (!_isServer) return;
-            var id = ConnectRemote(null);
-            Debug.Log($"[NetworkManager] Client {id} connected from another build");
-            _remoteDrops[id] = dropped;
-            joined(() => NextFrame(() => DisconnectClient(id)));
-        });
+            ulong id = 0;
+            NextFrame(() =>
+            {
+                if (!_isServer) return;
+                id = ConnectRemote(null);
+                Debug.Log($"[NetworkManager] Client {id} connected from another build");
+                _remotes[id] = toClient;
+                toClient(new object[] { "joined", id, SpawnManager.SpawnedObjects.Values.Select(o => (object)o.Describe()).ToArray() });
+            });
+            return m => NextFrame(() =>
+            {
+                if (id == 0 || !_clients.ContainsKey(id)) return;
+                if ((string)m[0] == "leave") DisconnectClient(id);
+                else if (SpawnManager.SpawnedObjects.TryGetValue((ulong)m[1], out var o)) RpcForwarding.Invoke(o.Behaviours[(int)m[2]], (string)m[3], (byte[])m[4], id);
+            });
+        }
+
+        private void FromServer(int port, object[] m)
+        {
+            switch ((string)m[0])
+            {
+                case "joined":
+                    Debug.Log($"[NetworkManager] Connected as a client to the server on port {port}");
+                    _joinedRemote = true;
+                    _remoteId = (ulong)m[1];
+                    _clients[_remoteId] = new NetworkClient { ClientId = _remoteId };
+                    RpcForwarding.Install();
+                    foreach (object[] o in (object[])m[2]) SpawnReplica(o);
+                    OnClientConnectedCallback?.Invoke(LocalClientId);
+                    break;
+                case "spawn":
+                    SpawnReplica((object[])m[1]);
+                    break;
+                case "despawn":
+                    if (SpawnManager.SpawnedObjects.TryGetValue((ulong)m[1], out var spawned)) spawned.Despawn();
+                    break;
+                case "dropped":
+                    _toServer = null;
+                    Stop();
+                    OnClientDisconnectCallback?.Invoke(LocalClientId);
+                    break;
+            }
+        }
+
+        // The client's own copy of an object the server spawned: from the prefab registered under the same name.
+        private void SpawnReplica(object[] d)
+        {
+            var prefab = NetworkConfig.Prefabs.Prefabs.Select(p => p.Prefab).FirstOrDefault(p => p && p.name == (string)d[1]);
+            if (!prefab) Debug.LogWarning($"[NetworkManager] No network prefab \"{d[1]}\" is registered; object {d[0]} is not spawned here");
+            else Instantiate(prefab).GetComponent<NetworkObject>().SpawnReplica(this, (ulong)d[0], (ulong)d[2], (bool)d[3]);
+        }
 
         private void Stop()
         {
-            if (_isServer && Transport is Transports.UTP.UnityTransport ut && Shared.TryGetValue(ut.ConnectionData.Port, out var j) && j == (Action<Action, Action<Action>>)JoinFromElsewhere) Shared.Remove(ut.ConnectionData.Port);
-            if (_leaveRemote != null)
+            if (_isServer && Transport is Transports.UTP.UnityTransport ut && Shared.TryGetValue(ut.ConnectionData.Port, out var j) && j == (Func<Action<object[]>, Action<object[]>>)JoinFromElsewhere) Shared.Remove(ut.ConnectionData.Port);
+            if (_joinedRemote)
             {
-                var leave = _leaveRemote;
-                _leaveRemote = null;
-                leave();
+                _joinedRemote = false;
+                foreach (var o in SpawnManager.SpawnedObjects.Values.ToList()) o.Despawn();
+                _clients.Clear();
+            }
+            if (_toServer != null)
+            {
+                var toServer = _toServer;
+                _toServer = null;
+                toServer(new object[] { "leave" });
             }
             _isServer = _isClient = false;
             _server = null;
@@ -298,7 +363,20 @@ namespace Unity.Netcode
     {
         public NetworkTransport NetworkTransport;
         public GameObject PlayerPrefab;
+        public NetworkPrefabs Prefabs = new NetworkPrefabs();
         public uint TickRate = 30;
+    }
+
+    public class NetworkPrefabs
+    {
+        private readonly List<NetworkPrefab> _prefabs = new List<NetworkPrefab>();
+        public IReadOnlyList<NetworkPrefab> Prefabs => _prefabs;
+        public void Add(NetworkPrefab networkPrefab) => _prefabs.Add(networkPrefab);
+    }
+
+    public class NetworkPrefab
+    {
+        public GameObject Prefab;
     }
 
     public class NetworkClient

@@ -11,6 +11,7 @@ namespace Unity.Netcode
         [NonSerialized] private NetworkManager _manager;
         [NonSerialized] private bool _isSpawned, _isPlayerObject;
         [NonSerialized] private ulong _id, _owner;
+        [NonSerialized] private string _prefab;
 
         public NetworkManager NetworkManager => _manager ? _manager : NetworkManager.Singleton;
         public ulong NetworkObjectId => _id;
@@ -46,7 +47,32 @@ namespace Unity.Netcode
                 _isPlayerObject = true;
                 client.PlayerObject = this;
             }
+            manager.SendToRemotes(new object[] { "spawn", Describe() });
             foreach (var b in Behaviours) b.OnNetworkSpawn();
+        }
+
+        // What a client in another build needs to spawn its copy: id, prefab (the instance's name less "(Clone)"), owner, player.
+        internal object[] Describe()
+        {
+            if (_prefab == null)
+                for (_prefab = gameObject.name; _prefab.EndsWith("(Clone)");) _prefab = _prefab.Substring(0, _prefab.Length - 7);
+            return new object[] { _id, _prefab, _owner, _isPlayerObject };
+        }
+
+        // The copy in a client of another build (NGO's client-side spawn): OnNetworkSpawn runs there as a client's.
+        internal void SpawnReplica(NetworkManager manager, ulong id, ulong owner, bool player)
+        {
+            _manager = manager;
+            _id = id;
+            _owner = owner;
+            _isSpawned = true;
+            _isPlayerObject = player;
+            if (transform.parent == null) DontDestroyOnLoad(gameObject);
+            manager.SpawnManager.SpawnedObjects[_id] = this;
+            if (player && owner == manager.LocalClientId && manager.LocalClient != null) manager.LocalClient.PlayerObject = this;
+            foreach (var b in Behaviours)
+                try { b.OnNetworkSpawn(); }
+                catch (Exception e) { Debug.LogException(e); }
         }
 
         public void Despawn(bool destroy = true)
@@ -60,6 +86,7 @@ namespace Unity.Netcode
         {
             _isSpawned = false;
             _manager.SpawnManager.SpawnedObjects.Remove(_id);
+            _manager.SendToRemotes(new object[] { "despawn", _id });
             if (_isPlayerObject && _manager.ConnectedClients.TryGetValue(_owner, out var client) && client.PlayerObject == this) client.PlayerObject = null;
             _isPlayerObject = false;
             foreach (var b in Behaviours) b.OnNetworkDespawn();
