@@ -173,7 +173,12 @@ namespace MasterServerToolkit.Networking
         {
             int[] pending;
             lock (_callbacks) pending = new List<int>(_callbacks.Keys).ToArray();
-            foreach (var id in pending) Answer(id, 0, new byte[0], ResponseStatus.NotConnected);
+            foreach (var id in pending)
+            {
+                // A callback that throws is logged, as MST does; the link still closes.
+                try { Answer(id, 0, new byte[0], ResponseStatus.NotConnected); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
             OnPeerDisconnectedEvent?.Invoke(this);
         }
 

@@ -18,9 +18,13 @@ namespace UnityEngine
             ip = address;
         }
 
+        // Host-facing: the round trip to an address in ms (0 for addresses not set); EngineHost.Reset clears it.
+        public static readonly Dictionary<string, int> Times = new Dictionary<string, int>();
+        static Ping() => EngineHost.OnReset += Times.Clear;
+
         public string ip { get; }
         public bool isDone => true;
-        public int time => 0;
+        public int time => Times.TryGetValue(ip ?? "", out var t) ? t : 0;
     }
 }
 
