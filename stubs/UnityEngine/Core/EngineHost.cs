@@ -41,8 +41,9 @@ namespace UnityEngine
 
         public static void Reset()
         {
-            foreach (var o in _objects.ToArray())
-                if (o is ScriptableObject || (o is GameObject g && g.transform.parent == null)) DestroyNow(o);
+            for (int pass = 0; pass < 3; pass++) // again for what OnDestroy calls made (a self-creating singleton)
+                foreach (var o in _objects.ToArray())
+                    if (o is ScriptableObject || (o is GameObject g && g.transform.parent == null)) DestroyNow(o);
             _objects.Clear();
             _components.Clear();
             _coroutines.Clear();

@@ -262,7 +262,7 @@ public class PlayerParty : MonoBehaviour
     {
         Logger.Log($"{_logStart} [{nameof(ResyncCallback)}] Response status: {status}");
 
-        if (status == ResponseStatus.Ok)
+        if (status == ResponseStatus.Success)
             return;
 
         _mstIpSyncedWith = string.Empty;
@@ -273,7 +273,7 @@ public class PlayerParty : MonoBehaviour
     {
         Logger.Log($"{_logStart} [{nameof(RebootResyncCallback)}] Response status: {status}");
 
-        if (status == ResponseStatus.Ok)
+        if (status == ResponseStatus.Success)
             return;
 
         _mstIpSyncedWith = string.Empty;
@@ -415,7 +415,7 @@ public class PlayerParty : MonoBehaviour
 
         ClientMasterInteractor.Instance.ConnectTo(data, PlayerPrefabType.Player);
 
-        message.Respond(ResponseStatus.Ok);
+        message.Respond(ResponseStatus.Success);
     }
 
     public void OnConnectedToGame()
