@@ -100,11 +100,28 @@ namespace Unity.Services.Leaderboards
 
         private readonly Dictionary<string, DateTime> _resets = new Dictionary<string, DateTime>();
         private int _rateLimited;
+        private int _versionCount;
+
+        // Archived versions, newest first: (leaderboard id, version, its scores).
+        internal readonly List<(string Board, LeaderboardVersion Version, List<LeaderboardEntry> Scores)> Archived =
+            new List<(string Board, LeaderboardVersion Version, List<LeaderboardEntry> Scores)>();
 
         public static LeaderboardsService Instance { get; internal set; } = new LeaderboardsService();
 
-        // Host: the next `requests` score submissions are refused as rate limited (HTTP 429), as the service does under load.
+        // Host: the next `requests` score submissions (and REST requests) are refused as rate limited (HTTP 429), as the service does under load.
         public void RateLimit(int requests) => _rateLimited = requests;
+
+        internal bool TakeRateLimit() => _rateLimited > 0 && _rateLimited-- > 0;
+
+        // Host: the leaderboard resets (as on its schedule): its scores become a new archived version and it starts empty.
+        public string Archive(string leaderboardId)
+        {
+            var board = Board(leaderboardId);
+            var version = new LeaderboardVersion { Id = $"{leaderboardId}_v{++_versionCount}", End = DateTime.UtcNow };
+            Archived.Insert(0, (leaderboardId, version, board.Select(Copy).ToList()));
+            board.Clear();
+            return version.Id;
+        }
 
         public Task<LeaderboardEntry> AddPlayerScoreAsync(string leaderboardId, double score, AddPlayerScoreOptions options = null)
         {
@@ -163,11 +180,15 @@ namespace Unity.Services.Leaderboards
         // Host: the leaderboard's next scheduled reset (none unless set).
         public void ScheduleReset(string leaderboardId, DateTime nextReset) => _resets[leaderboardId] = nextReset;
 
-        // The next reset as scheduled; no archived versions in this stand-in.
-        public Task<LeaderboardVersions> GetVersionsAsync(string leaderboardId, GetVersionsOptions options = null) =>
-            Task.FromResult(new LeaderboardVersions { LeaderboardId = leaderboardId, NextReset = _resets.TryGetValue(leaderboardId, out var next) ? next : default });
+        // The next reset as scheduled and the archived versions, newest first.
+        public Task<LeaderboardVersions> GetVersionsAsync(string leaderboardId, GetVersionsOptions options = null)
+        {
+            var versions = Archived.Where(a => a.Board == leaderboardId).Select(a => a.Version).ToList();
+            return Task.FromResult(new LeaderboardVersions { LeaderboardId = leaderboardId, NextReset = _resets.TryGetValue(leaderboardId, out var next) ? next : default,
+                TotalArchivedVersions = versions.Count, Results = versions.Take(options?.Limit ?? int.MaxValue).ToList() });
+        }
 
-        private List<LeaderboardEntry> Board(string id)
+        internal List<LeaderboardEntry> Board(string id)
         {
             if (!_boards.TryGetValue(id, out var board))
             {

@@ -276,7 +276,7 @@ namespace Xsolla.Core
     }
 
     // The Xsolla/UGS web APIs are not reachable from this build: every request ends at once as a connection error.
-    // Only a server on this machine (loopback address) is really asked, through UnityWebRequest.
+    // Only a server on this machine (loopback address) or a host with an in-process stand-in is really asked, through UnityWebRequest.
     public class WebRequestHelper : MonoBehaviour
     {
         private static WebRequestHelper _instance;
@@ -295,7 +295,7 @@ namespace Xsolla.Core
 
         private static UnityWebRequest Offline(string url, string method, List<WebRequestHeader> headers = null, object json = null)
         {
-            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || !uri.IsLoopback)
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || !uri.IsLoopback && !UnityWebRequest.Hosts.ContainsKey(uri.Host))
             {
                 return UnityWebRequest.Unreachable(url, method);
             }

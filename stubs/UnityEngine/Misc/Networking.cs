@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Networking (Unity engine): UnityWebRequest does real HTTP through HttpClient, synchronously inside SendWebRequest.
+// Stand-in for UnityEngine.Networking (Unity engine): UnityWebRequest does real HTTP through HttpClient, synchronously inside SendWebRequest
+// (hosts with an in-process stand-in registered in UnityWebRequest.Hosts are answered by it).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,6 +56,10 @@ namespace UnityEngine.Networking
         private static readonly HttpClient _client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         private readonly Dictionary<string, string> _requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, string> _responseHeaders;
+
+        // Host: in-process stand-ins for outside servers, by host name; a handler answers a request with (status code, body).
+        public static readonly Dictionary<string, Func<UnityWebRequest, (int Code, string Body)>> Hosts =
+            new Dictionary<string, Func<UnityWebRequest, (int Code, string Body)>>(StringComparer.OrdinalIgnoreCase);
 
         public UnityWebRequest()
         {
@@ -141,6 +146,16 @@ namespace UnityEngine.Networking
 
         private void Send()
         {
+            if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && Hosts.TryGetValue(uri.Host, out var handler))
+            {
+                (int status, string text) = handler(this);
+                if (downloadHandler != null)
+                {
+                    downloadHandler.data = Encoding.UTF8.GetBytes(text ?? "");
+                }
+                Finish(status >= 400 ? Result.ProtocolError : Result.Success, status >= 400 ? $"HTTP/1.1 {status}" : null, status);
+                return;
+            }
             using HttpRequestMessage msg = new HttpRequestMessage(new HttpMethod(method), url);
             using CancellationTokenSource cts = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
             if (uploadHandler?.data != null)
