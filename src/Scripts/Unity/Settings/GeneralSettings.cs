@@ -18,5 +18,7 @@ public enum GeneralSettings
     FPS,
     FFR,
     Fidelity,
-    Sharpen
+    Sharpen,
+    MusicLvl,
+    SFXLvl
 }

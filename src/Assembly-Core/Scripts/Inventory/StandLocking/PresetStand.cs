@@ -84,7 +84,7 @@ public class PresetStand : MonoBehaviour
 
             foreach (ItemCategory category in System.Enum.GetValues(typeof(ItemCategory)))
             {
-                if (category == ItemCategory.PaintballShell) return;
+                if (category == ItemCategory.PaintballShell) break;
                 LoadSkinForCategory(category);
             }
 
@@ -134,7 +134,7 @@ public class PresetStand : MonoBehaviour
         bool errorOccured = false;
         foreach (ItemCategory category in System.Enum.GetValues(typeof(ItemCategory)))
         {
-            if (category == ItemCategory.PaintballShell) return;
+            if (category == ItemCategory.PaintballShell) break;
 
             Skins.Instance.TryGetPickedSkin(category, out var skin);
 
