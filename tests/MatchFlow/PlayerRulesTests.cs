@@ -1,3 +1,4 @@
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -54,6 +55,34 @@ namespace MatchFlow
             Assert.IsType<InRound>(gs.Mode.State);
             EngineHost.Run(20f);
             Assert.False(b.Network.Immortal);
+        }
+
+        [Fact]
+        public void KillConfirmedRevivesAKilledPlayerWithItsMarkerPlugOff()
+        {
+            var gs = new MatchServer(typeof(GameModeKillConfirmed), GameMode.Modes.KillConfirmed, typeof(WaitingForPlayers), typeof(CommonRoomFull),
+                typeof(ModeLevelLoaded), typeof(FirstPreparation), typeof(InRound), typeof(EndOfRoundKillConfirmed), typeof(Preparation), typeof(EndOfGame));
+            gs.Info.Template.Set("_reviveDelay", 1f);
+            // The tag a death drops, and the marker prefab's barrel, which the plug blocks.
+            var csi = gs.Info.Template.Get<ClientServerInteractor>("_clientServerInteractorTemplate");
+            var tag = EngineHost.CreatePrefab("PlayerTag");
+            tag.AddComponent<NetworkObject>();
+            tag.AddComponent<SphereCollider>().isTrigger = true;
+            csi.Get<TagSpawner>("_tokenSpawner").Set("_tagsTemplate", tag.AddComponent<PlayerTag>().Set("_renderer", tag.AddComponent<MeshRenderer>()).Set("_lifetime", 10f));
+            var marker = csi.Get<GameObject>("_playerTemplate").GetComponent<PlayerData>().markerTemplate;
+            new GameObject("Barrel").AddComponent<Paintball_Barrel>().transform.SetParent(marker.transform);
+            var p = gs.StartMatch();
+            var b = p[1];
+            var barrel = b.Marker.GetComponentInChildren<Paintball_Barrel>();
+            MatchServer.AsClient(b, () => b.Marker.ChangePlugState(true));
+            Assert.False(barrel.CanShoot);
+
+            MatchServer.Kill(b, p[0]);
+            MatchServer.AsClient(b, () => EngineHost.Run(1.1f));
+
+            Assert.True(b.Network.Alive);
+            Assert.True(b.Network.Immortal);
+            Assert.True(barrel.CanShoot);
         }
     }
 }

@@ -99,5 +99,33 @@ namespace MatchFlow
             Assert.Equal(1, gs.TeamA.WinningPoints);
             Assert.Equal(0, gs.TeamB.WinningPoints);
         }
+
+        [Fact]
+        public void ACtfRoundGoesToTheTeamWhoseBankGotAFlagAndAnUnbankedRoundToNoOne()
+        {
+            var gs = Mode<GameModeCTF>(GameMode.Modes.CTF, typeof(InRoundCTF), typeof(EndOfRoundCTF));
+            gs.Info.Set("_timeForRound", 3f);
+            gs.MapBuilt = () =>
+            {
+                foreach (var area in new[] { gs.AreaA, gs.AreaB })
+                    area.FlagsBank = new GameObject("FlagsBank").AddComponent<FlagsBank>().Set("_localObjectiveCompleted", MatchServer.Event("LocalObjectiveCompleted"));
+            };
+            gs.StartMatch();
+            gs.AreaB.ActivateBanks();
+            var flag = new GameObject("Flag");
+            flag.AddComponent<BoxCollider>();
+            flag.AddComponent<Flag>().Set("_rb", flag.AddComponent<Rigidbody>());
+
+            gs.AreaB.FlagsBank.gameObject.SendMessage("OnTriggerEnter", flag.GetComponent<Collider>());
+            EngineHost.Run(1.1f);
+
+            Assert.IsType<EndOfRoundCTF>(gs.Mode.State);
+            Assert.Equal(0, gs.TeamA.WinningPoints);
+            Assert.Equal(1, gs.TeamB.WinningPoints);
+            Assert.True(gs.RunUntilState<InRoundCTF>(10f));
+            Assert.True(gs.RunUntilState<EndOfRoundCTF>(3.5f));
+            Assert.Equal(0, gs.TeamA.WinningPoints);
+            Assert.Equal(1, gs.TeamB.WinningPoints);
+        }
     }
 }

@@ -55,4 +55,25 @@ public class KillstreakTests : EngineTest
         Assert.True(Kill(red, blue, audio));   // round streak 2
         Assert.True(Kill(red, blue, audio));   // life streak 3 again
     }
+
+    // B5: the server sends the streak to the killer's client, which adds its XP to its score and shows it. The kill runs as the
+    // killer's client sees it; a streak-1 entry keeps the result clear of the second KilledSomebody that the killer's
+    // ClientRpc raises on the same object when server and client share one process.
+    [Fact]
+    public void TheKillersClientAddsTheStreakXPToItsScore()
+    {
+        var (match, red, blue, audio) = Match(5, Streak(1, false, 20));
+        var banner = new GameObject("Streak1");
+        banner.SetActive(false);
+        red.Data.KillstreakView = new GameObject("KillstreakView").AddComponent<KillstreakView>().Set("_info", match.Streaks)
+            .Set("_views", new List<KillstreakView.StreakViewPair> { new KillstreakView.StreakViewPair { Streak = 1, View = banner } });
+        EngineHost.Step();
+        Unity.Netcode.NetworkManager.Singleton.ActAsClient(red.OwnerClientId, () => blue.Network.Kill(blue.Network, red.Network));
+
+        Assert.True(blue.Network.Dead);
+        Assert.Equal(20, red.Data.Killstreak.TotalScore);
+        Assert.Equal(0, blue.Data.Killstreak.TotalScore);
+        Assert.True(banner.activeSelf);
+        Assert.True(audio.isPlaying);
+    }
 }
