@@ -59,9 +59,19 @@ namespace Unity.Netcode
         public void ActAsClientProcess(ulong clientId, Action action)
         {
             var was = _clientProcess;
+            RpcForwarding.Install();
             _clientProcess = true;
             try { ActAsClient(clientId, action); }
             finally { _clientProcess = was; }
+        }
+        // A ServerRpc called in a client's own process (ActAsClientProcess) runs on the server (host semantics), sent by that client.
+        internal bool RunOnServer(Action<ulong> rpc)
+        {
+            if (!_clientProcess) return false;
+            _clientProcess = false;
+            try { rpc(LocalClientId); }
+            finally { _clientProcess = true; }
+            return true;
         }
         public bool IsServer => Server != null && !_clientProcess;
         public bool IsClient => _isClient || _clientProcess;

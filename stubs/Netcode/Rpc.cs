@@ -72,6 +72,14 @@ namespace Unity.Netcode
         private static bool Prefix(NetworkBehaviour __instance, object[] __args, MethodBase __originalMethod)
         {
             var manager = __instance.NetworkManager;
+            if (manager && manager.RunOnServer(sender =>
+            {
+                var parameters = __originalMethod.GetParameters();
+                for (var i = 0; i < parameters.Length; i++)
+                    if (parameters[i].ParameterType == typeof(ServerRpcParams)) __args[i] = Read(null, typeof(ServerRpcParams), sender);
+                try { __originalMethod.Invoke(__instance, __args); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            })) return false;
             if (!manager || !manager.IsRemoteClient) return true;
             if (!__instance.IsSpawned) Debug.LogError($"[Netcode] {__originalMethod.Name}: RPCs can only be sent from a spawned NetworkObject");
             else if (__originalMethod.GetCustomAttribute<ServerRpcAttribute>().RequireOwnership && !__instance.IsOwner)

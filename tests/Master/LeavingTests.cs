@@ -63,6 +63,47 @@ public class LeavingTests : EngineTest
         Assert.Equal("127.0.0.5:7777", _client.Exclude.Addresses());
     }
 
+    // The quit point in the match: the local player's root collider staying in it past the wait exits the match (the
+    // client's own process); leaving it restarts the wait, and another player's collider counts nothing.
+    [Fact]
+    public void StayingInTheQuitPointExitsTheMatch()
+    {
+        InMatch("127.0.0.5");
+        var quits = 0;
+        _quit.EventHappened += _ => quits++;
+        var id = _net.GetComponent<UnityTransport>().ConnectRemoteClient();
+        var otherId = _net.GetComponent<UnityTransport>().ConnectRemoteClient();
+        Player me = null, other = null;
+        QuitPoint point = null;
+        EngineHost.Build(() =>
+        {
+            me = EquipmentScene.Player(new GameObject("Me"));
+            other = EquipmentScene.Player(new GameObject("Other"));
+            foreach (var p in new[] { me, other })
+                p.Data.blink.Set("_masterSound", new UnityEngine.Audio.AudioMixer());
+            var go = new GameObject("QuitPoint");
+            go.AddComponent<BoxCollider>().isTrigger = true;
+            point = go.AddComponent<QuitPoint>().Set("_waitTime", 1f);
+        });
+        me.GetComponent<NetworkObject>().SpawnAsPlayerObject(id);
+        other.GetComponent<NetworkObject>().SpawnAsPlayerObject(otherId);
+        Collider mine = me.Data.rootCollider.GetComponent<Collider>(), others = other.Data.rootCollider.GetComponent<Collider>();
+        void Stay(Collider c, float seconds) { for (var t = 0f; t < seconds; t += 0.02f) { EngineHost.Step(); point.gameObject.SendMessage("OnTriggerStay", c); } }
+
+        _net.ActAsClientProcess(id, () =>
+        {
+            Stay(others, 2);
+            Stay(mine, 0.8f);
+            point.gameObject.SendMessage("OnTriggerExit", mine);
+            Stay(mine, 0.8f);
+            Assert.Equal(0, quits);
+            Stay(mine, 0.3f);
+            Assert.Equal(1, quits);
+            EngineHost.Run(1);
+        });
+        Assert.Equal((1, false, MasterWorld.Lobby), (quits, _net.IsListening, SceneManager.GetActiveScene().name));
+    }
+
     // At most the set amount (oldest dropped), for the set minutes; a quit from the network scene adds nothing.
     [Fact]
     public void ExcludedGamesAreCappedOldestFirstAndExpire()

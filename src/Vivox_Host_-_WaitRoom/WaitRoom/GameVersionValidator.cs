@@ -21,7 +21,10 @@ public class GameVersionValidator : MonoBehaviour
             _upToDate = value;
             UpToDateChanged?.Invoke(_upToDate);
             if (!_upToDate) 
-                Destroy(FindAnyObjectByType<ClientToMasterConnector>()); 
+            {
+                var connector = FindAnyObjectByType<ClientToMasterConnector>();
+                connector.OnConnectionCloseEvent.AddListener(() => Destroy(connector)); // once the master's disconnect has reached its listeners
+            }
         }
     }
     
