@@ -74,7 +74,7 @@ namespace Unity.Netcode
             return true;
         }
         public bool IsServer => Server != null && !_clientProcess;
-        public bool IsClient => _isClient || _clientProcess;
+        public bool IsClient => _isClient || _clientProcess || _actingClientId != null; // acting as a client (ActAsClient): its process is a client
         public bool IsHost => IsServer && _isClient;
         public bool IsListening => _isServer || _isClient;
         public bool IsConnectedClient => _isClient && (Server != null || _joinedRemote);

@@ -203,4 +203,44 @@ public class SpectatorTests : EngineTest
         options.ToggleDebugView();
         Assert.False(debug.activeSelf);
     }
+
+    // I5: the spectator's client dropped by the server (Netcode raises the disconnect callback) goes back to the start scene.
+    [Fact]
+    public void DisconnectSendsTheSpectatorToTheStartScene()
+    {
+        EngineHost.RegisterScene("Start", () => { });
+        NetworkManager net = null;
+        EngineHost.Build(() =>
+        {
+            var server = Obj("Network");
+            net = server.AddComponent<NetworkManager>();
+            server.AddComponent<Unity.Netcode.Transports.UTP.UnityTransport>();
+            Obj("ModeExit").AddComponent<ModeExit>().Set("_quitEvent", ScriptableObject.CreateInstance<GameEvent>()).Set("_startScene", "Start");
+        });
+        net.StartServer();
+        var transport = net.GetComponent<Unity.Netcode.Transports.UTP.UnityTransport>();
+        var id = transport.ConnectRemoteClient();
+        net.ActAsClientProcess(id, () =>
+        {
+            EngineHost.Build(() =>
+            {
+                var go = Obj("Spectator");
+                var no = go.AddComponent<NetworkObject>();
+                var container = Obj("CameraContainer");
+                container.transform.SetParent(go.transform);
+                var blink = go.AddComponent<Blink>().Set("_topPlane", Obj("Top").AddComponent<RawImage>()).Set("_bottomPlane", Obj("Bottom").AddComponent<RawImage>())
+                    .Set("_iconImage", Obj("Icon").AddComponent<RawImage>()).Set("_masterSound", new UnityEngine.Audio.AudioMixer());
+                go.AddComponent<SpectatorPlayer>().Set("_no", no).Set("_spectator", go.AddComponent<CameraSpectator>().Set("_cameraContainer", container.transform))
+                    .Set("_camera", container.AddComponent<Camera>()).Set("_startScene", "Start").Set("_blink", blink).Set("_snapIndicator", Obj("SnapIndicator"));
+            });
+            Object.FindObjectOfType<SpectatorPlayer>().GetComponent<NetworkObject>().SpawnAsPlayerObject(id);
+            EngineHost.Step();
+        });
+        Assert.NotEqual("Start", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+
+        transport.DisconnectRemoteClient(id);
+        EngineHost.Run(0.1f);
+
+        Assert.Equal("Start", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+    }
 }

@@ -95,6 +95,34 @@ public class RatingTests : EngineTest
         Assert.Equal("3|1|2;-8", PlayerPrefs.GetString("Last Match Info 3"));
     }
 
+    // E1: when the winner is set, the rating diff reaches the rated player's own client, which stores the match.
+    [Fact]
+    public void GameWinnerSendsTheRatingDiffToThePlayersClient()
+    {
+        XsollaBackend.Reset();
+        var a = XsollaBackend.Register("a", "p");
+        XsollaBackend.SetAttribute(a.Id, "Rating", "1200");
+        Rating rating = null;
+        var end = SO<EndOfGame>();
+        var game = Server(Mode(true, false, SO<WaitingForPlayers>(), end), Room(),
+            extra: (go, g) => rating = go.AddComponent<Rating>().Set("_game", g).Set("_info", Info()));
+        Assert.True(EngineHost.RunUntil(() => game.GameMode.TeamA != null, 3f));
+        var net = Unity.Netcode.NetworkManager.Singleton;
+        var id = net.GetComponent<Unity.Netcode.Transports.UTP.UnityTransport>().ConnectRemoteClient();
+        var pa = Player(id, a.Id, d => d.RatingInfo = Info().Set("_recentMatchesToSave", 3));
+        var pb = Player(9, null);
+        game.GameMode.TeamA.Add(pa);
+        game.GameMode.TeamB.Add(pb);
+        EngineHost.Run(0.1f);
+        pa.Network.OtherPlayerKilled(pb.Network.NetworkObject); // the kill as the server counts it for the killer
+        pa.Network.NetworkKDO.Value = new Vector3Int(1, 0, 2);
+        rating.OnRoundEnded();
+
+        net.ActAsClient(id, () => game.GameMode.MakeTransitionTo(game.GameMode.State, end));
+
+        Assert.Equal("1|0|2;16", PlayerPrefs.GetString("Last Match Info 1"));
+    }
+
     private static RatingInfo Ranked() => Info().Set("_recentMatchesToSave", 2)
         .Set("_ranks", new List<RatingInfo.Rank>
         {
