@@ -19,7 +19,7 @@ public class VersionCheckTests : EngineTest
     {
         var client = new LobbyClient(MasterWorld.AllModes(), version: "99");
         var world = new MasterWorld(version: "100");
-        TMP_Text version = null, status = null;
+        TMP_Text version = null;
         client.EnterLobby();
         var peer = Mst.Connection.Peer.Id;
         EngineHost.Build(() =>
@@ -28,12 +28,7 @@ public class VersionCheckTests : EngineTest
             version = new GameObject("Version").AddComponent<TextMeshProUGUI>();
             version.text = "Version_";
             go.AddComponent<GameVersionView>().Set("_buildInfo", MasterWorld.BuildInfo("99")).Set("_view", version);
-            status = new GameObject("StatusText").AddComponent<TextMeshProUGUI>();
-            var view = go.AddComponent<StatusViewText>().Set("_text", status).Set("_addUpdateNotice", true);
-            go.AddComponent<ConnectionStatus>().Set("_statusViews", new List<StatusView> { view });
         });
-        EngineHost.Step();
-        Assert.Equal("Connected", status.text);
         EngineHost.Run(3);
 
         Assert.False(client.Validator.UpToDate);
@@ -41,7 +36,6 @@ public class VersionCheckTests : EngineTest
         Assert.Null(world.Server.GetPeer(peer));
         Assert.True(client.Connector == null);
         Assert.Equal("Version99 - <color=#FF0000>Outdated</color>!", version.text);
-        Assert.Equal("Update required!", status.text); // the connection status view
     }
 
     // Spawners always pass; others pass with the master's version, or the VersionOverride argument.

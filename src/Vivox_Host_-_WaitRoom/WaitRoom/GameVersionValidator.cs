@@ -21,10 +21,7 @@ public class GameVersionValidator : MonoBehaviour
             _upToDate = value;
             UpToDateChanged?.Invoke(_upToDate);
             if (!_upToDate) 
-            {
-                var connector = FindAnyObjectByType<ClientToMasterConnector>();
-                connector.OnConnectionCloseEvent.AddListener(() => Destroy(connector)); // once the master's disconnect has reached its listeners
-            }
+                Destroy(FindAnyObjectByType<ClientToMasterConnector>()); 
         }
     }
     

@@ -1,5 +1,5 @@
 // Stand-in for MasterServerToolkit.Networking (MasterServerToolkit): in-process peers, client connections, timers.
-// A message is posted as bytes and handled on the next engine frame (EngineHost.OnFrame); so is a response.
+// A message is posted as bytes and handled on the next engine frame (EngineHost.OnFrame); so are a response and a close, in order.
 using System;
 using System.Collections.Generic;
 using MasterServerToolkit.MasterServer;
@@ -164,9 +164,9 @@ namespace MasterServerToolkit.Networking
                 Remote(2, 0, null, 0, 0);
                 return;
             }
-            IsConnected = Twin.IsConnected = false;
+            IsConnected = false;
             Closed();
-            Twin.Closed();
+            Twin.Inbound(2, 0, null, 0, 0); // after what was sent before it, on the other end's next poll
         }
 
         private void Closed()
