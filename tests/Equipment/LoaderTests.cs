@@ -99,4 +99,28 @@ public class LoaderTests : EngineTest
         player.Network.UpdatePlayerModeInfo(new PlayerGameModeInfo());
         net.ActAsClientProcess(player.OwnerClientId, () => Assert.False(marker.Loader.CanShoot()));
     }
+
+    // C2: the additional pod slot perk fills the owner's loader when its marker from the server is set up there.
+    [Theory]
+    [InlineData(true, 30)]
+    [InlineData(false, 0)]
+    public void ThePodSlotPerkFillsTheOwnersLoaderAtTheMarkersCapacity(bool withPerk, int balls)
+    {
+        var prefab = EngineHost.CreatePrefab("Player");
+        var perks = prefab.AddComponent<PerkSystem>().Set("_target", EquipmentScene.Player(prefab));
+        if (withPerk) perks.Set("_activePerks", new System.Collections.Generic.List<Perk> { ScriptableObject.CreateInstance<AdditionalPodSlotPerk>() });
+        var (net, transport, _) = EquipmentScene.Server(prefab);
+        var player = EquipmentScene.Join(transport);
+        Paintball_Marker marker = null;
+        EngineHost.Build(() => marker = EquipmentScene.Marker(new GameObject("Marker"), EquipmentScene.Stats(30)));
+        marker.NetworkObject.SpawnWithOwnership(player.OwnerClientId);
+
+        // The owner's client starts the marker, then InitMarkerClientRpc sets it up as the player's.
+        net.ActAsClientProcess(player.OwnerClientId, () =>
+        {
+            EngineHost.Step();
+            player.InitMarker(marker);
+            Assert.Equal(balls, marker.Loader.CurrentAmount);
+        });
+    }
 }

@@ -848,8 +848,6 @@ public class Player : MonoBehaviour, IPerkable, IPlayer
         else
             InitMarker(marker);
 
-        MarkerSpawned?.Invoke(marker);
-
         return spawnedNO;
     }
 
@@ -930,6 +928,7 @@ public class Player : MonoBehaviour, IPerkable, IPlayer
 
         marker = newMarker;
         marker.Init(this);
+        MarkerSpawned?.Invoke(marker);
 
         if (IsLocalOrOffline)
             Data.MarkerSocket.ShowInteractable();
