@@ -69,9 +69,10 @@ public static class Host
 
         protected override Assembly Load(AssemblyName name)
         {
-            // The runtime and the patching library (Harmony: its generated code binds to the host's copy) are the host's.
+            // The runtime, the patching library (Harmony: its generated code binds to the host's copy) and the services' side
+            // (Cloud: one Xsolla and one Unity Gaming Services that every build reaches) are the host's.
             var path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
-            return File.Exists(path) && !name.Name.StartsWith("System") && name.Name != "0Harmony" ? LoadFromAssemblyPath(path) : null;
+            return File.Exists(path) && !name.Name.StartsWith("System") && name.Name != "0Harmony" && name.Name != "Cloud" ? LoadFromAssemblyPath(path) : null;
         }
     }
 

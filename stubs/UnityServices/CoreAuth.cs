@@ -26,6 +26,7 @@ namespace Unity.Services.Core
         {
             State = ServicesInitializationState.Uninitialized;
             Authentication.AuthenticationService.Instance = new Authentication.AuthenticationService();
+            UgsStore.Clear();
             Leaderboards.LeaderboardsService.Instance = new Leaderboards.LeaderboardsService();
             Matchmaker.MatchmakerService.Instance = new Matchmaker.MatchmakerService();
             Vivox.VivoxService.Instance = new Vivox.VivoxService();
@@ -61,7 +62,7 @@ namespace Unity.Services.Authentication
             _sessions++;
             if (!_hasSession)
             {
-                PlayerId = $"ugs-player-{_sessions}";
+                PlayerId = $"ugs-player-{++Core.UgsStore.Players}";
                 _hasSession = true;
             }
 

@@ -1,38 +1,22 @@
-// Stand-in for Unity Gaming Services leaderboards (Unity.Services.Leaderboards): in-memory tables sorted by score, best score kept.
+// Stand-in for Unity Gaming Services leaderboards (Unity.Services.Leaderboards): tables sorted by score, best score kept (kept in stubs/Cloud).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Unity.Services.Authentication;
+using Unity.Services.Core;
 using Unity.Services.Leaderboards.Exceptions;
 using Unity.Services.Leaderboards.Models;
 
 namespace Unity.Services.Leaderboards.Models
 {
-    public class LeaderboardEntry
-    {
-        public string PlayerId { get; set; }
-        public string PlayerName { get; set; }
-        public int Rank { get; set; }
-        public double Score { get; set; }
-        public DateTime UpdatedTime { get; set; }
-        public string Metadata { get; set; }
-    }
-
     public class LeaderboardScoresPage
     {
         public int Offset { get; set; }
         public int Limit { get; set; }
         public int Total { get; set; }
         public List<LeaderboardEntry> Results { get; set; } = new List<LeaderboardEntry>();
-    }
-
-    public class LeaderboardVersion
-    {
-        public string Id { get; set; }
-        public DateTime Start { get; set; }
-        public DateTime End { get; set; }
     }
 
     public class LeaderboardVersions
@@ -96,28 +80,24 @@ namespace Unity.Services.Leaderboards
 
     public class LeaderboardsService
     {
-        private readonly Dictionary<string, List<LeaderboardEntry>> _boards = new Dictionary<string, List<LeaderboardEntry>>();
-
-        private readonly Dictionary<string, DateTime> _resets = new Dictionary<string, DateTime>();
-        private int _rateLimited;
-        private int _versionCount;
+        private readonly Dictionary<string, List<LeaderboardEntry>> _boards = UgsStore.Boards;
+        private readonly Dictionary<string, DateTime> _resets = UgsStore.Resets;
 
         // Archived versions, newest first: (leaderboard id, version, its scores).
-        internal readonly List<(string Board, LeaderboardVersion Version, List<LeaderboardEntry> Scores)> Archived =
-            new List<(string Board, LeaderboardVersion Version, List<LeaderboardEntry> Scores)>();
+        internal readonly List<(string Board, LeaderboardVersion Version, List<LeaderboardEntry> Scores)> Archived = UgsStore.Archived;
 
         public static LeaderboardsService Instance { get; internal set; } = new LeaderboardsService();
 
         // Host: the next `requests` score submissions (and REST requests) are refused as rate limited (HTTP 429), as the service does under load.
-        public void RateLimit(int requests) => _rateLimited = requests;
+        public void RateLimit(int requests) => UgsStore.RateLimited = requests;
 
-        internal bool TakeRateLimit() => _rateLimited > 0 && _rateLimited-- > 0;
+        internal bool TakeRateLimit() => UgsStore.RateLimited > 0 && UgsStore.RateLimited-- > 0;
 
         // Host: the leaderboard resets (as on its schedule): its scores become a new archived version and it starts empty.
         public string Archive(string leaderboardId)
         {
             var board = Board(leaderboardId);
-            var version = new LeaderboardVersion { Id = $"{leaderboardId}_v{++_versionCount}", End = DateTime.UtcNow };
+            var version = new LeaderboardVersion { Id = $"{leaderboardId}_v{++UgsStore.Versions}", End = DateTime.UtcNow };
             Archived.Insert(0, (leaderboardId, version, board.Select(Copy).ToList()));
             board.Clear();
             return version.Id;
@@ -131,9 +111,9 @@ namespace Unity.Services.Leaderboards
                 return Task.FromException<LeaderboardEntry>(new LeaderboardsException(LeaderboardsExceptionReason.Unauthorized, "Not signed in"));
             }
 
-            if (_rateLimited > 0)
+            if (UgsStore.RateLimited > 0)
             {
-                _rateLimited--;
+                UgsStore.RateLimited--;
                 return Task.FromException<LeaderboardEntry>(new LeaderboardsException(LeaderboardsExceptionReason.RateLimited, "Too many requests"));
             }
 

@@ -1,4 +1,4 @@
-// Stand-in for the Xsolla SDK core (Xsolla.Core) and the Xsolla servers: tokens, errors, web helpers, one in-memory account store.
+// Stand-in for the Xsolla SDK core (Xsolla.Core) and the Xsolla servers: tokens, errors, web helpers, the account store (stubs/Cloud).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,67 +31,25 @@ namespace Xsolla.Core
         public override string ToString() => $"Error: {ErrorType}. {errorMessage}";
     }
 
-    public class UserBanInfo
-    {
-        public string reason;
-    }
-
-    public class UserInfo
-    {
-        public string id;
-        public string username;
-        public string nickname;
-        public string email;
-        public bool? is_anonymous;
-        public string last_login;
-        public UserBanInfo ban;
-    }
-
     public enum VirtualItemType
     {
         consumable,
         nonConsumable
     }
 
-    // One Xsolla user as the servers keep it.
-    public class XsollaAccount
-    {
-        public string Id;
-        public string Username;
-        public string Password;
-        public string Nickname;
-        public string Email;
-        public DateTime LastLogin;
-        public UserBanInfo Ban;
-        public bool Anonymous;
-        public readonly Dictionary<string, UserAttribute> Attributes = new Dictionary<string, UserAttribute>();
-        public readonly HashSet<string> Friends = new HashSet<string>();
-        public readonly HashSet<string> Outgoing = new HashSet<string>();
-        public readonly HashSet<string> Incoming = new HashSet<string>();
-        public readonly Dictionary<string, int> Items = new Dictionary<string, int>();
-        public readonly Dictionary<string, int> Balances = new Dictionary<string, int>();
-
-        public UserInfo ToUserInfo() => new UserInfo
-        {
-            id = Id, username = Username, nickname = Nickname, email = Email, is_anonymous = Anonymous,
-            last_login = LastLogin.ToString("o"), ban = Ban
-        };
-    }
-
     // The Xsolla servers: accounts by id and username, issued tokens. Server-side calls (publisher API) go straight here.
     public static class XsollaBackend
     {
-        private static readonly Dictionary<string, XsollaAccount> _accounts = new Dictionary<string, XsollaAccount>();
-        private static readonly Dictionary<string, string> _accessTokens = new Dictionary<string, string>();
-        private static readonly Dictionary<string, string> _refreshTokens = new Dictionary<string, string>();
-        private static int _nextId;
+        private static readonly Dictionary<string, XsollaAccount> _accounts = XsollaStore.Accounts;
+        private static readonly Dictionary<string, string> _accessTokens = XsollaStore.AccessTokens;
+        private static readonly Dictionary<string, string> _refreshTokens = XsollaStore.RefreshTokens;
 
         public static void Reset()
         {
             _accounts.Clear();
             _accessTokens.Clear();
             _refreshTokens.Clear();
-            _nextId = 0;
+            XsollaStore.NextId = 0;
             XsollaToken.Set(null, null);
         }
 
@@ -102,10 +60,10 @@ namespace Xsolla.Core
 
         public static XsollaAccount Register(string username, string password, string email = null)
         {
-            _nextId++;
+            XsollaStore.NextId++;
             var account = new XsollaAccount
             {
-                Id = $"00000000-0000-0000-0000-{_nextId:D12}", Username = username, Password = password, Nickname = username, Email = email
+                Id = $"00000000-0000-0000-0000-{XsollaStore.NextId:D12}", Username = username, Password = password, Nickname = username, Email = email
             };
             _accounts[account.Id] = account;
             return account;
@@ -178,8 +136,8 @@ namespace Xsolla.Core
         internal static void IssueTokens(XsollaAccount account)
         {
             Revoke(XsollaToken.AccessToken, XsollaToken.RefreshToken);
-            _nextId++;
-            string access = $"access-{_nextId}", refresh = $"refresh-{_nextId}";
+            XsollaStore.NextId++;
+            string access = $"access-{XsollaStore.NextId}", refresh = $"refresh-{XsollaStore.NextId}";
             _accessTokens[access] = account.Id;
             _refreshTokens[refresh] = account.Id;
             XsollaToken.Set(access, refresh);

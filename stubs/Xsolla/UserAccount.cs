@@ -6,13 +6,6 @@ using Xsolla.Core;
 
 namespace Xsolla.UserAccount
 {
-    public class UserAttribute
-    {
-        public string key;
-        public string permission;
-        public string value;
-    }
-
     public class UserAttributeItems
     {
         public List<UserAttribute> items = new List<UserAttribute>();
