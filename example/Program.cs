@@ -44,7 +44,7 @@ public static class Host
                 }
                 Current = "host";
             }
-        Console.WriteLine(done ? "The player's quick play spawned its player on the game server; stopping."
+        Console.WriteLine(done ? "The player's quick play spawned its player, set up on the client; stopping."
             : _builds.Count == 0 ? "Every build has quit; stopping." : $"Ran {seconds} s of frames; stopping.");
         Console.Out.Flush();
         return 0;
