@@ -111,9 +111,8 @@ namespace Unity.Services.Leaderboards
                 return Task.FromException<LeaderboardEntry>(new LeaderboardsException(LeaderboardsExceptionReason.Unauthorized, "Not signed in"));
             }
 
-            if (UgsStore.RateLimited > 0)
+            if (TakeRateLimit())
             {
-                UgsStore.RateLimited--;
                 return Task.FromException<LeaderboardEntry>(new LeaderboardsException(LeaderboardsExceptionReason.RateLimited, "Too many requests"));
             }
 

@@ -157,16 +157,10 @@ namespace MasterServerToolkit.Networking
         public void Disconnect(string reason)
         {
             if (!IsConnected) return;
-            if (Remote != null)
-            {
-                IsConnected = false;
-                Closed();
-                Remote(2, 0, null, 0, 0);
-                return;
-            }
             IsConnected = false;
             Closed();
-            Twin.Inbound(2, 0, null, 0, 0); // after what was sent before it, on the other end's next poll
+            // The other end closes after what was sent before it, on its next poll.
+            (Remote ?? Twin.Inbound)(2, 0, null, 0, 0);
         }
 
         private void Closed()
