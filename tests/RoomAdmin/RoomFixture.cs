@@ -37,7 +37,7 @@ public class RoomFixture
     }
 
     // Master on this machine, a room registered on it, and the game server running the mode in that room.
-    public RoomFixture(bool isPublic = false, string roomName = "Server 1a2b3c4")
+    public RoomFixture(bool isPublic = false, string roomName = "Server 1a2b3c4", GameObject playerTemplate = null)
     {
         GameObject master = null;
         EngineHost.Build(() =>
@@ -63,8 +63,11 @@ public class RoomFixture
         InteractorAvailable = ScriptableObject.CreateInstance<GameEvent>();
         InteractorAvailable.name = "InteractorAvailable";
 
-        var playerTemplate = EngineHost.CreatePrefab("NetworkPlayerStub");
-        playerTemplate.AddComponent<NetworkObject>();
+        if (playerTemplate == null)
+        {
+            playerTemplate = EngineHost.CreatePrefab("NetworkPlayerStub");
+            playerTemplate.AddComponent<NetworkObject>();
+        }
         var csiTemplate = EngineHost.CreatePrefab("ClientServerInteractor");
         csiTemplate.AddComponent<NetworkObject>();
         csiTemplate.AddComponent<ClientServerInteractor>()
@@ -90,6 +93,7 @@ public class RoomFixture
             Transport = go.AddComponent<UnityTransport>();
             Object.DontDestroyOnLoad(go); // as NGO keeps its NetworkManager object across scene loads
             go.AddComponent<ClientToMasterConnector>().Set("connectOnStart", false);
+            go.AddComponent<GameVersionValidator>();
             Server = go.AddComponent<DedicatedServer>().Set("_commonRoomScene", CommonRoomScene).Set("_ownerJoinTimeLimit", 30f);
             var register = go.AddComponent<ServerRegister>().Set("_server", Server).Set("_allModes", allModes);
             go.AddComponent<CustomLayoutServer>().Set("_gameScenes", gameScenes);

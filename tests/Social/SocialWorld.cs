@@ -142,79 +142,19 @@ public class SocialWorld
     }
 }
 
-// The room as the game server runs it: registered with a master on this machine, started, the mode spawned with its
-// ClientServerInteractor; players join through the interactor, as their clients ask it to.
-public class SocialRoom
+// The room as the game server runs it (RoomFixture's room, public, with the social player prefab and SocialRating);
+// players join through the interactor, as their clients ask it to.
+public class SocialRoom : RoomFixture
 {
-    public const int MasterPort = 5330;
-    public RoomsModule Rooms;
-    public DedicatedServer Server;
-    public Game Game;
-    public UnityTransport Transport;
-    public ClientServerInteractor Csi => Game.GameMode.ClientServerInteractor;
-
-    public SocialRoom(SocialRatingInfo ratingInfo)
+    public SocialRoom(SocialRatingInfo ratingInfo) : base(isPublic: true, roomName: "Social", playerTemplate: SocialWorld.BuildPlayerPrefab(ratingInfo))
     {
-        EngineHost.Build(() =>
-        {
-            var master = new GameObject("Master");
-            master.AddComponent<MasterServerBehaviour>().Set("autoStart", false);
-            Rooms = master.AddComponent<RoomsModule>();
-            UnityEngine.Object.DontDestroyOnLoad(master);
-        });
-        Rooms.GetComponent<MasterServerBehaviour>().StartServer(MasterPort);
-        EngineHost.Step();
-        Mst.Connection.Connect("127.0.0.1", MasterPort);
-        EngineHost.RunUntil(() => Mst.Connection.IsConnected, 1);
-        Mst.Args.Set(Mst.Args.Names.RoomName, "Social");
-        Mst.Args.Set(Mst.Args.Names.RoomMode, "CTF");
-        EngineHost.RegisterScene("CommonRoom", () => { });
-
-        var info = ScriptableObject.CreateInstance<GameModeInfo>().Set("_mode", GameMode.Modes.CTF).Set("_requiredPlayers", 10)
-            .Set("_inRoomWaitingTime", 60f);
-        info.States.Add(ScriptableObject.CreateInstance<WaitingForPlayers>());
-        var csiTemplate = EngineHost.CreatePrefab("ClientServerInteractor");
-        csiTemplate.AddComponent<NetworkObject>();
-        csiTemplate.AddComponent<ClientServerInteractor>()
-            .Set("_adminPanelServer", csiTemplate.AddComponent<AdminPanelServer>())
-            .Set("_concedeVoting", csiTemplate.AddComponent<ConcedeVoting>())
-            .Set("_mapVotingServer", csiTemplate.AddComponent<MapVotingServer>())
-            .Set("_tokenSpawner", csiTemplate.AddComponent<TagSpawner>())
-            .Set("_interactorAvailableEvent", ScriptableObject.CreateInstance<GameEvent>())
-            .Set("_interactorInitializedEvent", ScriptableObject.CreateInstance<GameEvent>())
-            .Set("_playerTemplate", SocialWorld.BuildPlayerPrefab(ratingInfo));
-        var modeTemplate = EngineHost.CreatePrefab("CTF");
-        modeTemplate.AddComponent<TeamDistributor>();
-        modeTemplate.AddComponent<GameModeCTF>().Set("_clientServerInteractorTemplate", csiTemplate.GetComponent<ClientServerInteractor>())
-            .Set("_modeInfo", info);
-        info.Set("_template", modeTemplate.GetComponent<GameModeCTF>());
-
-        var gameScenes = ScriptableObject.CreateInstance<GameScenes>();
-        var allModes = ScriptableObject.CreateInstance<AllGameModes>().Set("_gameModes", new List<GameModeInfo> { info });
-        EngineHost.Build(() =>
-        {
-            var go = new GameObject("GameServer");
-            go.AddComponent<NetworkManager>();
-            Transport = go.AddComponent<UnityTransport>();
-            UnityEngine.Object.DontDestroyOnLoad(go);
-            go.AddComponent<ClientToMasterConnector>().Set("connectOnStart", false);
-            go.AddComponent<GameVersionValidator>();
-            Server = go.AddComponent<DedicatedServer>().Set("_commonRoomScene", "CommonRoom").Set("_ownerJoinTimeLimit", 30f);
-            var register = go.AddComponent<ServerRegister>().Set("_server", Server).Set("_allModes", allModes);
-            go.AddComponent<CustomLayoutServer>().Set("_gameScenes", gameScenes);
-            Game = go.AddComponent<Game>().Set("_allModes", allModes).Set("_serverRegister", register)
-                .Set("_dedicatedServer", Server).Set("_gameScenes", gameScenes)
-                .Set("_partySettings", ScriptableObject.CreateInstance<PartySettings>());
-            go.AddComponent<RoomAdmin>().Set("_game", Game);
-            go.AddComponent<SocialRating>().Set("_sri", ratingInfo).Set("_taskTimeLimit", 3f);
-        });
-        EngineHost.RunUntil(() => Game.GameMode != null && Game.GameMode.TeamA != null, 8);
+        EngineHost.Build(() => Server.gameObject.AddComponent<SocialRating>().Set("_sri", ratingInfo).Set("_taskTimeLimit", 3f));
+        EngineHost.RunUntil(() => Game.GameMode.TeamA != null, 8);
     }
 
     public Player Join(XsollaAccount account)
     {
-        var id = Transport.ConnectRemoteClient();
-        Csi.RequestSpawnServerRpc(id, PlayerPrefabType.Player);
+        var id = Join();
         EngineHost.Step();
         return SocialWorld.Identify(NetworkManager.Singleton.ConnectedClients[id].PlayerObject.GetComponent<Player>(), account);
     }
@@ -223,8 +163,7 @@ public class SocialRoom
     public ResponseStatus AskToJoin(int mstId, string xsollaId)
     {
         ResponseStatus? status = null;
-        var room = Rooms.GetRoom(Server.GetComponent<ServerRegister>().RoomController.RoomId);
-        room.Peer.SendMessage(MessageHelper.Create(MstOpCodes.JoinRoomRequest, $"{mstId};{xsollaId};0;1"), (s, _) => status = s);
+        Rooms.GetRoom(Room.RoomId).Peer.SendMessage(MessageHelper.Create(MstOpCodes.JoinRoomRequest, $"{mstId};{xsollaId};0;1"), (s, _) => status = s);
         EngineHost.RunUntil(() => status.HasValue, 2);
         return status ?? ResponseStatus.Timeout;
     }
