@@ -9,11 +9,14 @@ public class PlayerTagTests : EngineTest
     private InRoundKillConfirmed _inRound;
     private EndOfRound _end;
 
-    private ModeRig Start()
+    private ModeRig Start() => StartInRound(out _inRound, out _end);
+
+    // A Kill Confirmed mode in its round, its tags spawned from the PlayerTag prefab; scene adds to the mode object's scene.
+    public static ModeRig StartInRound(out InRoundKillConfirmed inRound, out EndOfRound end, System.Action<ModeRig> scene = null)
     {
-        _end = ModeRig.NewState<EndOfRound>(ModeRig.NewState<ModeRig.Parked>());
-        _inRound = ModeRig.NewState<InRoundKillConfirmed>(_end);
-        var rig = ModeRig.Start<GameModeKillConfirmed>(GameMode.Modes.KillConfirmed, new List<State> { ModeRig.NewState<ModeRig.Parked>(), _inRound, _end },
+        end = ModeRig.NewState<EndOfRound>(ModeRig.NewState<ModeRig.Parked>());
+        inRound = ModeRig.NewState<InRoundKillConfirmed>(end);
+        var rig = ModeRig.Start<GameModeKillConfirmed>(GameMode.Modes.KillConfirmed, new List<State> { ModeRig.NewState<ModeRig.Parked>(), inRound, end },
             modeObject: r =>
             {
                 r.Mode.Set("_tagsToWin", 2).Set("_reviveDelay", 100f);
@@ -23,8 +26,9 @@ public class PlayerTagTests : EngineTest
                 var tag = prefab.AddComponent<PlayerTag>().Set("_layerMask", (LayerMask)LayerMask.GetMask("Player"))
                     .Set("_renderer", prefab.AddComponent<MeshRenderer>()).Set("_lifetime", 10f).Set("_feedbackDuration", 0.5f);
                 r.Mode.Get<ClientServerInteractor>("_clientServerInteractorTemplate").Get<TagSpawner>("_tokenSpawner").Set("_tagsTemplate", tag);
+                scene?.Invoke(r);
             });
-        rig.Enter(_inRound);
+        rig.Enter(inRound);
         return rig;
     }
 

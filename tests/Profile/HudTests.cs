@@ -223,22 +223,9 @@ public class HudTests : EngineTest
     [Fact]
     public void KillConfirmedBarShowsTagsProgress()
     {
-        var end = ModeRig.NewState<EndOfRound>(ModeRig.NewState<ModeRig.Parked>());
-        var inRound = ModeRig.NewState<InRoundKillConfirmed>(end);
-        var rig = ModeRig.Start<GameModeKillConfirmed>(GameMode.Modes.KillConfirmed, new List<State> { ModeRig.NewState<ModeRig.Parked>(), inRound, end },
-            modeObject: r =>
-            {
-                r.Mode.Set("_tagsToWin", 2).Set("_reviveDelay", 100f);
-                var prefab = EngineHost.CreatePrefab("PlayerTag");
-                prefab.AddComponent<NetworkObject>();
-                prefab.AddComponent<SphereCollider>().isTrigger = true;
-                var tag = prefab.AddComponent<PlayerTag>().Set("_layerMask", (LayerMask)LayerMask.GetMask("Player"))
-                    .Set("_renderer", prefab.AddComponent<MeshRenderer>()).Set("_lifetime", 10f).Set("_feedbackDuration", 0.5f);
-                r.Mode.Get<ClientServerInteractor>("_clientServerInteractorTemplate").Get<TagSpawner>("_tokenSpawner").Set("_tagsTemplate", tag);
-                new GameObject("ClientMasterInteractor").AddComponent<ClientMasterInteractor>().Set("_modeInfo", r.Info)
-                    .Set("_masterConnector", new GameObject("Connector").AddComponent<MasterServerToolkit.MasterServer.ClientToMasterConnector>().Set("connectOnStart", false));
-            });
-        rig.Enter(inRound);
+        var rig = PlayerTagTests.StartInRound(out _, out _, r => new GameObject("ClientMasterInteractor").AddComponent<ClientMasterInteractor>()
+            .Set("_modeInfo", r.Info)
+            .Set("_masterConnector", new GameObject("Connector").AddComponent<MasterServerToolkit.MasterServer.ClientToMasterConnector>().Set("connectOnStart", false)));
         var victims = new[] { rig.Join(TeamName.Red, connect: false), rig.Join(TeamName.Red, connect: false) };
         var claimer = rig.Join(TeamName.Blue, connect: false);
         var hud = new Hud(null, spectator: true);
