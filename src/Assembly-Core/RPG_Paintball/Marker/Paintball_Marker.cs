@@ -305,7 +305,7 @@ public class Paintball_Marker : NetworkBehaviour, IPerkable, IVisualsUpdatable
 
     public void Unparent(SelectExitEventArgs args)
     {
-        transform.SetParent(args.interactorObject.transform);
+        transform.SetParent(null);
     }
 
     public void Shoot(ActivateEventArgs args)
