@@ -136,7 +136,7 @@ public class PresetStand : MonoBehaviour
         {
             if (category == ItemCategory.PaintballShell) break;
 
-            Skins.Instance.TryGetPickedSkin(category, out var skin);
+            if (!Skins.Instance.TryGetPickedSkin(category, out var skin)) continue;
 
             var attrKey = $"{Name}_{category}";
             var skinAttr = MonoSingleton<UserAttributes>.Instance.GetAttribute(attrKey, out var error);
