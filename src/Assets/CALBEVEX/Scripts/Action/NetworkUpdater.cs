@@ -11,8 +11,8 @@ public class NetworkUpdater : NetworkBehaviour
 
         if (!IsLocalPlayer) return;
 
-        Vector3 position = _inLocalSpace ? transform.position : transform.localPosition;
-        Quaternion rotation = _inLocalSpace ? transform.rotation : transform.localRotation;
+        Vector3 position = _inLocalSpace ? transform.localPosition : transform.position;
+        Quaternion rotation = _inLocalSpace ? transform.localRotation : transform.rotation;
         UpdateTransformServerRpc(position, rotation);
     }
 
@@ -24,7 +24,10 @@ public class NetworkUpdater : NetworkBehaviour
 
         if (networkManager.IsServer || networkManager.IsHost)
         {
-            transform.SetPositionAndRotation(position, rotation);
+            if (_inLocalSpace)
+                transform.SetLocalPositionAndRotation(position, rotation);
+            else
+                transform.SetPositionAndRotation(position, rotation);
         }
     }
 }
