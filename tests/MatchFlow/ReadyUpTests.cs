@@ -60,5 +60,23 @@ namespace MatchFlow
             EngineHost.Run(6f);
             Assert.IsType<WaitingForPlayers>(gs.Mode.State);
         }
+
+        [Fact]
+        public void AReadyPlayerWhoLeavesNoLongerCountsAsReady()
+        {
+            var gs = MatchServer.Elm().Boot();
+            var a = gs.Join();
+            var b = gs.Join();
+            var c = gs.Join();
+            MatchServer.Enter(gs.CounterA, a);
+            MatchServer.Jump(a);
+            MatchServer.Enter(gs.CounterB, b);
+            MatchServer.Jump(b);
+
+            gs.Leave(a);
+            MatchServer.Enter(gs.CounterA, c);
+            MatchServer.Jump(c);
+            Assert.True(gs.Server.RoomClosed);
+        }
     }
 }

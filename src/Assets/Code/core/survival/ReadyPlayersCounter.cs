@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -10,8 +11,21 @@ public class ReadyPlayersCounter : MonoBehaviour
 
     public int Count => _readyPlayers.Count;
 
+    private void Start()
+    {
+        if (NetworkManager.Singleton != null)
+        {
+            NetworkManager.Singleton.OnClientDisconnectCallback += OnClientDisconnected;
+        }
+    }
+
     private void OnDestroy()
     {
+        if (NetworkManager.Singleton != null)
+        {
+            NetworkManager.Singleton.OnClientDisconnectCallback -= OnClientDisconnected;
+        }
+
         if (Utils.IsNotServer)
         {
             return;
@@ -72,5 +86,18 @@ public class ReadyPlayersCounter : MonoBehaviour
         _readyPlayers.Add(player);
         player.Network.UpdateReadyToPlay(true);
         ReadyPlayersCountChanged?.Invoke();
+    }
+
+    private void OnClientDisconnected(ulong clientId)
+    {
+        if (Utils.IsNotServer)
+        {
+            return;
+        }
+
+        if (_readyPlayers.RemoveAll(p => p == null || p.OwnerClientId == clientId) > 0)
+        {
+            ReadyPlayersCountChanged?.Invoke();
+        }
     }
 }
