@@ -176,7 +176,7 @@ public class EquipmentSkinOffline : MonoBehaviour, ISkinnable
                 // Save AFTER comparing tempSkin with skin
                 SaveAppliedSkin(skin);
 
-                Instantiate(skin.SourceModel, transform.position, transform.rotation, transform.parent);
+                Instantiate(skin.SourceModel, transform.position, transform.rotation, transform.parent).GetComponent<EquipmentSkinOffline>().Init(_presetSkin, _stand);
 
                 // we are not an instance provider
                 Destroy(gameObject);
