@@ -104,6 +104,18 @@ public class SocialFriendsTests : EngineTest
     }
 
     [Fact]
+    public void ARequestTheViewerHasNoPopupForDoesNotHoldBackLaterNotices()
+    {
+        AliceSendsRequest();
+        var viewer = _client.Viewer(SocialClient.LobbyPlayer());
+        EngineHost.Step();
+
+        PlayerNotifier.AddNotification("Welcome back");
+        EngineHost.Step();
+        Assert.Equal("Welcome back", SocialClient.ShownText(viewer));
+    }
+
+    [Fact]
     public void AddFriendShowsOnlyForTwoLoggedInPlayersAndNotForAFriend()
     {
         Assert.True(AliceOpensBobsCard().Hidden); // Alice is not logged in

@@ -81,6 +81,7 @@ public class NotificationViewer : MonoBehaviour
         else
         {
             Logger.LogError($"{_logStart} Couldn't find view for {code} code!", this);
+            _busy = false;
             return;
         }
     }
