@@ -66,7 +66,8 @@ public class MIVOBEX_DJ : MonoBehaviour
             id = 0;
         }
 
-        PlayTrack();
+        StopAllCoroutines();
+        StartCoroutine(PlayMusicSheduled());
     }
     /// <summary>
     /// Go Previous track
@@ -82,7 +83,8 @@ public class MIVOBEX_DJ : MonoBehaviour
             id = MusicClips.Length - 1;
         }
 
-        PlayTrack();
+        StopAllCoroutines();
+        StartCoroutine(PlayMusicSheduled());
     }
 
 
