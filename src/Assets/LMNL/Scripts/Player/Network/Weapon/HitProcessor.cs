@@ -98,7 +98,7 @@ public class HitProcessor : MonoBehaviour
 
         if (HitPosAdj.magnitude < _maxDelta)
         {
-            _playerHit.Network.ApplyHit(_playerHit.Network, shooter.Network, shootPos, hitPos);
+            _playerHit.Network.ApplyHit(_playerHit.Network, shooter != null ? shooter.Network : null, shootPos, hitPos);
             if (shooter != null)
             {
                 shooter.Network.NotifyHitHappened(hitPos);
