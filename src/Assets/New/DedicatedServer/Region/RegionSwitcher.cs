@@ -105,6 +105,10 @@ public class RegionSwitcher : MonoBehaviour
 
     private void StopConnection()
     {
+        if (ClientMasterInteractor.Instance == null)
+        {
+            return;
+        }
         Connector.StopConnectionProcess();
     }
 
@@ -114,7 +118,10 @@ public class RegionSwitcher : MonoBehaviour
         int serverPort = Connector.ServerPort;
         Connector.SetIpAddress(ipAddress);
         Connector.StartConnection(ipAddress, serverPort);
-        DataSerializer.Save(GeneralSettings.RegionName,_currentRegion.Name);
+        if (_currentRegion != null && ip == _currentRegion.Ip)
+        {
+            DataSerializer.Save(GeneralSettings.RegionName,_currentRegion.Name);
+        }
     }
 
     private void OnCommunityIpSubmitHappened(string ip)
