@@ -45,7 +45,7 @@ public class ContactSoundHandle : MonoBehaviour
         if (useTrigger && Utils.HasLayer(layerMask, other.gameObject.layer))
         {
             // Use a sound
-            PlaySound(other.material.name);
+            PlaySound(other.sharedMaterial != null ? other.sharedMaterial.name : string.Empty);
         }
     }
 
@@ -65,7 +65,7 @@ public class ContactSoundHandle : MonoBehaviour
             }
 
             //Use a sound
-            PlaySound(collision.collider.material.name);
+            PlaySound(collision.collider.sharedMaterial != null ? collision.collider.sharedMaterial.name : string.Empty);
         }
     }
     void MCDeltaCalc()
