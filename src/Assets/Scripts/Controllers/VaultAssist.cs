@@ -68,6 +68,7 @@ public class VaultAssist : MonoBehaviour
                 vaultDetected = true;
                 return;
             }
+            vaultDetected = false;
         }
         else
         {
