@@ -152,6 +152,7 @@ public class TeamChangeValidator : MonoBehaviour
             else if (playersInTeamA < maxPlayers)
             {
                 _redChanger.Open();
+                _interactor.OpenTeamChanger(TeamName.Red);
             }
 
         }
@@ -169,6 +170,7 @@ public class TeamChangeValidator : MonoBehaviour
             else if (playersInTeamB < maxPlayers)
             {
                 _blueChanger.Open();
+                _interactor.OpenTeamChanger(TeamName.Blue);
             }
         }
     }
