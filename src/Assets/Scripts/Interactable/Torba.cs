@@ -6,9 +6,17 @@ public class Torba : MonoBehaviour
     [SerializeField] private GameObject _template;
     [SerializeField] private XRSocketInteractor _socket;
 
+    private GameObject _pending;
+
     private void Update()
     {
         if (_socket.interactablesSelected.Count > 0)
+        {
+            _pending = null;
+            return;
+        }
+
+        if (_pending != null)
             return;
 
         Spawn();
@@ -16,6 +24,6 @@ public class Torba : MonoBehaviour
 
     private void Spawn()
     {
-        Instantiate(_template, _socket.transform.position, Quaternion.identity);
+        _pending = Instantiate(_template, _socket.transform.position, Quaternion.identity);
     }
 }
