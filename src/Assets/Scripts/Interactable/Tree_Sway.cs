@@ -17,6 +17,6 @@ public class Tree_Sway : MonoBehaviour
     void FixedUpdate()
     {
         transform.rotation = Quaternion.Euler(Mathf.Sin(Time.time * swaySpeed * randomness) * swayAmplitude, 
-            transform.rotation.y, Mathf.Sin(Time.time * swaySpeed * randomness) * swayAmplitude);
+            initialRotation.eulerAngles.y, Mathf.Sin(Time.time * swaySpeed * randomness) * swayAmplitude);
     }
 }
