@@ -72,19 +72,21 @@ namespace MatchFlow
             Assert.True(gs.RunUntilState<EndOfGameKOTH>(2.1f));
         }
 
-        [Fact]
-        public void KillConfirmedRoundGoesToTheTeamWithMoreTags()
+        [Theory]
+        [InlineData(2, 1)]
+        [InlineData(1, 0)]
+        public void KillConfirmedRoundGoesToTheTeamWithMoreTagsAndATieToNoOne(int teamBTags, int teamBPoints)
         {
             var gs = Mode<GameModeKillConfirmed>(GameMode.Modes.KillConfirmed, typeof(InRound), typeof(EndOfRoundKillConfirmed));
             gs.Info.Set("_timeForRound", 3f);
             gs.StartMatch();
             gs.TeamA.OnTagClaimed();
-            gs.TeamB.OnTagClaimed();
-            gs.TeamB.OnTagClaimed();
+            for (int i = 0; i < teamBTags; i++)
+                gs.TeamB.OnTagClaimed();
 
             Assert.True(gs.RunUntilState<EndOfRoundKillConfirmed>(3.5f));
             Assert.Equal(0, gs.TeamA.WinningPoints);
-            Assert.Equal(1, gs.TeamB.WinningPoints);
+            Assert.Equal(teamBPoints, gs.TeamB.WinningPoints);
         }
 
         [Fact]

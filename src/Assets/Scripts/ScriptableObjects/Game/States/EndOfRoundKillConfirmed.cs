@@ -13,6 +13,9 @@ public class EndOfRoundKillConfirmed : EndOfRound
 
         Logger.Log(_logStart + $" Team A tokens: {playersKilledEnemyA}; Team B tokens: {playersKilledEnemyB}");
 
+        if (playersKilledEnemyA == playersKilledEnemyB)
+            return;
+
         Team winningTeam = playersKilledEnemyA > playersKilledEnemyB ? GameMode.TeamA : GameMode.TeamB;
 
         winningTeam.WinRound();
