@@ -113,13 +113,17 @@ public class Scoreboard : FollowContainer
 
         int randomSelector = UnityEngine.Random.Range(0, _availableScoreViews.Count);
         PlayerScoreView availableScoreView;
-        if (_localPlayerView != null && player.IsLocalOrOffline)
+        if (_localPlayerView != null && player.IsLocalOrOffline && _availableScoreViews.Contains(_localPlayerView))
         {
             availableScoreView = _localPlayerView;
         }
         else
         {
             availableScoreView = _availableScoreViews[randomSelector];
+            if (availableScoreView == _localPlayerView && _availableScoreViews.Count > 1)
+            {
+                availableScoreView = _availableScoreViews[(randomSelector + 1) % _availableScoreViews.Count];
+            }
         }
 
         availableScoreView.gameObject.SetActive(true);
@@ -155,6 +159,8 @@ public class Scoreboard : FollowContainer
         _availableScoreViews.Add(view);
 
         _playerViewPairs.Remove(id);
+        SortAndScore(_teamAViews, _teamATotal);
+        SortAndScore(_teamBViews, _teamBTotal);
         Logger.Log($"{_logStart} Player {id} unregistered! Available views: {_availableScoreViews.Count}");
         if (ShouldRefresh)
         {
