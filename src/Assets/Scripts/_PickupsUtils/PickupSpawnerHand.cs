@@ -17,6 +17,8 @@ public class PickupSpawnerHand : NetworkBehaviour
     
     private readonly List<NetworkObject> _lastSpawned = new List<NetworkObject>();
 
+    private bool _dailyCheckPending;
+
     private void Awake()
     {
         if (Utils.IsServer)
@@ -54,6 +56,13 @@ public class PickupSpawnerHand : NetworkBehaviour
 
         if (_limitPerDay > 0)
         {
+            if (_dailyCheckPending)
+            {
+                Logger.Log($"{_logStart} daily limit check already in progress");
+                return;
+            }
+
+            _dailyCheckPending = true;
             LimitPerDayCheck(Spawn);
             return;
         }
@@ -77,6 +86,7 @@ public class PickupSpawnerHand : NetworkBehaviour
         
         GetSpawnedAmount((int amount) =>
         {
+            _dailyCheckPending = false;
             Logger.Log($"{_logStart} Spawned amount {amount}");
 
             if (amount >= _limitPerDay)
@@ -109,7 +119,7 @@ public class PickupSpawnerHand : NetworkBehaviour
                 Logger.Log($"{_logStart} Attribute PickupDailySpawnAmount not found!");
                 onSuccess?.Invoke(0);
             },
-            null);
+            () => _dailyCheckPending = false);
     }
 
     private void LastSpawnedCleanNull()
