@@ -8,6 +8,11 @@ public class ElevatorPlatform : MonoBehaviour
 
     private Vector3 targetPos;
 
+    private void Start()
+    {
+        targetPos = pointB.position;
+    }
+
     private void FixedUpdate()
     {
         Vector3 pos = transform.position;
