@@ -212,6 +212,11 @@ public class DedicatedServer : MonoBehaviour
 
         StopAllCoroutines();
         StartCoroutine(WaitForSceneLoad(_commonRoomScene, 0));
+
+        if (!_ownerJoined)
+        {
+            StartCoroutine(OwnerJoinLimitRoutine(_ownerJoinTimeLimit));
+        }
     }
 
     private IEnumerator WaitForSceneLoad(string levelToLoad, float startDelay = 2)
