@@ -145,7 +145,7 @@ public class Autoconnector : MonoBehaviour
                 StartCoroutine(WaitPingCoroutine(_regions[i].Region.Ip, ping =>
                 {
                     _regions[curId].Region.LastPing = ping;
-                    if (AllPingReceived())
+                    if (_searchActive && AllPingReceived())
                     {
                         Connect();
                     }
