@@ -118,4 +118,15 @@ public class WebRequesterTests : EngineTest, IDisposable
         Assert.Equal(204, deleted.StatusCode);
         Assert.Contains("DELETE /scores/1  ", _received);
     }
+
+    [Fact]
+    public void AnUnreachableServerFailsAsANetworkError()
+    {
+        _listener.Stop();
+        UWRResponse deleted = null, failed = null;
+        UnityWebRequester.DeleteRequest(_url + "scores/1", null, r => deleted = r, r => failed = r);
+
+        Assert.Null(deleted);
+        Assert.Equal(UWRErrorType.NetworkError, failed.ErrorType);
+    }
 }

@@ -67,7 +67,7 @@ public static class UnityWebRequester
     private static bool ProcessResponse(UnityWebRequest webRequest, out UWRResponse response)
     {
         string responseJson = webRequest.downloadHandler.text;
-        bool isServerError = webRequest.responseCode >= 500;
+        bool isServerError = webRequest.responseCode >= 500 || webRequest.responseCode == 0;
         bool isClientError = webRequest.responseCode >= 400 && webRequest.responseCode < 500;
 
         if (isServerError || isClientError)
@@ -83,7 +83,7 @@ public static class UnityWebRequester
                 {
                     StatusCode = (int)webRequest.responseCode,
                     ErrorText = $"{webRequest.error}\n Couldn't parse response error!",
-                    ErrorType = UWRErrorType.Unknown
+                    ErrorType = webRequest.responseCode == 0 ? UWRErrorType.NetworkError : UWRErrorType.Unknown
                 };
             }
             return false;
@@ -101,7 +101,7 @@ public static class UnityWebRequester
     private static bool ProcessResponse<T>(UnityWebRequest webRequest, out UWRResponse<T> response) where T : class
     {
         string responseJson = webRequest.downloadHandler.text;
-        bool isServerError = webRequest.responseCode >= 500;
+        bool isServerError = webRequest.responseCode >= 500 || webRequest.responseCode == 0;
         bool isClientError = webRequest.responseCode >= 400 && webRequest.responseCode < 500;
 
         if (isServerError || isClientError)
@@ -117,7 +117,7 @@ public static class UnityWebRequester
                 {
                     StatusCode = (int)webRequest.responseCode,
                     ErrorText = $"{webRequest.error}\n Couldn't parse response error!",
-                    ErrorType = UWRErrorType.Unknown
+                    ErrorType = webRequest.responseCode == 0 ? UWRErrorType.NetworkError : UWRErrorType.Unknown
                 };
             }
             return false;
