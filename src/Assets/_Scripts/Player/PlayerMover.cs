@@ -838,6 +838,7 @@ public class PlayerMover : MonoBehaviour
                 else
                 {
                     interpolatedLocomotioSpeed = 0;
+                    locomotionSpeed = storedLocomotionSpeed;
                     isSprinting = false;
                     isJogging = false;
                 }
