@@ -48,8 +48,14 @@ public class RpcCallbacks : NetworkBehaviour
 	}
 
 	[ServerRpc(RequireOwnership = false)]
-	public void CallbackServerRpc(ulong clientId, RpcCallbackType type)
+	public void CallbackServerRpc(ulong clientId, RpcCallbackType type, ServerRpcParams serverRpcParams = default)
 	{
+		ulong senderId = serverRpcParams.Receive.SenderClientId;
+		if (senderId != clientId && senderId != NetworkManager.ServerClientId)
+		{
+			Logger.LogError($"{_logStart} Player {senderId} sent callback for Player {clientId}:{type}!");
+			return;
+		}
 		CallbackInfo callbackInfo = _waiting.FirstOrDefault((CallbackInfo info) => info.Type == type && info.ClientId == clientId);
 		if (callbackInfo == null)
 		{
