@@ -47,9 +47,12 @@ public class PlayerInteractionWindow : MonoBehaviour
 
 	private float _startLocalPosX;
 
+	private string _userIdTemplate;
+
 	private void Awake()
 	{
 		_startLocalPosX = _windowsContainer.localPosition.x;
+		_userIdTemplate = _userIdView.text;
 		SetupTweenParams();
 		for (int i = 0; i < _interactors.Count; i++)
 		{
@@ -78,7 +81,7 @@ public class PlayerInteractionWindow : MonoBehaviour
 	{
 		_content.SetActive(true);
 		_nicknameView.text = player.Nickname;
-		_userIdView.text = _userIdView.text.Replace("_", player.Network.XsollaID);
+		_userIdView.text = _userIdTemplate.Replace("_", player.Network.XsollaID);
 		for (int i = 0; i < _interactionButtons.Count; i++)
 		{
 			_interactionButtons[i].Init(PlayerUtils.LocalPlayer, player);
