@@ -75,7 +75,7 @@ public class ServerAllocationRequester : MonoBehaviour
             return;
         }
 
-        message.Respond("Request created!", ResponseStatus.Failed);
+        message.Respond("Request created!", ResponseStatus.Success);
         _canRequest = false;
         RequestAllocation(message);
     }

@@ -94,10 +94,11 @@ public class AllocationTests : EngineTest
         var client = ServerRig.Client();
 
         string error = null;
-        ServerRig.OwnSocket(() => Mst.Client.Spawners.RequestSpawn(Options("KOTH"), "International", (c, e) => error = e), client);
-        EngineHost.RunUntil(() => error != null, 1);
+        var answered = false;
+        ServerRig.OwnSocket(() => Mst.Client.Spawners.RequestSpawn(Options("KOTH"), "International", (c, e) => (answered, error) = (true, e)), client);
+        EngineHost.RunUntil(() => answered, 1);
 
-        Assert.Equal(multiplayOnLimit ? "Request created!" : "No spawner can take the request", error);
+        Assert.Equal(multiplayOnLimit ? null : "No spawner can take the request", error);
         Assert.Equal(multiplayOnLimit, rig.Allocation.TryGetInfoForRoom("127.0.0.1:9102", out var info));
         if (multiplayOnLimit)
         {
