@@ -32,7 +32,7 @@ public class ServerLogger : MonoBehaviour
         try
         {
             FileInfo info = new FileInfo(_savePath);
-            var oldLogs = info.Directory.GetFiles().OrderByDescending(x => x.CreationTime).Skip(_maxLogFiles);
+            var oldLogs = info.Directory.GetFiles().Where(x => string.Equals(x.Extension, info.Extension, StringComparison.OrdinalIgnoreCase)).OrderByDescending(x => x.CreationTime).Skip(_maxLogFiles);
             foreach (var oldLogFile in oldLogs)
             {
                 Console.WriteLine($"{_logStart} File {oldLogFile.Name} is too old. Creation time: {oldLogFile.CreationTime}; Deleting it!");

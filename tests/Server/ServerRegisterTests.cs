@@ -137,11 +137,12 @@ public class ServerRegisterTests : EngineTest
     }
 
     [Fact]
-    public void ServerLoggerKeepsTheNewestLogsUpToTheLimit()
+    public void ServerLoggerKeepsTheNewestLogsUpToTheLimitAndLeavesOtherFiles()
     {
         var dir = Directory.CreateTempSubdirectory("logs-").FullName;
         try
         {
+            File.WriteAllText(Path.Combine(dir, "server.cfg"), "");
             for (int i = 0; i < 5; i++)
             {
                 File.WriteAllText(Path.Combine(dir, $"log{i}"), "");
@@ -152,7 +153,7 @@ public class ServerRegisterTests : EngineTest
             EngineHost.Build(() => new GameObject("Server").AddComponent<ServerLogger>());
             EngineHost.Step();
 
-            Assert.Equal(new[] { "log2", "log3", "log4" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "log2", "log3", "log4", "server.cfg" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
         }
         finally
         {
