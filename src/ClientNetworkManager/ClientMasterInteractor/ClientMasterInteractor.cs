@@ -232,7 +232,7 @@ public class ClientMasterInteractor : MonoBehaviour
             }
 
             yield return Utils.WaitForSeconds(interval);
-            if (!_searchInProgress) break;
+            if (_gameFound || !_searchRequestActive) break;
         }
     }
 
