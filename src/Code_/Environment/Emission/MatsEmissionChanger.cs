@@ -10,6 +10,7 @@ public class MatsEmissionChanger : MonoBehaviour
 
     private const string _logStart = "[MatsEmissionChanger]";
     private int _colorParamId;
+    private static readonly Dictionary<Material, Color> _originalColors = new Dictionary<Material, Color>();
 
     private void Start()
     {
@@ -58,12 +59,18 @@ public class MatsEmissionChanger : MonoBehaviour
             int curId = i;
 
             _materials[curId].Material.DisableKeyword("_EMISSION");
+            if (!_originalColors.ContainsKey(_materials[curId].Material))
+                _originalColors[_materials[curId].Material] = _materials[curId].Material.GetColor(_colorParamId);
             Utils.W1Frame(() =>
             {
                 _materials[curId].Material.EnableKeyword("_EMISSION");
                 if (!state)
                 {
                     _materials[curId].Material.SetColor(_colorParamId, Color.black);
+                }
+                else
+                {
+                    _materials[curId].Material.SetColor(_colorParamId, _originalColors[_materials[curId].Material]);
                 }
             });
         }
