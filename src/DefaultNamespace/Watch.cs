@@ -128,7 +128,10 @@ public class Watch : MonoBehaviour, IVisualsUpdatable
 	    {
 		    visuals = info.gameObject;
 		    if (skinInfo.Time != null)
+		    {
 			    timeText = skinInfo.Time;
+			    _updater?.UpdateTextSource(timeText);
+		    }
 
 		    if (skinInfo.HitIndicators.Count > 0)
 		    {
