@@ -91,6 +91,17 @@ public class Team : IDisposable
         _color = color;
         _players = players;
 
+        foreach (var player in _players)
+        {
+            if (player == null)
+            {
+                continue;
+            }
+
+            player.Network.Killed += OnPlayerKilled;
+            player.Network.ReviveAndTPHappened += OnPlayerReviveAndTPHappened;
+        }
+
         InitPlayersTeam();
         TeamsRegistry.Register(this);
 
