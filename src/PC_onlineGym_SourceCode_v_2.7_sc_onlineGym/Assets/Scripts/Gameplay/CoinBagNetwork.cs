@@ -51,6 +51,7 @@ public class CoinBagNetwork : NetworkBehaviour, IBonus
     }
     private void OnTriggerEnter(Collider other)
     {
+        if (Utils.IsNotServer) return;
         if (Utils.HasLayer(_layerMask, other.gameObject.layer))
         {
             if (other.transform.root.TryGetComponent<Player>(out var player))
