@@ -137,7 +137,8 @@ public class Paintball_Loader : NetworkBehaviour, IShakeable
 
         block.SetColor(_baseColorID, skin.Color);
         balls.GetComponent<Renderer>().SetPropertyBlock(block);
-        requiredBallsParticles.GetComponent<Renderer>().SetPropertyBlock(block);
+        if (requiredBallsParticles != null)
+            requiredBallsParticles.GetComponent<Renderer>().SetPropertyBlock(block);
     }
 
     public override void OnDestroy()
@@ -351,6 +352,9 @@ public class Paintball_Loader : NetworkBehaviour, IShakeable
     [ClientRpc]
     private void TriggerParticleRainClientRpc()
     {
+        if (IsOwner)
+            return;
+
         ParticleRain(false);
     }
 

@@ -100,6 +100,24 @@ public class LoaderTests : EngineTest
         net.ActAsClientProcess(player.OwnerClientId, () => Assert.False(marker.Loader.CanShoot()));
     }
 
+    [Fact]
+    public void OnTheServerAFillBallTakesItsSkinAndIsDestroyed()
+    {
+        var prefab = EngineHost.CreatePrefab("Player");
+        EquipmentScene.Player(prefab);
+        var (_, transport, _) = EquipmentScene.Server(prefab);
+        var player = EquipmentScene.Join(transport);
+        Paintball_Marker marker = null;
+        EngineHost.Build(() => marker = EquipmentScene.Marker(new GameObject("Marker"), EquipmentScene.Stats()));
+        marker.NetworkObject.SpawnWithOwnership(player.OwnerClientId);
+
+        var ball = Ball(5);
+        Enter(marker.Loader, ball);
+        EngineHost.Step();
+        Assert.Equal(Color.red, marker.Loader.NetworkShellSkin.Color);
+        Assert.True(ball == null);
+    }
+
     // C2: the additional pod slot perk fills the owner's loader when its marker from the server is set up there.
     [Theory]
     [InlineData(true, 30)]
