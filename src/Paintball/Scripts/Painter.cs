@@ -78,12 +78,15 @@ public class Painter : MonoBehaviour
 
         // Set the active render texture to the mask texture.
         _commandBuffer.SetRenderTarget(maskRT);
+        _commandBuffer.ClearRenderTarget(true, true, Color.clear);
 
         // Set the active render texture to the extend texture.
         _commandBuffer.SetRenderTarget(extendIslandsRT);
+        _commandBuffer.ClearRenderTarget(true, true, Color.clear);
 
         // Set the active render texture to the AllMasks texture.
         _commandBuffer.SetRenderTarget(allMasksRT);
+        _commandBuffer.ClearRenderTarget(true, true, Color.clear);
 
         // Set the prepare UV property of the material to 1.
         _paintMaterial.SetFloat(_prepareUVID, 1f);

@@ -404,6 +404,7 @@ namespace UnityEngine.Rendering
         public void Clear() => _commands.Clear();
         public void Release() => _commands.Clear();
         public void SetRenderTarget(RenderTexture rt) => _commands.Add("SetRenderTarget " + rt?.name);
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) => _commands.Add("ClearRenderTarget " + clearDepth + " " + clearColor + " " + backgroundColor);
         public void DrawRenderer(Renderer renderer, Material material) => _commands.Add("DrawRenderer " + renderer?.name + " " + material?.name);
         public void Blit(Texture source, RenderTexture dest) => _commands.Add("Blit " + source?.name + " " + dest?.name);
         public void Blit(Texture source, RenderTexture dest, Material mat) => _commands.Add("Blit " + source?.name + " " + dest?.name + " " + mat?.name);
