@@ -19,7 +19,7 @@ public class Leaderboard : MonoBehaviour
     private const string _logStart = "[Leaderboard]";
 
     private DateTime _timer;
-    private bool CountdownActive => _timer.Hour > 0 || _timer.Minute > 0 || _timer.Second > 0;
+    private bool CountdownActive => _timer >= default(DateTime).AddSeconds(1);
 
     private void Awake()
     {
@@ -64,7 +64,7 @@ public class Leaderboard : MonoBehaviour
         if (CountdownActive == false) return;
 
         _timer = _timer.AddSeconds(Time.deltaTime * -1);
-        string output = _timer.ToString("H:mm");
+        string output = $"{(int)(_timer - default(DateTime)).TotalHours}:{_timer:mm}";
         _timerView.text = output;
     }
 
