@@ -75,6 +75,8 @@ public class PaintballStand : MonoBehaviour
         if (_curCategory == category)
             return;
 
+        if (_curPackId != -1)
+            _packs[_curPackId].UnlockHappened -= Unlock;
         _curPackId = -1;
         _curCategory = category;
         _packs = _curCategory.PacksWithGrades(ref _gradesToInclude);
@@ -157,7 +159,7 @@ public class PaintballStand : MonoBehaviour
         GameObject cursorTarget = _selectedIndicator.gameObject;
 
         Skins.Instance.TryGetPickedSkin(_curCategory.Category, out SkinItem pickedSkin);
-        Logger.Log($"{_logStart} [{_curCategory.Category}] Picked skin {pickedSkin.name}");
+        Logger.Log($"{_logStart} [{_curCategory.Category}] Picked skin {(pickedSkin != null ? pickedSkin.name : "none")}");
 
         for (int i = 0; i < pack.Skins.Count; i++)
         {
