@@ -67,6 +67,11 @@ public class MarkerBox1 : MonoBehaviour
         Quaternion rotationDiff = target.rotation * Quaternion.Inverse(transform.rotation);
         rotationDiff.ToAngleAxis(out float angle, out Vector3 axis);
 
+        if (!Utils.IsValid(axis))
+        {
+            return;
+        }
+
         if (angle > 180f)
         {
             angle -= 360f;
