@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -18,13 +19,14 @@ public class FlagsBank : MonoBehaviour
     
     private bool _addedThisRound;
     private bool _active;
+    private readonly HashSet<Flag> _pendingFlags = new HashSet<Flag>();
 
     private void OnTriggerEnter(Collider other)
     {
         if (!_active)
             return;
 
-        if (other.TryGetComponent<Flag>(out Flag flag))
+        if (other.TryGetComponent<Flag>(out Flag flag) && _pendingFlags.Add(flag))
         {
             StartCoroutine(RemoveFlagRoutine(Utils.IsServer, flag));
             Logger.Log("Flag added to " + gameObject.name);
@@ -50,6 +52,7 @@ public class FlagsBank : MonoBehaviour
     {
         float waitTime = isServer ? _serverWaitTime : _clientWaitTime;
         yield return Utils.WaitForSeconds(waitTime);
+        _pendingFlags.Remove(flag);
 
         _addedThisRound = true;
 
