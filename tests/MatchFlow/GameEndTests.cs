@@ -35,6 +35,23 @@ namespace MatchFlow
         }
 
         [Fact]
+        public void ATeamLeftEmptyBeforeTheFirstPreparationEndsTheGameOnce()
+        {
+            var gs = MatchServer.Elm();
+            var states = new List<State>();
+            var a = gs.Boot().Join();
+            gs.Csi.ModeStateChanged += states.Add;
+            var b = gs.Join();
+            gs.ToModeLevel(a);
+            gs.Leave(b);
+            MatchServer.Loaded(a);
+            Assert.True(gs.RunUntilState<EndOfGame>(10f));
+
+            Assert.IsType<EndOfGame>(states[^1]);
+            Assert.Single(gs.Logs, l => l.Contains("[EndOfGame] Game finished!"));
+        }
+
+        [Fact]
         public void ATeamLeftEmptyLosesTheGame()
         {
             var gs = MatchServer.Elm();

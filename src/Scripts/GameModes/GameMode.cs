@@ -310,7 +310,11 @@ public abstract class GameMode : MonoBehaviour
         }
 
         if (GameInProgress)
+        {
             EndGameIfTeamEmpty();
+            if (State != nextState)
+                return;
+        }
 
         Logger.Log("==============================================================================================");
         Logger.Log($"{LogStart} Mode state changed from [{curState.GetType()}] to [{nextState.GetType()}]");
@@ -448,7 +452,7 @@ public abstract class GameMode : MonoBehaviour
 
     public virtual bool LastRound()
     {
-        var canFinish = _teamA.WinningPoints == PointsToWin || _teamB.WinningPoints == PointsToWin;
+        var canFinish = _teamA.WinningPoints >= PointsToWin || _teamB.WinningPoints >= PointsToWin;
         var advantage = Mathf.Abs(_teamA.WinningPoints - _teamB.WinningPoints);
 
         return canFinish && advantage > 0;
