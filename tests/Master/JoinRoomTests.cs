@@ -54,7 +54,7 @@ public class JoinRoomTests : EngineTest
         Assert.Equal(("5555", PlayerPrefabType.Spectator), (client.Interactor.GameInfo.Name, client.Interactor.PlayerPrefabType));
     }
 
-    // The room's refusal reaches the player as the room's status.
+    // The room's refusal reaches the player as the room's status; a room the master doesn't hold is answered NotFound.
     [Fact]
     public void RefusedJoinIsAnsweredWithTheRoomsStatus()
     {
@@ -67,6 +67,11 @@ public class JoinRoomTests : EngineTest
 
         Assert.Equal(ResponseStatus.Failed, status);
         Assert.Equal($"{player.Peer.Id};xs;-1;1", Assert.Single(room.JoinRequests));
+
+        status = null;
+        player.SendMessage((ushort)OperationCodes.JoinRoomRequest, $"{room.RoomId + 100};xs;-1;1", (s, r) => status = s);
+        EngineHost.RunUntil(() => status != null, 1);
+        Assert.Equal(ResponseStatus.NotFound, status);
     }
 
     [Fact]

@@ -302,11 +302,19 @@ public class CustomMessageHandlers : MonoBehaviour
         var room = _roomsModule.GetRoom(roomId);
 
         if(room is null)
+        {
+            _playerRequestMessagePairs.Remove(peer);
+            message.Respond(ResponseStatus.NotFound);
             return;
+        }
         
         var peerRoom = room.Peer;
         if (!peerRoom.IsConnected)
+        {
+            _playerRequestMessagePairs.Remove(peer);
+            message.Respond(ResponseStatus.NotFound);
             return;
+        }
         
         var data = $"{peer.Id};{xsollaId};{partyId};{partySize}";
         var joinMsg = MessageHelper.Create((ushort)OperationCodes.JoinRoomRequest, data);
@@ -378,6 +386,11 @@ public class CustomMessageHandlers : MonoBehaviour
         Logger.Log($"{_logStart}" + $"Room {roomId} join code is {number}");
 
         var room = _roomsModule.GetRoom(roomId);
+        if (room is null || (room.Peer != peer && room.Options.CustomOptions.AsInt("mst.userId", 0) != peer.Id))
+        {
+            message.Respond(ResponseStatus.Unauthorized);
+            return;
+        }
         var options = room.Options;
         options.Name = number.ToString();
         room.ChangeOptions(options);
