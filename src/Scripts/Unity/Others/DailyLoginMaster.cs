@@ -40,13 +40,16 @@ public class DailyLoginMaster : MonoBehaviour
         var isGuidParsed = Guid.TryParse(peer.XsollaId, out var guid);
         if (isGuidParsed)
         {
-            if (_processingIds.ContainsKey(guid))
+            lock (_processingIds)
             {
-                Logger.Log($"{_logStart} This guid is already processing!");
-                return;
+                if (_processingIds.ContainsKey(guid))
+                {
+                    Logger.Log($"{_logStart} This guid is already processing!");
+                    return;
+                }
+                
+                _processingIds.Add(guid, 1);
             }
-            
-            _processingIds.Add(guid, 1);
             Logger.Log($"{_logStart} Guid {guid} is added to processing dic.");
         }
         
@@ -54,7 +57,8 @@ public class DailyLoginMaster : MonoBehaviour
 
         Task.Delay((int)TimeSpan.FromSeconds(5).TotalMilliseconds).ContinueWith(_ =>
         {
-            _processingIds.Remove(guid);
+            lock (_processingIds)
+                _processingIds.Remove(guid);
             Logger.Log($"{_logStart} Guid {guid} is removed from processing dic.");
         });
     }
