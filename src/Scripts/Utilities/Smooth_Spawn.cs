@@ -17,10 +17,11 @@ public class Smooth_Spawn : MonoBehaviour{
 		
 		while (t < 1){
 			
-			transform.localScale = Vector3.Lerp(transform.localScale, Vector3.one, Time.deltaTime);
+			transform.localScale = Vector3.Lerp(Vector3.zero, Vector3.one, t);
 				
 			t += Time.deltaTime;
 			yield return null;
 		}
+		transform.localScale = Vector3.one;
 	}
 }
