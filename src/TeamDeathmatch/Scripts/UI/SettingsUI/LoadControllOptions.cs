@@ -20,6 +20,7 @@ public class LoadControlOptions : MonoBehaviour
   public void LoadSettings()
   {
     Debug.Log("settigns loaded");
-    _player.LoadSettings();
+    if (_player != null)
+      _player.LoadSettings();
   }
 }
