@@ -53,11 +53,11 @@ public class GameVersionValidatorMaster : MonoBehaviour
             Logger.Log($"{_logStart} Peer {peer.Id} connected! Checking its game version.");
             var msg = MessageHelper.Create(_validateGameVersionOpCode);
             msg.AckRequestId = peer.Id;
-            peer.SendMessage(msg, OnValidateGameVersionCallback);
+            peer.SendMessage(msg, (status, response) => OnValidateGameVersionCallback(peer, status, response));
         };
         Utils.W1(action);
     }
-    private void OnValidateGameVersionCallback(ResponseStatus status, IIncomingMessage response)
+    private void OnValidateGameVersionCallback(IPeer peer, ResponseStatus status, IIncomingMessage response)
     {
         var ok = status == ResponseStatus.Success;
         var verOk = false;
@@ -80,15 +80,15 @@ public class GameVersionValidatorMaster : MonoBehaviour
                 Logger.Log($"{_logStart} Peer {response.Peer.Id} game is outdated! Disconnecting.");
         }
         else
-            Logger.Log($"{_logStart} Peer {response.Peer.Id} " +
+            Logger.Log($"{_logStart} Peer {peer.Id} " +
                        $"didn't respond to game version check! Disconnecting.");
 
-        if (response.Peer.IsConnected)
+        if (peer.IsConnected)
         {
             var okOk = ok & verOk;
-            response.Peer.SendMessage(_validateGameVersionResultOpCode, okOk.ToString());
+            peer.SendMessage(_validateGameVersionResultOpCode, okOk.ToString());
             if (!okOk)
-                Utils.W1(() => { Disconnect(response.Peer); });
+                Utils.W1(() => { Disconnect(peer); });
         }
     }
     private void Disconnect(IPeer peer)
