@@ -4,8 +4,14 @@ using UnityEngine;
 public partial class ClientServerInteractor
 {
     [ServerRpc(RequireOwnership = false)]
-    public void RequestSpawnServerRpc(ulong clientId, PlayerPrefabType playerType)
+    public void RequestSpawnServerRpc(ulong clientId, PlayerPrefabType playerType, ServerRpcParams serverRpcParams = default)
     {
+        var senderId = serverRpcParams.Receive.SenderClientId;
+        if (senderId != clientId && senderId != NetworkManager.ServerClientId)
+            return;
+        if (NetworkManager.ConnectedClients.TryGetValue(clientId, out var client) && client.PlayerObject != null)
+            return;
+
         var template = playerType == PlayerPrefabType.Spectator ? _spectatorTemplate : _playerTemplate;
         var playerObject = Instantiate(template).GetComponent<NetworkObject>();
         playerObject.SpawnAsPlayerObject(clientId);
