@@ -830,9 +830,10 @@ public partial class ClientServerInteractor : NetworkBehaviour
     #region RoomAdmin
 
     [ServerRpc(RequireOwnership = false)]
-    public void RoomAdminChangeRequestServerRpc(ulong curAdminId, ulong newAdminId)
+    public void RoomAdminChangeRequestServerRpc(ulong curAdminId, ulong newAdminId, ServerRpcParams serverRpcParams = default)
     {
-        _gameMode.RoomAdmin.ChangeAdminRequest(curAdminId, newAdminId);
+        ulong senderId = serverRpcParams.Receive.SenderClientId;
+        _gameMode.RoomAdmin.ChangeAdminRequest(senderId == NetworkManager.ServerClientId ? curAdminId : senderId, newAdminId);
     }
 
     void OnRoomAdminChanged(ulong newAdminId)
