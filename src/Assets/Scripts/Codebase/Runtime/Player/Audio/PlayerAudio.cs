@@ -131,12 +131,13 @@ public class PlayerAudio : MonoBehaviour
                 if (Physics.Raycast(Data.playerModel.transform.position + Vector3.up * 0.05f, -Vector3.up,
                         out var hit, 0.2f))
                 {
-                    if (previousMaterialName != hit.collider.material.name) footstepAudioSource.Stop();
+                    string materialName = hit.collider.sharedMaterial != null ? hit.collider.sharedMaterial.name : string.Empty;
+                    if (previousMaterialName != materialName) footstepAudioSource.Stop();
 
-                    footstepAudioSource.clip = GetSound(hit.collider.material.name);
+                    footstepAudioSource.clip = GetSound(materialName);
                     footstepAudioSource.Play();
 
-                    previousMaterialName = hit.collider.material.name;
+                    previousMaterialName = materialName;
                     footstepTimer = currentStepDelay;
                 }
         }
@@ -147,12 +148,13 @@ public class PlayerAudio : MonoBehaviour
         if (Physics.Raycast(Data.playerModel.transform.position + Vector3.up * 0.05f, -Vector3.up,
                 out var hit, 0.2f))
         {
-            if (previousMaterialName != hit.collider.material.name) footstepAudioSource.Stop();
+            string materialName = hit.collider.sharedMaterial != null ? hit.collider.sharedMaterial.name : string.Empty;
+            if (previousMaterialName != materialName) footstepAudioSource.Stop();
 
-            footstepAudioSource.clip = GetSound(hit.collider.material.name);
+            footstepAudioSource.clip = GetSound(materialName);
             footstepAudioSource.Play();
 
-            previousMaterialName = hit.collider.material.name;
+            previousMaterialName = materialName;
         }
     }
 
