@@ -118,7 +118,7 @@ public class LoaderTests : EngineTest
         Assert.True(ball == null);
     }
 
-    // C2: the additional pod slot perk fills the owner's loader when its marker from the server is set up there.
+    // The additional pod slot perk fills the owner's loader when its marker from the server is set up there.
     [Theory]
     [InlineData(true, 30)]
     [InlineData(false, 0)]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Layouts
 {
-    // J1: a custom bunker layout is uploaded by a client, saved by the game server, offered in the map vote and built on the clients.
+    // A custom bunker layout is uploaded by a client, saved by the game server, offered in the map vote and built on the clients.
     public class CustomLayoutTests : EngineTest
     {
         private ModeRig _rig;

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Layouts
 {
-    // J2: the layout editor scene with its tablet, environment switcher and unit counter.
+    // The layout editor scene with its tablet, environment switcher and unit counter.
     public class LayoutEditorTests : EngineTest
     {
         private static readonly Color Red = Color.red;

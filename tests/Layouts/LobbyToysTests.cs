@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Layouts
 {
-    // K2: the lobby toys, each driven by the physics callback the engine raises on it.
+    // The lobby toys, each driven by the physics callback the engine raises on it.
     public class LobbyToysTests : EngineTest
     {
         private static Collider On(string layer, string name = null) =>

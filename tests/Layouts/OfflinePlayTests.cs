@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Layouts
 {
-    // J3: a saved layout or a map is picked in the lobby and played offline.
+    // A saved layout or a map is picked in the lobby and played offline.
     public class OfflinePlayTests : EngineTest
     {
         private static readonly Color Green = Color.green, Red = Color.red;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Layouts
 {
-    // K1: the obstacle course in the lobby and the clay-plate shooter.
+    // The obstacle course in the lobby and the clay-plate shooter.
     public class TrainingTests : EngineTest
     {
         private ObstacleCourse _course;

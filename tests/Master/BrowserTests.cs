@@ -8,7 +8,7 @@ using UnityEngine.UI;
 using Xsolla.Core;
 using Xunit;
 
-// G2: the server browser pages through public games and joins one; the spectator list shows games with players and their ping.
+// The server browser pages through public games and joins one; the spectator list shows games with players and their ping.
 public class BrowserTests : EngineTest
 {
     public BrowserTests() => XsollaBackend.Reset();

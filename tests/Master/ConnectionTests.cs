@@ -9,7 +9,7 @@ using UnityEngine.UI;
 using Xsolla.Core;
 using Xunit;
 
-// G7: the client connects to the master: best region by ping, retry, region switcher and community IP, focus.
+// The client connects to the master: best region by ping, retry, region switcher and community IP, focus.
 public class ConnectionTests : EngineTest
 {
     public ConnectionTests() => XsollaBackend.Reset();

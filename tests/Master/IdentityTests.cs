@@ -5,7 +5,7 @@ using UnityEngine;
 using Xsolla.Core;
 using Xunit;
 
-// G9: the master learns who the player is; G10: the master's daily login reset.
+// The master learns who the player is; the master's daily login reset.
 public class IdentityTests : EngineTest
 {
     public IdentityTests() => XsollaBackend.Reset();

@@ -8,7 +8,7 @@ using UnityEngine;
 using Xsolla.Core;
 using Xunit;
 
-// G3: joining a room by join code through the master, spectating, join codes and the rooms the master registers.
+// Joining a room by join code through the master, spectating, join codes and the rooms the master registers.
 public class JoinRoomTests : EngineTest
 {
     public JoinRoomTests() => XsollaBackend.Reset();

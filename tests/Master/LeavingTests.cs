@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 using Xsolla.Core;
 using Xunit;
 
-// G8: a player leaves a match (mode exit, forced exit on high ping); G4: the quit game is excluded from matchmaking for a while.
+// A player leaves a match (mode exit, forced exit on high ping); the quit game is excluded from matchmaking for a while.
 public class LeavingTests : EngineTest
 {
     public LeavingTests() => XsollaBackend.Reset();

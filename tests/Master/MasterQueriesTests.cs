@@ -81,7 +81,7 @@ public class MasterQueriesTests : EngineTest
         Assert.Equal(ResponseStatus.NotHandled, Ask(socket, (ushort)OperationCodes.CheckOptionsMessage).Status);
     }
 
-    // G2: the lobby's rooms counter asks for rooms per mode ("n;n;…") and fills in total, public and ranked counts.
+    // The lobby's rooms counter asks for rooms per mode ("n;n;…") and fills in total, public and ranked counts.
     [Fact]
     public void RoomsCounterShowsTotalPublicAndRankedCountsPerMode()
     {

@@ -8,7 +8,7 @@ using Xsolla.Core;
 using Xsolla.Demo;
 using Xunit;
 
-// G1: find or quick-play a game from the lobby.
+// Find or quick-play a game from the lobby.
 public class MatchmakingTests : EngineTest
 {
     public MatchmakingTests() => XsollaBackend.Reset();

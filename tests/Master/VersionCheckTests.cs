@@ -5,7 +5,7 @@ using UnityEngine;
 using Xsolla.Core;
 using Xunit;
 
-// G6: the master checks each new peer's game version; outdated clients are told and disconnected.
+// The master checks each new peer's game version; outdated clients are told and disconnected.
 public class VersionCheckTests : EngineTest
 {
     public VersionCheckTests()

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MatchFlow
 {
-    // D7: the game ends: last round, a team left empty, the final winner, the XBall clock, the ranked rest; ModeStats tallies.
+    // The game ends: last round, a team left empty, the final winner, the XBall clock, the ranked rest; ModeStats tallies.
     public class GameEndTests : EngineTest
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MatchFlow
 {
-    // D17: the ClientServerInteractor relays the game state to the clients; ClientGameStateSync raises the mode's events per state.
+    // The ClientServerInteractor relays the game state to the clients; ClientGameStateSync raises the mode's events per state.
     public class InteractorTests : EngineTest
     {
         [Fact]

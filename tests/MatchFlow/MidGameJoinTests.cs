@@ -3,7 +3,7 @@ using Xunit;
 
 namespace MatchFlow
 {
-    // D15: a player joins mid-game; rooms advertise mid-game join between the first preparation and the end of the game.
+    // A player joins mid-game; rooms advertise mid-game join between the first preparation and the end of the game.
     public class MidGameJoinTests : EngineTest
     {
         [Fact]

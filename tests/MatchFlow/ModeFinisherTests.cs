@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MatchFlow
 {
-    // D16: the match finishes: the mode reloads in the same room, or the room quits.
+    // The match finishes: the mode reloads in the same room, or the room quits.
     public class ModeFinisherTests : EngineTest
     {
         [Fact]

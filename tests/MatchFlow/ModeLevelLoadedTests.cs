@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MatchFlow
 {
-    // D4: the mode level is loaded: wait for every client, kick slow loaders, set up the teams.
+    // The mode level is loaded: wait for every client, kick slow loaders, set up the teams.
     public class ModeLevelLoadedTests : EngineTest
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MatchFlow
 {
-    // D8: per-mode player rules pushed to the players; KOTH / Kill Confirmed revive after a delay.
+    // Per-mode player rules pushed to the players; KOTH / Kill Confirmed revive after a delay.
     public class PlayerRulesTests : EngineTest
     {
         [Fact]

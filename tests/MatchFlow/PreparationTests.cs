@@ -3,7 +3,7 @@ using Xunit;
 
 namespace MatchFlow
 {
-    // D5: preparation between rounds: the start-position handshake, and the anti-cheat distance.
+    // Preparation between rounds: the start-position handshake, and the anti-cheat distance.
     public class PreparationTests : EngineTest
     {
         [Fact]

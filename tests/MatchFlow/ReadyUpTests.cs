@@ -3,7 +3,7 @@ using Xunit;
 
 namespace MatchFlow
 {
-    // D1: players ready up by jumping inside a team area; the match starts.
+    // Players ready up by jumping inside a team area; the match starts.
     public class ReadyUpTests : EngineTest
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MatchFlow
 {
-    // D6: a round ends, its winner is decided per mode and the next state is chosen.
+    // A round ends, its winner is decided per mode and the next state is chosen.
     public class RoundEndTests : EngineTest
     {
         private static MatchServer Mode<TMode>(GameMode.Modes mode, Type inRound, Type endOfRound, Type endOfGame = null) where TMode : GameMode =>

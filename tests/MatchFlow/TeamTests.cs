@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MatchFlow
 {
-    // D2: team roster, team changers, balancing, team creation.
+    // Team roster, team changers, balancing, team creation.
     public class TeamTests : EngineTest
     {
         [Fact]

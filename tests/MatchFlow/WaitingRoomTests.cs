@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MatchFlow
 {
-    // D3: waiting room countdown, room closing, start.
+    // Waiting room countdown, room closing, start.
     public class WaitingRoomTests : EngineTest
     {
         [Fact]

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// D11: the KOTH capture point (50 %/s, +25 %/s per extra ally, empty decays at half speed, 2 s to hold).
+// The KOTH capture point (50 %/s, +25 %/s per extra ally, empty decays at half speed, 2 s to hold).
 public class CapturePointTests : EngineTest
 {
     private CapturePoint _point;

@@ -3,7 +3,7 @@ using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
-// D13: a team votes to concede the round.
+// A team votes to concede the round.
 public class ConcedeVotingTests : EngineTest
 {
     private InRound _inRound;

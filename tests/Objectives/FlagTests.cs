@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.XR.Interaction.Toolkit;
 using Xunit;
 
-// D10: CTF flag spawned on PlayersReady, banked, removed at round end, kept upright.
+// CTF flag spawned on PlayersReady, banked, removed at round end, kept upright.
 public class FlagTests : EngineTest
 {
     private FlagSpawner _spawner;

@@ -5,7 +5,7 @@ using Unity.Collections;
 using UnityEngine;
 using Xunit;
 
-// D14: the vote for the next map (3 maps offered; maps 3 and 7 are CTF-only, the others MIVOBEX).
+// The vote for the next map (3 maps offered; maps 3 and 7 are CTF-only, the others MIVOBEX).
 public class MapVotingServerTests : EngineTest
 {
     private ModeRig _rig;

@@ -3,7 +3,7 @@ using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
-// D12: Kill Confirmed tags (2 tags to win, tags live 10 s, 0.5 s of claim feedback).
+// Kill Confirmed tags (2 tags to win, tags live 10 s, 0.5 s of claim feedback).
 public class PlayerTagTests : EngineTest
 {
     private InRoundKillConfirmed _inRound;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
-// D9: the MIVOBEX buzzer in a team's start area.
+// The MIVOBEX buzzer in a team's start area.
 public class TeamButtonTests : EngineTest
 {
     private TeamButton _button;

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xsolla.Core;
 using Xunit;
 
-// F8: the host's search locks the party, its found game goes to every member, who report getting in or quitting;
+// The host's search locks the party, its found game goes to every member, who report getting in or quitting;
 // members who never got in are removed after GameConnectionTime.
 public class PartyMatchmakingTests : EngineTest
 {

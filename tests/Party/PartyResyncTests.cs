@@ -5,7 +5,7 @@ using UnityEngine;
 using Xsolla.Core;
 using Xunit;
 
-// F7: a disconnected member is kept as reconnecting for TimeToReconnect; the client resyncs its old peer into the
+// A disconnected member is kept as reconnecting for TimeToReconnect; the client resyncs its old peer into the
 // party, or after a master reboot rebuilds the party under its old id; a failed resync asks for a fresh party.
 public class PartyResyncTests : EngineTest
 {

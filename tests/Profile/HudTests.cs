@@ -44,7 +44,7 @@ public class HudTests : EngineTest
         .Select(i => container.GetChild(i)).Where(t => t.gameObject.activeSelf)
         .Select(t => t.GetComponent<PlayerScoreView>().Get<TMP_Text>("_nickname").text + "=" + t.GetComponent<PlayerScoreView>().Get<TMP_Text>("_score").text).ToArray();
 
-    // I6: a client's scoreboard gets a row for each registered player, groups rows by team, sorts them by score with
+    // A client's scoreboard gets a row for each registered player, groups rows by team, sorts them by score with
     // the team totals, refreshes K:D:O and score periodically while shown, and frees a leaving player's row.
     [Fact]
     public void ScoreboardGroupsSortsAndTotals()
@@ -147,7 +147,7 @@ public class HudTests : EngineTest
         }
     }
 
-    // I6: in a match, the local HUD shows K:D:O and score, team points and progress toward the points to win (full
+    // In a match, the local HUD shows K:D:O and score, team points and progress toward the points to win (full
     // for the winner), hits left on the watch, each state's countdown on the watch and the wall timer, and the round
     // and points on the board.
     [Fact]
@@ -219,7 +219,7 @@ public class HudTests : EngineTest
         Assert.Equal(1f, hud.Progress(mine.Item2).size);
     }
 
-    // I6, Kill Confirmed: the status bar shows each team's claimed tags and progress toward the tags to win.
+    // Kill Confirmed: the status bar shows each team's claimed tags and progress toward the tags to win.
     [Fact]
     public void KillConfirmedBarShowsTagsProgress()
     {
@@ -245,7 +245,7 @@ public class HudTests : EngineTest
         Assert.Equal(1f, hud.Progress("_teamBProgress").size);
     }
 
-    // I6, XBall: the wall timer and the spectator's round time follow the clock the server pushes (not per state).
+    // XBall: the wall timer and the spectator's round time follow the clock the server pushes (not per state).
     [Fact]
     public void XBallTimersFollowServerClock()
     {

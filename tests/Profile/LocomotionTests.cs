@@ -67,7 +67,7 @@ public class LocomotionTests : EngineTest
         }
     }
 
-    // I4: the stick moves the player along the primary hand at jog speed with the arms low, sprint speed with the sprint
+    // The stick moves the player along the primary hand at jog speed with the arms low, sprint speed with the sprint
     // button; a jump costs stamina; at 0 stamina jumps are blocked until the regen delay has passed; a low head crouches.
     [Fact]
     public void MoverJogsSprintsJumpsAndCrouches()
@@ -118,7 +118,7 @@ public class LocomotionTests : EngineTest
         Assert.False(rig.Mover.Get<bool>("isJumping"));
     }
 
-    // I4: sprinting fast then dropping the head below slide height slides (cost, locomotion off for its duration);
+    // Sprinting fast then dropping the head below slide height slides (cost, locomotion off for its duration);
     // in the air there is no jog or sprint.
     [Fact]
     public void SprintThenDuckSlides()
@@ -172,7 +172,7 @@ public class LocomotionTests : EngineTest
         Assert.Equal(100f, rig.Stamina.Value);
     }
 
-    // I4: a detected ledge under the hand lifts the player onto it on jump; falling below the threshold brings the
+    // A detected ledge under the hand lifts the player onto it on jump; falling below the threshold brings the
     // player back to a saved safe position.
     [Fact]
     public void VaultAndFallSaver()
@@ -208,7 +208,7 @@ public class LocomotionTests : EngineTest
         Assert.Equal(new Vector3(2, 0, 0), rig.Player.transform.position);
     }
 
-    // I4: desktop emulation: with keyboard input on, the HMD move keys move the player, crouch lowers the head, H
+    // Desktop emulation: with keyboard input on, the HMD move keys move the player, crouch lowers the head, H
     // switches it off.
     [Fact]
     public void KeyboardEmulationMovesAndCrouches()
@@ -241,7 +241,7 @@ public class LocomotionTests : EngineTest
         Assert.True(rig.Player.Data.camDriver.enabled);
     }
 
-    // I4: the wrist menu: the Menu button opens it (input off, mover in menu), a flick of the stick interacts with the
+    // The wrist menu: the Menu button opens it (input off, mover in menu), a flick of the stick interacts with the
     // front card (its action opens a sub-menu), Return goes back, Menu again closes it and gives input back.
     [Fact]
     public void HudMenuOpensNavigatesAndCloses()

@@ -30,7 +30,7 @@ public class NicknameTests : EngineTest
         RewardsScene.SignIn(user);
     }
 
-    // I2: an account without a nickname takes its username (when it has an e-mail) and keeps it locally and on the
+    // An account without a nickname takes its username (when it has an e-mail) and keeps it locally and on the
     // account; a submitted name replaces it, an empty one becomes a random "Player N".
     [Fact]
     public void NicknameFromUsernameThenSubmitted()
@@ -53,7 +53,7 @@ public class NicknameTests : EngineTest
         Assert.Matches(@"^Player \d+$", XsollaBackend.FindByUsername("ace").Nickname);
     }
 
-    // I2: without an e-mail the empty nickname becomes "Player N"; an account nickname is kept as is.
+    // Without an e-mail the empty nickname becomes "Player N"; an account nickname is kept as is.
     [Fact]
     public void NicknameRandomWithoutEmailOrAccountNickname()
     {
@@ -71,7 +71,7 @@ public class NicknameTests : EngineTest
         Assert.Equal("Named", PlayerPrefs.GetString("Nickname"));
     }
 
-    // I2: the local player's loaded nickname goes to its NetworkVariable; tag and colours stay unset while the colours
+    // The local player's loaded nickname goes to its NetworkVariable; tag and colours stay unset while the colours
     // subscription is not unlocked (unpaid).
     [Fact]
     public void LoadedNicknameIsPublishedWithoutTagWhenUnpaid()
@@ -87,7 +87,7 @@ public class NicknameTests : EngineTest
         Assert.Equal(Vector3.zero, player.Network.NetworkNicknameColor.Value);
     }
 
-    // I2: a submitted tag is saved locally and as the account attribute; login loads it, logout deletes the local copy.
+    // A submitted tag is saved locally and as the account attribute; login loads it, logout deletes the local copy.
     // The colour picker stores "#RRGGBB" and shows it.
     [Fact]
     public void TagAndColourSavedAsAttributes()
@@ -127,7 +127,7 @@ public class NicknameTests : EngineTest
         Assert.False(PlayerPrefs.HasKey("Tag"));
     }
 
-    // I2: MatchesRequired hides its content under 25 matches and shows how many are left; at 25 or more it shows it.
+    // MatchesRequired hides its content under 25 matches and shows how many are left; at 25 or more it shows it.
     [Theory]
     [InlineData("10", false, "15 more")]
     [InlineData("30", true, "_ more")]

@@ -53,7 +53,7 @@ public class SettingsTests : EngineTest
         return m;
     }
 
-    // I3: options changed in the menu are saved by key and shown again by a fresh menu: hand, auto sprint, head
+    // Options changed in the menu are saved by key and shown again by a fresh menu: hand, auto sprint, head
     // direction, sticky grab, grip angle (within its range), quality and FPS.
     [Fact]
     public void MenuSavesAndReloadsOptions()
@@ -90,7 +90,7 @@ public class SettingsTests : EngineTest
         Assert.Equal(new[] { false, true }, again.Fps.ConvertAll(t => t.isOn));
     }
 
-    // I3: the local player loads the saved locomotion hand, head direction, height and its hands' grip angle and grab mode.
+    // The local player loads the saved locomotion hand, head direction, height and its hands' grip angle and grab mode.
     [Fact]
     public void PlayerLoadsSavedSettings()
     {
@@ -118,7 +118,7 @@ public class SettingsTests : EngineTest
         Assert.Equal(XRBaseControllerInteractor.InputTriggerType.Sticky, hand._interactor.selectActionTrigger);
     }
 
-    // I3: an audio toggle sets its mixer level and saves it; after a restart the saved level is set again (after 1+1 s).
+    // An audio toggle sets its mixer level and saves it; after a restart the saved level is set again (after 1+1 s).
     [Fact]
     public void AudioTogglesSetMixerAndReload()
     {
@@ -160,7 +160,7 @@ public class SettingsTests : EngineTest
         Assert.True(mixer.GetFloat("MusicVolume", out music) && music == -80f);
     }
 
-    // I3: height calibration: manual changes are clamped; looking at the target for the duration saves the height
+    // Height calibration: manual changes are clamped; looking at the target for the duration saves the height
     // and leaves the boot scene for the start scene.
     [Fact]
     public void HeightCalibrationSavesAndLeavesBoot()

@@ -5,7 +5,7 @@ using Xunit;
 
 public class SkinsTests : EngineTest
 {
-    // I1: the stand pages through the packs of its grades (capacity per page, wrapping, locked pack disabled); a pick
+    // The stand pages through the packs of its grades (capacity per page, wrapping, locked pack disabled); a pick
     // by pointer saves the category's skin to the account attribute.
     [Fact]
     public void StandPagesPacksAndPickSavesSkinAttribute()
@@ -50,7 +50,7 @@ public class SkinsTests : EngineTest
         Assert.Equal("Page 2", stand.Get<TMPro.TMP_Text>("_pageNumberView").text);
     }
 
-    // I1: a preset saves the picked skins as Preset{n}_{category}, another preset shows the defaults, and equipping a
+    // A preset saves the picked skins as Preset{n}_{category}, another preset shows the defaults, and equipping a
     // preset makes its skins the picked ones.
     [Fact]
     public void PresetSavesLoadsAndEquips()
@@ -96,7 +96,7 @@ public class SkinsTests : EngineTest
         Assert.Equal("w2", ProfileScene.Attribute("Weapon"));
     }
 
-    // I1: another client's player applies the skin id its owner writes to the NetworkVariable; a model whose
+    // Another client's player applies the skin id its owner writes to the NetworkVariable; a model whose
     // renderer count differs from the skin's is left as it was.
     [Fact]
     public void OwnersSkinIdIsAppliedByOtherClients()
@@ -165,7 +165,7 @@ public class SkinsTests : EngineTest
         Assert.False(allPacks.TryGetSubsPacks("other", out _));
     }
 
-    // I1: in the offline lobby the marker model follows the picked skin: a skin of the same model swaps its visuals
+    // In the offline lobby the marker model follows the picked skin: a skin of the same model swaps its visuals
     // (Addressables), a skin of another model replaces the whole model.
     [Fact]
     public void OfflineEquipmentSwapsVisualsOrModel()
@@ -209,7 +209,7 @@ public class SkinsTests : EngineTest
         Assert.True(skins.TryGetPickedSkin(ItemCategory.Weapon, out var picked) && picked == m3);
     }
 
-    // I1: after login the picked skins load from the account's category attributes (an unknown id keeps the
+    // After login the picked skins load from the account's category attributes (an unknown id keeps the
     // default); without login nothing loads; a reset (logout) goes back to the defaults.
     [Fact]
     public void PickedSkinsLoadFromAttributes()

@@ -35,7 +35,7 @@ public class SpectatorTests : EngineTest
         return player;
     }
 
-    // I5: the desktop spectator: the nearest player within the snap radius is marked and followed (fish-eye FOV),
+    // The desktop spectator: the nearest player within the snap radius is marked and followed (fish-eye FOV),
     // the right mouse button zooms, the position keys jump to the red/blue starts and the centre once the mode
     // started, the HUD key shows and hides the scoreboard and status bar; free-fly moves with the HMD move input.
     [Fact]
@@ -133,7 +133,7 @@ public class SpectatorTests : EngineTest
         Assert.True(board.Hidden);
     }
 
-    // I5: spectator mode on the player detaches the camera, zeroes IK and the root constraint, makes the body
+    // Spectator mode on the player detaches the camera, zeroes IK and the root constraint, makes the body
     // kinematic and turns input off (and back); the options menu spawns in front of the player and is destroyed beyond
     // 2 m; the GoPro camera spawns in front of the head with the player's culling mask and is brought back when asked
     // again; the debug view toggles.
@@ -204,7 +204,7 @@ public class SpectatorTests : EngineTest
         Assert.False(debug.activeSelf);
     }
 
-    // I5: the spectator's client dropped by the server (Netcode raises the disconnect callback) goes back to the start scene.
+    // The spectator's client dropped by the server (Netcode raises the disconnect callback) goes back to the start scene.
     [Fact]
     public void DisconnectSendsTheSpectatorToTheStartScene()
     {

@@ -95,7 +95,7 @@ public class RatingTests : EngineTest
         Assert.Equal("3|1|2;-8", PlayerPrefs.GetString("Last Match Info 3"));
     }
 
-    // E1: when the winner is set, the rating diff reaches the rated player's own client, which stores the match.
+    // When the winner is set, the rating diff reaches the rated player's own client, which stores the match.
     [Fact]
     public void GameWinnerSendsTheRatingDiffToThePlayersClient()
     {

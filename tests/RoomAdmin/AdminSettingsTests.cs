@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-// A1: the admin presses a setting on the admin panel; the server clamps and applies it, every client mirrors it.
+// The admin presses a setting on the admin panel; the server clamps and applies it, every client mirrors it.
 public class AdminSettingsTests : EngineTest
 {
     private static (RoomFixture room, RoomFixture.Client client) Room()

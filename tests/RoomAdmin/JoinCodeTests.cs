@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-// A2: a private room takes a join code from the master as its name; the admin makes the room public.
+// A private room takes a join code from the master as its name; the admin makes the room public.
 public class JoinCodeTests : EngineTest
 {
     [Fact]

@@ -1,6 +1,6 @@
 using Xunit;
 
-// A3: the first player of a private room is its admin; the role moves on when the admin leaves and can be handed over.
+// The first player of a private room is its admin; the role moves on when the admin leaves and can be handed over.
 public class RoomAdminTests : EngineTest
 {
     private static RoomFixture Room(bool isPublic = false)

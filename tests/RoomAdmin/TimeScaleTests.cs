@@ -4,7 +4,7 @@ using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using Xunit;
 
-// A4: a player's time-scale change is relayed to the other clients, only in a private or custom room.
+// A player's time-scale change is relayed to the other clients, only in a private or custom room.
 public class TimeScaleTests : EngineTest
 {
     private static NetworkPlayer Player(bool roomIsPublic, bool roomWasPrivate, out ulong remote)

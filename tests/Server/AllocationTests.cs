@@ -5,7 +5,7 @@ using Unity.Services.Matchmaker;
 using UnityEngine;
 using Xunit;
 
-// H3: the master has a server allocated through the matchmaker; the allocated (Multiplay) server registers, gets the
+// The master has a server allocated through the matchmaker; the allocated (Multiplay) server registers, gets the
 // requested options from the master (RemoteCreateRoomForClient) and starts the mode they name.
 public class AllocationTests : EngineTest
 {

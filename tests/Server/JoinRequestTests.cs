@@ -3,7 +3,7 @@ using MasterServerToolkit.Networking;
 using UnityEngine;
 using Xunit;
 
-// H2: the game server accepts or refuses a join request the master forwards, and publishes its room state.
+// The game server accepts or refuses a join request the master forwards, and publishes its room state.
 public class JoinRequestTests : EngineTest
 {
     private static ServerRig PublicRoom()

@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-// H1: the game server registers its room with the master and starts the mode; what makes it quit; old logs pruned.
+// The game server registers its room with the master and starts the mode; what makes it quit; old logs pruned.
 public class ServerRegisterTests : EngineTest
 {
     [Fact]

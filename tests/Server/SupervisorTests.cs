@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// H4: the supervisor's spawn button starts a local server process with the room's arguments. The process here is a
+// The supervisor's spawn button starts a local server process with the room's arguments. The process here is a
 // stand-in script in the build folder the settings name; it writes down the arguments it got and ends.
 public class SupervisorTests : EngineTest
 {

@@ -8,7 +8,7 @@ using Xsolla.Core;
 using Xsolla.Demo;
 using Xunit;
 
-// L2: the lobby's login section hands a signed-in Xsolla user on to Auth, which creates the attributes cache, fetches user
+// The lobby's login section hands a signed-in Xsolla user on to Auth, which creates the attributes cache, fetches user
 // info and attributes (refreshing an invalid token and retrying), writes the presence and opens what needs a login.
 public class AuthTests : EngineTest
 {

@@ -3,7 +3,7 @@ using UnityEngine;
 using Xsolla.Core;
 using Xunit;
 
-// L4: a coin bag that a player's pickup spawner dropped on the game server; another alive player's hand touching it
+// A coin bag that a player's pickup spawner dropped on the game server; another alive player's hand touching it
 // gets its SKU reward through XsollaServer.GiveReward and the pickup FX on the clients; an untouched bag goes away.
 public class CoinBagTests : EngineTest
 {

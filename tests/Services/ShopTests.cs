@@ -5,7 +5,7 @@ using UnityEngine.SceneManagement;
 using Xsolla.Core;
 using Xunit;
 
-// L3: the Shop refreshes the signed-in user's store entitlements once the lobby is loaded: owned SKUs unlock their packs,
+// The Shop refreshes the signed-in user's store entitlements once the lobby is loaded: owned SKUs unlock their packs,
 // active subscriptions theirs (the store answers unpaid here: only what a test adds is owned), the Moderator attribute
 // adds the "Mod" pack, and a picked skin from a locked pack goes back to the default; the balance view and store links.
 public class ShopTests : EngineTest

@@ -8,7 +8,7 @@ using UnityEngine;
 using Xsolla.Core;
 using Xunit;
 
-// L1: voice chat (Vivox). As written, VoiceChat.PlatformNotSupported is true on every platform, so the client's voice
+// Voice chat (Vivox). As written, VoiceChat.PlatformNotSupported is true on every platform, so the client's voice
 // chat disposes itself: no UGS/Vivox sign-in after the Xsolla login, the match player's voice part requests no channel
 // and joins nothing, the device dropdown saves nothing. The server still answers a channel request with its room channel.
 public class VoiceChatTests : EngineTest

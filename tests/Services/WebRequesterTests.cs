@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Xsolla.Core;
 using Xunit;
 
-// L5: UnityWebRequester asks a web API (here a small HTTP server on this machine) and parses the reply into the
+// UnityWebRequester asks a web API (here a small HTTP server on this machine) and parses the reply into the
 // result type, or into a typed error from the UWRError JSON of a 4xx/5xx reply.
 public class WebRequesterTests : EngineTest, IDisposable
 {

@@ -56,7 +56,7 @@ public class KillstreakTests : EngineTest
         Assert.True(Kill(red, blue, audio));   // life streak 3 again
     }
 
-    // B5: the server sends the streak to the killer's client, which adds its XP to its score and shows it. The kill runs as the
+    // The server sends the streak to the killer's client, which adds its XP to its score and shows it. The kill runs as the
     // killer's client sees it; a streak-1 entry keeps the result clear of the second KilledSomebody that the killer's
     // ClientRpc raises on the same object when server and client share one process.
     [Fact]

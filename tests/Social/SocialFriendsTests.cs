@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xsolla.Core;
 using Xunit;
 
-// F4: a friend request goes from the player card through the master to the target's popup; the friends tab lists
+// A friend request goes from the player card through the master to the target's popup; the friends tab lists
 // added and pending friends with presence resolved through the PresenceInfo attribute and the master.
 // This process plays the master, the game server, Bob's client (this Mst.Connection) and, while she acts, Alice's.
 public class SocialFriendsTests : EngineTest

@@ -4,7 +4,7 @@ using UnityEngine;
 using Xsolla.Core;
 using Xunit;
 
-// F3: a player is kicked (moderator, team kills, anti-cheat) and the room refuses the kicked Xsolla id.
+// A player is kicked (moderator, team kills, anti-cheat) and the room refuses the kicked Xsolla id.
 public class SocialKickTests : EngineTest
 {
     public SocialKickTests() => XsollaBackend.Reset();

@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-// F5: notices are queued and shown one at a time when the local viewer is free; each popup times out.
+// Notices are queued and shown one at a time when the local viewer is free; each popup times out.
 public class SocialNotificationsTests : EngineTest
 {
     private readonly SocialClient _client;

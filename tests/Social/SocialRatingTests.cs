@@ -2,7 +2,7 @@ using UnityEngine;
 using Xsolla.Core;
 using Xunit;
 
-// F1: like or dislike another player from the player card; the server applies it to the Xsolla attributes.
+// Like or dislike another player from the player card; the server applies it to the Xsolla attributes.
 public class SocialRatingTests : EngineTest
 {
     private readonly SocialWorld _world;

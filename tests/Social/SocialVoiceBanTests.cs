@@ -4,7 +4,7 @@ using UnityEngine;
 using Xsolla.Core;
 using Xunit;
 
-// F2: a moderator voice-bans a player; the target's client stores the ban with its expiry and syncs its state.
+// A moderator voice-bans a player; the target's client stores the ban with its expiry and syncs its state.
 // The game server is a host here: the target is the host's own (local) player, so its client part runs in this process.
 public class SocialVoiceBanTests : EngineTest
 {
