@@ -35,6 +35,23 @@ public class AdminSettingsTests : EngineTest
     }
 
     [Fact]
+    public void ASettingSentByAPlayerWhoIsNotTheAdminIsRefused()
+    {
+        var (room, _) = Room();
+        var admin = room.Join();
+        var other = room.Join();
+        EngineHost.Step();
+        Assert.Equal(admin, room.Admin.AdminId);
+
+        room.ServerNet.ActAsClientProcess(other, () => room.PanelServer.UpdateHitCountServerRpc(5));
+        Assert.Equal(1, room.PanelServer.HitCount.Value);
+        Assert.Equal(1, room.ServerInfo.HitCount);
+
+        room.ServerNet.ActAsClientProcess(admin, () => room.PanelServer.UpdateHitCountServerRpc(5));
+        Assert.Equal(5, room.PanelServer.HitCount.Value);
+    }
+
+    [Fact]
     public void SettingsStopAtTheirBounds()
     {
         var (room, client) = Room();

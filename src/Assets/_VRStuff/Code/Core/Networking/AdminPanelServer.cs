@@ -141,20 +141,29 @@ public class AdminPanelServer : NetworkBehaviour
     #endregion
 
     #region Set Values
+    // Only the room's admin (or the server itself) changes the settings.
+    private bool SentByAdmin(ServerRpcParams serverRpcParams)
+    {
+        ulong senderId = serverRpcParams.Receive.SenderClientId;
+        return senderId == NetworkManager.ServerClientId || senderId == _interactor.GameMode.RoomAdmin.AdminId;
+    }
+
     private void OnConnectedPlayersChanged(int players) {
         UpdateMaxPlayers(MaxPlayers.Value);
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateWaitingTimeServerRpc(int value)
+    public void UpdateWaitingTimeServerRpc(int value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.InRoomWaitingTime = value;
         WaitingTime.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateMaxPlayersServerRpc(int value)
+    public void UpdateMaxPlayersServerRpc(int value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         UpdateMaxPlayers(value);
     }
 
@@ -174,92 +183,105 @@ public class AdminPanelServer : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateWarmupTimeServerRpc(int value)
+    public void UpdateWarmupTimeServerRpc(int value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.TimeForFirstPreparation = value;
         WarmupTime.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateRoundTimeServerRpc(int value)
+    public void UpdateRoundTimeServerRpc(int value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.TimeForRound = value;
         RoundTime.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateBreakTimeServerRpc(int value)
+    public void UpdateBreakTimeServerRpc(int value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.TimeForRoundEnd = value;
         BreakTime.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdatePointsToWinServerRpc(int value)
+    public void UpdatePointsToWinServerRpc(int value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.PointsToWin = value;
         PointsToWin.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateHitCountServerRpc(int value)
+    public void UpdateHitCountServerRpc(int value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.HitCount = value;
         HitCount.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateFriendlyFireServerRpc(bool value)
+    public void UpdateFriendlyFireServerRpc(bool value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.FriendlyFire = value;
         FriendlyFire.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateRampingEnabledServerRpc(bool value)
+    public void UpdateRampingEnabledServerRpc(bool value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.RampingEnabled = value;
         RampingEnabled.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateFireRateServerRpc(float value)
+    public void UpdateFireRateServerRpc(float value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.FireRate = value;
         FireRate.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateInfiniteAmmoServerRpc(bool value)
+    public void UpdateInfiniteAmmoServerRpc(bool value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.InfiniteAmmo = value;
         InfiniteAmmo.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateInfiniteStaminaServerRpc(bool value)
+    public void UpdateInfiniteStaminaServerRpc(bool value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.InfiniteStamina = value;
         InfiniteStamina.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateInfiniteHealthServerRpc(bool value)
+    public void UpdateInfiniteHealthServerRpc(bool value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.InfiniteHealth = value;
         InfiniteHealth.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void UpdateEndlessRoundsServerRpc(bool value)
+    public void UpdateEndlessRoundsServerRpc(bool value, ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         _modeInfo.EndlessRounds = value;
         EndlessRounds.Value = value;
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void GoPublicServerRpc()
+    public void GoPublicServerRpc(ServerRpcParams serverRpcParams = default)
     {
+        if (!SentByAdmin(serverRpcParams)) return;
         MakeRoomPublic();
         MadePublic.Value = true;
     }
