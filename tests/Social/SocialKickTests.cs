@@ -58,6 +58,24 @@ public class SocialKickTests : EngineTest
     }
 
     [Fact]
+    public void OnlyAModeratorDeletesEveryonesInventory()
+    {
+        var world = new SocialWorld();
+        var player = world.Join(User("player"));
+        var mod = world.Join(User("mod", moderator: true));
+        Paintball_Pod pod = null;
+        EngineHost.Build(() => pod = EquipmentScene.Pod(new GameObject("Pod")));
+
+        player.Network.DeleteAllInventoryServerRpc();
+        EngineHost.Step();
+        Assert.True(pod != null);
+
+        mod.Network.DeleteAllInventoryServerRpc();
+        EngineHost.Step();
+        Assert.True(pod == null);
+    }
+
+    [Fact]
     public void TeamKillsOverTheThresholdAndRewrittenIdentityKick()
     {
         var room = new SocialRoom(SocialWorld.NewRatingInfo());

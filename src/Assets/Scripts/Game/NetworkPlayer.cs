@@ -888,12 +888,15 @@ public partial class NetworkPlayer : NetworkBehaviour
     {
         Logger.Log(_logStart + " [SpawnAllInventoryServerRpc]");
 
-        for (int i = 0; i < PlayersRegistry.Count; i++)
+        IfModDo(() =>
         {
-            Player player = (Player)PlayersRegistry.Players[i];
-            player.Network.SpawnMarker(player.Data.MarkerSocket.transform.position);
-            player.Network.SpawnPods();
-        }
+            for (int i = 0; i < PlayersRegistry.Count; i++)
+            {
+                Player player = (Player)PlayersRegistry.Players[i];
+                player.Network.SpawnMarker(player.Data.MarkerSocket.transform.position);
+                player.Network.SpawnPods();
+            }
+        });
     }
 
     [ServerRpc]
@@ -901,18 +904,21 @@ public partial class NetworkPlayer : NetworkBehaviour
     {
         Logger.Log(_logStart + " [DeleteAllInventoryServerRpc]");
 
-        var markers = FindObjectsByType<Paintball_Marker>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-        var pods = FindObjectsByType<Paintball_Pod>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-
-        for (int i = 0; i < markers.Length; i++)
+        IfModDo(() =>
         {
-            Destroy(markers[i].gameObject);
-        }
+            var markers = FindObjectsByType<Paintball_Marker>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+            var pods = FindObjectsByType<Paintball_Pod>(FindObjectsInactive.Include, FindObjectsSortMode.None);
 
-        for (int i = 0; i < pods.Length; i++)
-        {
-            Destroy(pods[i].gameObject);
-        }
+            for (int i = 0; i < markers.Length; i++)
+            {
+                Destroy(markers[i].gameObject);
+            }
+
+            for (int i = 0; i < pods.Length; i++)
+            {
+                Destroy(pods[i].gameObject);
+            }
+        });
     }
     #endregion
 
