@@ -88,6 +88,23 @@ public class SocialRatingTests : EngineTest
     }
 
     [Fact]
+    public void ADislikeCountsForItsSenderAndOneFromAnUnknownClientIsSkipped()
+    {
+        var c = XsollaBackend.Register("carol", "pw");
+        var sender = _world.Join(c);
+
+        _world.Net.ActAsClientProcess(sender.OwnerClientId, () => _target.Network.ApplyDislikeServerRpc(_local.OwnerClientId));
+        EngineHost.Run(0.5f);
+        Assert.Equal("1", Attr(c, "DislikesUsed"));
+        Assert.Null(Attr(_a, "DislikesUsed"));
+        Assert.Equal("4", Attr(_b, "SocialRating"));
+
+        _target.Network.ApplyDislikeServerRpc(99);
+        EngineHost.Run(0.5f);
+        Assert.Equal("4", Attr(_b, "SocialRating"));
+    }
+
+    [Fact]
     public void TheServerRunsOneTaskAFrameAndSkipsUnknownUsers()
     {
         _target.Network.ApplyLikeServerRpc();

@@ -1346,12 +1346,13 @@ public partial class NetworkPlayer : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void ApplyDislikeServerRpc(ulong callerClientId)
+    public void ApplyDislikeServerRpc(ulong callerClientId, ServerRpcParams serverRpcParams = default)
     {
         if (Utils.IsNotServer)
             return;
 
-        NetworkObject callerNO = NetworkManager.Singleton.ConnectedClients[callerClientId].PlayerObject;
+        ulong senderId = serverRpcParams.Receive.SenderClientId;
+        NetworkObject callerNO = NetworkManager.Singleton.ConnectedClients.TryGetValue(senderId == NetworkManager.ServerClientId ? callerClientId : senderId, out NetworkClient caller) ? caller.PlayerObject : null;
 
         if (callerNO == null)
         {
