@@ -74,6 +74,11 @@ namespace Unity.Netcode
             var manager = __instance.NetworkManager;
             if (manager && manager.RunOnServer(sender =>
             {
+                if (__originalMethod.GetCustomAttribute<ServerRpcAttribute>().RequireOwnership && __instance.OwnerClientId != sender)
+                {
+                    Debug.LogError($"[Netcode] {__originalMethod.Name}: only the owner can invoke a ServerRpc that requires ownership");
+                    return;
+                }
                 var parameters = __originalMethod.GetParameters();
                 for (var i = 0; i < parameters.Length; i++)
                     if (parameters[i].ParameterType == typeof(ServerRpcParams)) __args[i] = Read(null, typeof(ServerRpcParams), sender);

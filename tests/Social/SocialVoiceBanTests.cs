@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 using UnityEngine;
 using Xsolla.Core;
 using Xunit;
@@ -55,6 +56,17 @@ public class SocialVoiceBanTests : EngineTest
         Assert.True(_target.Network.HasVoiceBan);
         button.UpdateInteractableState();
         Assert.False(button.Interactable);
+    }
+
+    [Fact]
+    public void OnlyThePlayersOwnClientSendsItsVoiceBanState()
+    {
+        _target.Network.Set("_hasVoiceBan", true);
+
+        _world.Net.ActAsClientProcess(_moderator.OwnerClientId, () => typeof(NetworkPlayer)
+            .GetMethod("SetViolationsInfoServerRpc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_target.Network, new object[] { false }));
+
+        Assert.True(_target.Network.HasVoiceBan);
     }
 
     [Fact]

@@ -491,7 +491,7 @@ public partial class NetworkPlayer : NetworkBehaviour
         SetViolationsInfoServerRpc(_hasVoiceBan);
     }
 
-    [ServerRpc(RequireOwnership = false)]
+    [ServerRpc]
     void SetViolationsInfoServerRpc(bool hasVoiceBan)
     {
         if (Utils.IsServer)
