@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -54,6 +56,25 @@ public class MarkerSpawnTests : EngineTest
         player.Network.SpawnMarkerServerRpc(Vector3.zero);
         EngineHost.Run(1.5f);
         Assert.Single(Markers());
+    }
+
+    [Fact]
+    public void AMarkerNotYetSpawnedWhenItsInitArrivesIsTakenOnceItIsThere()
+    {
+        var player = ServerWithPlayer();
+        var net = NetworkManager.Singleton;
+        Paintball_Marker marker = null;
+        EngineHost.Build(() => marker = EquipmentScene.Marker(new GameObject("Marker"), EquipmentScene.Stats()));
+        var reference = new NetworkObjectReference { NetworkObjectId = net.Get<ulong>("_nextObjectId") };
+        var init = typeof(NetworkPlayer).GetMethod("InitMarkerClientRpc", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        net.ActAsClientProcess(player.OwnerClientId, () =>
+            Assert.True(Task.Run(() => init.Invoke(player.Network, new object[] { reference, false })).Wait(5000)));
+        Assert.Null(player.Marker);
+
+        marker.NetworkObject.SpawnWithOwnership(player.OwnerClientId);
+        net.ActAsClientProcess(player.OwnerClientId, () => EngineHost.Step());
+        Assert.Same(marker, player.Marker);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UI;
@@ -118,6 +120,26 @@ public class PodTests : EngineTest
             Assert.True(own == null);
             Assert.True(held != null);
         });
+    }
+
+    [Fact]
+    public void APodNotYetSpawnedWhenItsInitArrivesIsPutInTheBeltOnceItIsThere()
+    {
+        var prefab = EngineHost.CreatePrefab("Player");
+        EquipmentScene.Player(prefab);
+        var (net, transport, _) = EquipmentScene.Server(prefab);
+        var player = EquipmentScene.Join(transport);
+        Paintball_Pod pod = null;
+        EngineHost.Build(() => pod = EquipmentScene.Pod(new GameObject("Pod")));
+        var reference = new NetworkObjectReference { NetworkObjectId = net.Get<ulong>("_nextObjectId") };
+        var init = typeof(NetworkPlayer).GetMethod("InitPodClientRpc", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        net.ActAsClientProcess(player.OwnerClientId, () =>
+            Assert.True(Task.Run(() => init.Invoke(player.Network, new object[] { reference, default(ClientRpcParams) })).Wait(5000)));
+
+        pod.NetworkObject.SpawnWithOwnership(player.OwnerClientId);
+        net.ActAsClientProcess(player.OwnerClientId, () => EngineHost.Run(0.1f));
+        Assert.Equal(player.Data.PodBelt.PodSockets[0].transform.position, pod.transform.position);
     }
 
     [Fact]

@@ -832,6 +832,12 @@ public partial class NetworkPlayer : NetworkBehaviour
             if (!IsLocalPlayer)
                 return;
 
+            StartCoroutine(InitPod());
+        }
+
+        // Tries once a frame until the pod has arrived on this client.
+        IEnumerator InitPod()
+        {
             bool success = false;
             while (success == false)
             {
@@ -845,6 +851,9 @@ public partial class NetworkPlayer : NetworkBehaviour
                         success = true;
                     }
                 }
+
+                if (success == false)
+                    yield return null;
             }
         }
     }
@@ -853,6 +862,12 @@ public partial class NetworkPlayer : NetworkBehaviour
     void InitMarkerClientRpc(NetworkObjectReference markerReference, bool callbackRequired)
     {
         if (Utils.IsClient)
+        {
+            StartCoroutine(InitMarker());
+        }
+
+        // Tries once a frame until the marker has arrived on this client.
+        IEnumerator InitMarker()
         {
             bool success = false;
             while (success == false)
@@ -879,6 +894,9 @@ public partial class NetworkPlayer : NetworkBehaviour
                         success = true;
                     }
                 }
+
+                if (success == false)
+                    yield return null;
             }
         }
     }
