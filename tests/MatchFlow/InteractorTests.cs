@@ -49,6 +49,36 @@ namespace MatchFlow
             Assert.Equal((1, 0, 1, GameMode.Modes.ELM), (csi.TeamAPoints, csi.TeamBPoints, csi.Round, csi.Mode));
         }
 
+        // A client with no signed-in user (no Auth) still sets up its own player: the owner's side runs through.
+        [Fact]
+        public void AClientWithoutAuthSetsUpItsOwnPlayer()
+        {
+            var gs = MatchServer.Elm();
+            var prefab = gs.Info.Template.Get<ClientServerInteractor>("_clientServerInteractorTemplate").Get<GameObject>("_playerTemplate");
+            var data = prefab.GetComponent<PlayerData>();
+            data.Killstreak = prefab.AddComponent<Killstreak>().Set("_data", data);
+            data.RoomAdminChanged = MatchServer.Event("RoomAdminChanged");
+            data.PlayerConnected = MatchServer.Event("PlayerConnected");
+            bool connected = false;
+            data.PlayerConnected.EventHappened += _ => connected = true;
+            gs.Boot();
+            var net = Unity.Netcode.NetworkManager.Singleton;
+            var id = gs.Transport.ConnectRemoteClient();
+            net.ActAsClientProcess(id, () => EngineHost.Build(() =>
+            {
+                var client = new GameObject("Client");
+                client.AddComponent<Violations>();
+                client.AddComponent<Skins>().Set("_allSkins", ScriptableObject.CreateInstance<AllSkins>());
+                client.AddComponent<PlayerLayout>();
+                ClientMasterInteractor.Instance.Set("_mstUserId", client.AddComponent<MstUserID>()
+                    .Set("_masterConnector", ClientMasterInteractor.Instance.Connector).Set("_mstUserIdChanged", MatchServer.Event("MstUserIdChanged")));
+            }));
+
+            net.ActAsClient(id, () => gs.Csi.RequestSpawnServerRpc(id, PlayerPrefabType.Player));
+
+            Assert.True(connected);
+        }
+
         [Fact]
         public void HoldTimesTagsAndTheWaitingTimeAreRelayedAndInTheSnapshot()
         {

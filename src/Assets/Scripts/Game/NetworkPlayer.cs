@@ -1835,7 +1835,7 @@ public partial class NetworkPlayer : NetworkBehaviour
 
     public void InitStatsSaver()
     {
-        if (!Auth.Instance.LoggedIn)
+        if (!Auth.ExistsAndLoggedIn)
             return;
 
         if (Auth.Instance.UserInfo.is_anonymous == true)
