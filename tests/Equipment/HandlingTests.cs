@@ -50,6 +50,21 @@ public class HandlingTests : EngineTest
         Assert.True(marker.Visuals.activeSelf);
     }
 
+    // A hand animator whose action map is not there (yet) leaves the fingers at rest instead of failing every frame.
+    [Fact]
+    public void AHandWithoutItsActionMapDoesNotFail()
+    {
+        EquipmentScene.Listen();
+        Player player = null;
+        EngineHost.Build(() => player = EquipmentScene.Player(new GameObject("Player")));
+        EngineHost.Step();
+        player.Data.leftHandController.GetComponent<CustomHandAnimator>().Set("_actionMap", null);
+
+        EngineHost.Run(0.1f);
+
+        Assert.DoesNotContain(EquipmentScene.Logs, l => l.Contains("at CustomHandAnimator"));
+    }
+
     [Fact]
     public void TwoHandsAimTheMarkerFromTheMainHandTowardsTheSecond()
     {

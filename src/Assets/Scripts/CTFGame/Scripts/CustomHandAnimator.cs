@@ -43,9 +43,9 @@ public class CustomHandAnimator : MonoBehaviour
         if (_actionMap != null)
         {
             AnimatePalm();
+            AnimateIndex();
+            AnimateThumb();
         }
-        AnimateIndex();
-        AnimateThumb();
     }
 
     public float AnimatePalm()
