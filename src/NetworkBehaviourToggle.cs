@@ -1,7 +1,7 @@
 using Unity.Netcode.Components;
 using UnityEngine;
 
-public class NetworkBehaviurToggle : MonoBehaviour
+public class NetworkBehaviourToggle : MonoBehaviour
 {
     public NetworkTransform[] transforms;
     public NetworkRigidbody[] rbs;
